@@ -1,0 +1,14 @@
+/*
+ * The actions a voice-assistant menu permission is checked for (see PermissoesMenuVoz).
+ */
+namespace ContabilidadeDAL.Acessibilidade
+{
+    public enum AcaoMenu
+    {
+        Ver,
+        Criar,
+        Editar,
+        Gravar,
+        Apagar
+    }
+}
