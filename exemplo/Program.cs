@@ -4,12 +4,14 @@
  * A ContextoOperacao parameter gets the context built from the environment (ESCOLA, ANO,
  * UTILIZADOR, NOME, INOVAR, PERFIS, IP); a Func<string, string> parameter gets the configuration
  * lookup (environment variables, ':' written as '__'). The result is printed as indented JSON.
+ *   dotnet run --project exemplo -- --dados exemplo/dados.sql   loads a SQL script into the database.
  */
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using ContabilidadeDAL.Acessibilidade;
+using ContabilidadeDAL.DALContab;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -17,10 +19,21 @@ public static class Programa
 {
     public static int Main(string[] args)
     {
-        if (args.Length < 1 || !args[0].Contains('.'))
+        if (args.Length < 1 || !args[0].Contains('.') && args[0] != "--dados")
         {
             Console.Error.WriteLine("uso: exemplo Classe.Metodo '[argumentos em JSON]'");
             return 2;
+        }
+
+        if (args[0] == "--dados")
+        {
+            using (var ligacao = DB.Ligacao())
+            using (var comando = ligacao.CreateCommand())
+            {
+                comando.CommandText = System.IO.File.ReadAllText(args[1]);
+                comando.ExecuteNonQuery();
+            }
+            return 0;
         }
 
         string nomeClasse = args[0].Substring(0, args[0].LastIndexOf('.'));
@@ -58,9 +71,13 @@ public static class Programa
 
     private static ContextoOperacao Contexto()
     {
+        int idEscola = int.Parse(Env("ESCOLA", "1"));
+        var temAse = new VerificacaoTemAse(() => EscolaTemAse(idEscola), TimeSpan.FromMinutes(5));
         return new ContextoOperacao
         {
-            IdEscola = int.Parse(Env("ESCOLA", "1")),
+            Acessos = ConfiguracaoAcessosVoz.Obter(),
+            VerificarTemAse = temAse.Obter,
+            IdEscola = idEscola,
             Ano = int.Parse(Env("ANO", DateTime.Now.Year.ToString())),
             IdUtilizador = int.Parse(Env("UTILIZADOR", "1")),
             NomeUtilizador = Env("NOME", ""),
@@ -68,5 +85,16 @@ public static class Programa
             LogIP = Env("IP", "127.0.0.1"),
             Perfis = Env("PERFIS", "").Split(',', StringSplitOptions.RemoveEmptyEntries).ToList()
         };
+    }
+
+    private static bool EscolaTemAse(int idEscola)
+    {
+        using (var ligacao = DB.Ligacao())
+        using (var comando = ligacao.CreateCommand())
+        {
+            comando.CommandText = "SELECT TemAse FROM Escola WHERE IdEscola = $id";
+            comando.Parameters.AddWithValue("$id", idEscola);
+            return Convert.ToInt64(comando.ExecuteScalar() ?? 0L) != 0;
+        }
     }
 }
