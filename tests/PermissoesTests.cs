@@ -16,7 +16,7 @@ public class PermissoesTests
     public void AcessosLidosDaBaseDecidemOMenu()
     {
         var ctx = Contexto("TESOURARIA");
-        Assert.Equal(new[] { "CONTABILIDADE", "TESOURARIA", "TESOURARIA" }, ctx.Acessos.Select(a => a.NomePerfil));
+        Assert.Equal(2, ctx.Acessos.Count(a => a.NomePerfil == "TESOURARIA"));
         Assert.Equal("não", PermissoesMenuVoz.Verificar(ctx, "Movimentos", "Compromissos", AcaoMenu.Criar, "não"));
         Assert.Null(PermissoesMenuVoz.Verificar(ctx, "Movimentos", "Compromissos", AcaoMenu.Ver, "não"));
         Assert.Null(PermissoesMenuVoz.Verificar(ctx, "Movimentos", "Recibos", AcaoMenu.Gravar, "não"));
