@@ -4,8 +4,22 @@ INSERT INTO configuracaodeAcesso (NomePerfil, DescMenuPai, DescSubMenu, AcessoTo
     ('CONTABILIDADE', 'Movimentos', 'Compromissos', 1, 1, 1, 1, 1),
     ('TESOURARIA', 'Movimentos', 'Compromissos', 0, 1, 0, 0, 0),
     ('TESOURARIA', 'Movimentos', 'Recibos', 0, 1, 1, 1, 0),
-    ('CONTABILIDADE', 'Tabelas', 'Recibos', 1, 1, 1, 1, 1);
+    ('CONTABILIDADE', 'Tabelas', 'Recibos', 1, 1, 1, 1, 1),
+    ('CONTABILIDADE', 'Movimentos', 'Orçamento', 1, 1, 1, 1, 1);
 INSERT INTO Fornecedor (PK_Fornecedor, Nome_Fornecedor, NIF) VALUES (1, 'Papelaria Central, Lda', '501234560'), (2, 'Limpezas do Norte, SA', '509876544');
 INSERT INTO Recibo (FK_Escola, Ano, FK_Fornecedor, Numero_Recibo, Data_Recibo, NIF_Entidade, Nome_Entidade, Descricao_Recibo, Valor_Recibo, Forma_Pagamento, Numero_Cheque, Nome_Banco) VALUES
     (1, 2026, 1, '1', '15-01-2026', '501234560', 'Papelaria Central, Lda', 'Material de escritório', 120.5, 'T', '', ''),
     (1, 2026, 0, '2', '03-02-2026', '', 'Associação de Pais', 'Visita de estudo', 45, 'N', '', '');
+INSERT INTO FonteFinanciamento (PK_FonteFinanciamento, Num_FonteFinanciamento) VALUES (1, '311'), (2, '513');
+INSERT INTO Atividade (PK_Atividade, Num_Atividade) VALUES (1, '181'), (2, '196');
+INSERT INTO Folio (PK_Folio, FK_Escola, Ano, Tipo_Folio, Descricao_Folio, FK_FonteFinanciamento, FK_Atividade, Ativo) VALUES
+    (1, 1, 2026, 1, 'Funcionamento', 1, 1, 1), (2, 1, 2026, 2, 'Receitas próprias', 2, 2, 1), (3, 1, 2026, 3, 'Projeto encerrado', 2, 1, 0);
+INSERT INTO ClassificacaoEconomica (PK_ClassificacaoEconomica, Ano, Classificacao_Economica, Classif_Alinea, Classif_SubAlinea, Classif_Descricao) VALUES
+    (1, 2026, '02.01.21', '', '', 'Outros bens'), (2, 2026, '02.02.02', '', '', 'Limpeza e higiene'),
+    (3, 2026, '02.02.25', '', '', 'Outros serviços'), (4, 2026, '07.01.07', '', '', 'Equipamento de informática');
+INSERT INTO FolioClassificacao (FK_Folio, FK_ClassificacaoEconomica) VALUES (1, 1), (1, 2), (1, 3), (2, 1);
+INSERT INTO OrcamentoDespesa (PK_Orcamento, FK_Escola, Ano, FK_Folio) VALUES (1, 1, 2026, 1);
+INSERT INTO OrcamentoDespesaLinha (PK_OrcamentoLinha, FK_Orcamento, FK_ClassificacaoEconomica, Valor_Orcamentado) VALUES
+    (1, 1, 1, 5000), (2, 1, 2, 0), (3, 1, 4, 0), (4, 1, 3, 1500);
+INSERT INTO LancamentoConta (FK_Escola, Ano, Data, ContaPOC, FK_OrcamentoLinha, ValorDebito, ValorCredito) VALUES
+    (1, 2026, '2026-01-02', '024', 1, 5000, 0), (1, 2026, '2026-02-10', '025', 1, 1200, 0), (1, 2026, '2026-01-02', '024', 4, 1500, 0);

@@ -17,6 +17,12 @@ namespace ContabilidadeDAL.DAL
             return Math.Round(valor, casas, MidpointRounding.AwayFromZero);
         }
 
+        /// <summary>O ano civil do ano económico: nesta base são o mesmo.</summary>
+        public static int GetAnoCivilCorreto(int ano)
+        {
+            return ano;
+        }
+
         /// <summary>A data como a base de dados a guarda (dd-MM-yyyy); falha com FormatException.</summary>
         public static DateTime CDateMinha(string data)
         {

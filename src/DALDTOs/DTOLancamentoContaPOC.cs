@@ -1,0 +1,12 @@
+namespace ContabilidadeDAL.DALDTOs
+{
+    /// <summary>Um lançamento numa conta; por gravar enquanto _PKLancamentoConta não é positivo.</summary>
+    public class DTOLancamentoContaPOC
+    {
+        public int _PKLancamentoConta { get; set; }
+        public string _ContaPOC { get; set; }
+        public string _DescricaoLancamento { get; set; }
+        public double _ValorDebito { get; set; }
+        public double _ValorCredito { get; set; }
+    }
+}
