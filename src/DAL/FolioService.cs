@@ -11,30 +11,16 @@ namespace ContabilidadeDAL.DAL
     {
         public List<DTOFolio> GetFolios(int idEscola, int ano, bool apenasAtivos = false)
         {
-            var lista = new List<DTOFolio>();
-            using (var ligacao = DB.Ligacao())
-            using (var comando = ligacao.CreateCommand())
-            {
-                comando.CommandText = "SELECT f.PK_Folio, f.Tipo_Folio, f.Descricao_Folio, f.FK_FonteFinanciamento, ff.Num_FonteFinanciamento, f.FK_Atividade, a.Num_Atividade, f.Ativo "
+            return DB.Lista("SELECT f.PK_Folio, f.Tipo_Folio, f.Descricao_Folio, f.FK_FonteFinanciamento, ff.Num_FonteFinanciamento, f.FK_Atividade, a.Num_Atividade, f.Ativo "
                     + "FROM Folio f JOIN FonteFinanciamento ff ON ff.PK_FonteFinanciamento = f.FK_FonteFinanciamento JOIN Atividade a ON a.PK_Atividade = f.FK_Atividade "
-                    + "WHERE f.FK_Escola = @escola AND f.Ano = @ano AND (f.Ativo = 1 OR @apenasAtivos = 0) ORDER BY f.Tipo_Folio";
-                comando.Parameters.AddWithValue("@escola", idEscola);
-                comando.Parameters.AddWithValue("@ano", ano);
-                comando.Parameters.AddWithValue("@apenasAtivos", apenasAtivos);
-                using (var r = comando.ExecuteReader())
+                    + "WHERE f.FK_Escola = @escola AND f.Ano = @ano AND (f.Ativo = 1 OR @apenasAtivos = 0) ORDER BY f.Tipo_Folio",
+                r => new DTOFolio
                 {
-                    while (r.Read())
-                    {
-                        lista.Add(new DTOFolio
-                        {
-                            PK_Folio = r.GetInt32(0), Tipo_Folio = r.GetInt32(1), Descricao_Folio = r.GetString(2),
-                            FK_FonteFinanciamento = r.GetInt32(3), Descricao_FonteFinanciamento = r.GetString(4),
-                            FK_Atividade = r.GetInt32(5), Descricao_Atividade = r.GetString(6), Ativo = r.GetBoolean(7)
-                        });
-                    }
-                }
-            }
-            return lista;
+                    PK_Folio = r.GetInt32(0), Tipo_Folio = r.GetInt32(1), Descricao_Folio = r.GetString(2),
+                    FK_FonteFinanciamento = r.GetInt32(3), Descricao_FonteFinanciamento = r.GetString(4),
+                    FK_Atividade = r.GetInt32(5), Descricao_Atividade = r.GetString(6), Ativo = r.GetBoolean(7)
+                },
+                ("@escola", idEscola), ("@ano", ano), ("@apenasAtivos", apenasAtivos));
         }
     }
 }

@@ -1,6 +1,7 @@
 /*
  * The suppliers (table Fornecedor).
  */
+using System.Linq;
 using ContabilidadeDAL.DALContab;
 using ContabilidadeDAL.DALDTOs;
 
@@ -11,16 +12,9 @@ namespace ContabilidadeDAL.DAL
         /// <summary>O fornecedor com este NIF, ou null.</summary>
         public DTOFornecedor GetDadosFornecedorPeloNIF(int nif)
         {
-            using (var ligacao = DB.Ligacao())
-            using (var comando = ligacao.CreateCommand())
-            {
-                comando.CommandText = "SELECT PK_Fornecedor, Nome_Fornecedor FROM Fornecedor WHERE NIF = @nif";
-                comando.Parameters.AddWithValue("@nif", nif.ToString("000000000"));
-                using (var r = comando.ExecuteReader())
-                {
-                    return r.Read() ? new DTOFornecedor { PK_Fornecedor = r.GetInt32(0), Nome_Fornecedor = r.GetString(1) } : null;
-                }
-            }
+            return DB.Lista("SELECT PK_Fornecedor, Nome_Fornecedor FROM Fornecedor WHERE NIF = @nif",
+                r => new DTOFornecedor { PK_Fornecedor = r.GetInt32(0), Nome_Fornecedor = r.GetString(1) },
+                ("@nif", nif.ToString("000000000"))).FirstOrDefault();
         }
     }
 }

@@ -14,14 +14,8 @@ namespace ContabilidadeDAL.DAL
         /// <summary>O saldo da conta 024 (débitos − créditos), com os lançamentos por gravar da linha.</summary>
         public double GetSaldoConta024_ParaGravarOrcDesp(DTOOrcamentoLinha linha)
         {
-            double gravado;
-            using (var ligacao = DB.Ligacao())
-            using (var comando = ligacao.CreateCommand())
-            {
-                comando.CommandText = "SELECT COALESCE(SUM(ValorDebito - ValorCredito), 0) FROM LancamentoConta WHERE FK_OrcamentoLinha = @linha AND ContaPOC LIKE '024%'";
-                comando.Parameters.AddWithValue("@linha", linha.PK_OrcamentoLinha);
-                gravado = System.Convert.ToDouble(comando.ExecuteScalar());
-            }
+            double gravado = System.Convert.ToDouble(DB.Valor("SELECT COALESCE(SUM(ValorDebito - ValorCredito), 0) FROM LancamentoConta WHERE FK_OrcamentoLinha = @linha AND ContaPOC LIKE '024%'",
+                ("@linha", linha.PK_OrcamentoLinha)));
             var porGravar = new[] { linha._RegistosPOCInicial, linha._RegistoPOCReforco, linha._RegistoPOCAnulacao,
                     linha._RegistoPOCCreditosEspeciais, linha._RegistoPOCDotacoesRetCativos, linha._RegistoPOCDotacoesRetDescativos }
                 .Where(l => l != null).SelectMany(l => l)

@@ -3,6 +3,7 @@
  * contabilidade.db in the working directory), created from schema.sql when the file is new.
  */
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Microsoft.Data.Sqlite;
 
@@ -33,6 +34,37 @@ namespace ContabilidadeDAL.DALContab
                 }
                 return ligacao;
             }
+        }
+
+        /// <summary>As linhas de uma consulta com parâmetros (nome, valor), lidas por ler.</summary>
+        public static List<T> Lista<T>(string sql, Func<SqliteDataReader, T> ler, params (string Nome, object Valor)[] parametros)
+        {
+            var lista = new List<T>();
+            using (var ligacao = Ligacao())
+            using (var comando = Comando(ligacao, sql, parametros))
+            using (var r = comando.ExecuteReader())
+            {
+                while (r.Read()) lista.Add(ler(r));
+            }
+            return lista;
+        }
+
+        /// <summary>O primeiro valor de um comando com parâmetros (nome, valor).</summary>
+        public static object Valor(string sql, params (string Nome, object Valor)[] parametros)
+        {
+            using (var ligacao = Ligacao())
+            using (var comando = Comando(ligacao, sql, parametros))
+            {
+                return comando.ExecuteScalar();
+            }
+        }
+
+        private static SqliteCommand Comando(SqliteConnection ligacao, string sql, (string Nome, object Valor)[] parametros)
+        {
+            var comando = ligacao.CreateCommand();
+            comando.CommandText = sql;
+            foreach (var p in parametros) comando.Parameters.AddWithValue(p.Nome, p.Valor);
+            return comando;
         }
     }
 }
