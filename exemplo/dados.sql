@@ -18,8 +18,10 @@ INSERT INTO ClassificacaoEconomica (PK_ClassificacaoEconomica, Ano, Classificaca
     (1, 2026, '02.01.21', '', '', 'Outros bens'), (2, 2026, '02.02.02', '', '', 'Limpeza e higiene'),
     (3, 2026, '02.02.25', '', '', 'Outros serviços'), (4, 2026, '07.01.07', '', '', 'Equipamento de informática');
 INSERT INTO FolioClassificacao (FK_Folio, FK_ClassificacaoEconomica) VALUES (1, 1), (1, 2), (1, 3), (2, 1);
-INSERT INTO OrcamentoDespesa (PK_Orcamento, FK_Escola, Ano, FK_Folio) VALUES (1, 1, 2026, 1);
+INSERT INTO OrcamentoDespesa (PK_Orcamento, FK_Escola, Ano, FK_Atividade, FK_FonteFinanciamento, FK_Folio) VALUES (1, 1, 2026, 1, 1, 1);
+INSERT INTO MesBloqueado (FK_Escola, Ano, Mes) VALUES (1, 2026, 1);
 INSERT INTO OrcamentoDespesaLinha (PK_OrcamentoLinha, FK_Orcamento, FK_ClassificacaoEconomica, Valor_Orcamentado) VALUES
     (1, 1, 1, 5000), (2, 1, 2, 0), (3, 1, 4, 0), (4, 1, 3, 1500);
-INSERT INTO LancamentoConta (FK_Escola, Ano, Data, ContaPOC, FK_OrcamentoLinha, ValorDebito, ValorCredito) VALUES
-    (1, 2026, '2026-01-02', '024', 1, 5000, 0), (1, 2026, '2026-02-10', '025', 1, 1200, 0), (1, 2026, '2026-01-02', '024', 4, 1500, 0);
+INSERT INTO LancamentoConta (FK_Escola, Ano, Data, ContaPOC, FK_OrcamentoLinha, ValorDebito, ValorCredito, CodigoTipoLancamento) VALUES
+    (1, 2026, '2026-01-02', '024', 1, 5000, 0, 'ORCINI'), (1, 2026, '2026-01-02', '021', 1, 0, 5000, 'ORCINI'), (1, 2026, '2026-02-10', '025', 1, 1200, 0, ''),
+    (1, 2026, '2026-01-02', '024', 4, 1500, 0, 'ORCINI'), (1, 2026, '2026-01-02', '021', 4, 0, 1500, 'ORCINI');

@@ -234,10 +234,4 @@ namespace ContabilidadeDAL.Acessibilidade
         // Algumas assumidas e outras não.
         Parcial
     }
-
-    public enum TipoValorOrcamento
-    {
-        Inicial,
-        Reforco
-    }
 }

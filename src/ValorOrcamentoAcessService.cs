@@ -252,4 +252,10 @@ namespace ContabilidadeDAL.Acessibilidade
         public double Orcamentado { get; set; }
         public double Disponivel { get; set; }
     }
+
+    public enum TipoValorOrcamento
+    {
+        InicialDespesa,
+        Reforco
+    }
 }

@@ -36,19 +36,82 @@ namespace ContabilidadeDAL.DAL
             bool detalhe, bool temAse, int idClassificacao, List<int> classificacoes = null, DataTable tabela = null, ProgressReporter progresso = null, bool recalcular = false)
         {
             var linhas = DB.Lista("SELECT l.PK_OrcamentoLinha, c.PK_ClassificacaoEconomica, c.Classificacao_Economica, c.Classif_Alinea, c.Classif_SubAlinea, c.Classif_Descricao, l.Valor_Orcamentado, "
-                    + "(SELECT COALESCE(SUM(m.ValorDebito - m.ValorCredito), 0) FROM LancamentoConta m WHERE m.FK_OrcamentoLinha = l.PK_OrcamentoLinha AND m.ContaPOC LIKE '025%' AND m.Data BETWEEN @de AND @ate) "
+                    + "(SELECT COALESCE(SUM(m.ValorDebito - m.ValorCredito), 0) FROM LancamentoConta m WHERE m.FK_OrcamentoLinha = l.PK_OrcamentoLinha AND m.ContaPOC LIKE '025%' AND m.Data BETWEEN @de AND @ate), "
+                    + "(SELECT COALESCE(SUM(m.ValorCredito - m.ValorDebito), 0) FROM LancamentoConta m WHERE m.FK_OrcamentoLinha = l.PK_OrcamentoLinha AND m.ContaPOC LIKE '021%') "
                     + "FROM OrcamentoDespesaLinha l JOIN OrcamentoDespesa o ON o.PK_Orcamento = l.FK_Orcamento JOIN ClassificacaoEconomica c ON c.PK_ClassificacaoEconomica = l.FK_ClassificacaoEconomica "
                     + "WHERE o.PK_Orcamento = @orcamento AND o.FK_Escola = @escola AND o.Ano = @ano AND (@classificacao <= 0 OR c.PK_ClassificacaoEconomica = @classificacao) ORDER BY c.Classificacao_Economica",
                 r => new DTOOrcamentoLinha
                 {
                     PK_OrcamentoLinha = r.GetInt32(0), FK_ClassificacaoEconomica = r.GetInt32(1), Classificacao_Economica = r.GetString(2),
                     Classif_Alinea = r.GetString(3), Classif_SubAlinea = r.GetString(4), Classif_Descricao = r.GetString(5),
-                    Valor_Orcamentado = r.GetDouble(6), _ValorPocCabimentos = r.GetDouble(7)
+                    Valor_Orcamentado = r.GetDouble(6), _ValorPocCabimentos = r.GetDouble(7), _ValorPocOrcamentoInicial = r.GetDouble(8)
                 },
                 ("@orcamento", orcamento.PK_Orcamento), ("@escola", idEscola), ("@ano", ano), ("@classificacao", idClassificacao),
                 ("@de", dataDe.ToString("yyyy-MM-dd")), ("@ate", dataAte.ToString("yyyy-MM-dd")));
+            foreach (var linha in linhas)
+            {
+                linha._RegistosPOCInicial = DB.Lista("SELECT PK_LancamentoConta, ContaPOC, Descricao, ValorDebito, ValorCredito, CodigoTipoLancamento, Data FROM LancamentoConta "
+                        + "WHERE FK_OrcamentoLinha = @linha AND CodigoTipoLancamento = @tipo ORDER BY PK_LancamentoConta",
+                    r => new DTOLancamentoContaPOC
+                    {
+                        _PKLancamentoConta = r.GetInt32(0), _ContaPOC = r.GetString(1), _DescricaoLancamento = r.GetString(2), _ValorDebito = r.GetDouble(3),
+                        _ValorCredito = r.GetDouble(4), _CodigoTipoLancamento = r.GetString(5), _DataLancamento = DateTime.Parse(r.GetString(6))
+                    },
+                    ("@linha", linha.PK_OrcamentoLinha), ("@tipo", ContasOrcamentoService.TipoInicial));
+            }
             return linhas.GroupBy(l => ClassificacaoEconomicaService.Capitulo(l.Classificacao_Economica))
                 .ToDictionary(g => g.Key, g => g.ToList());
+        }
+
+        /// <summary>Se a escola já tem orçamento de despesa neste fólio, com esta FF e atividade.</summary>
+        public bool CheckOrcamentoDespesaJaExiste(int idEscola, int ano, int idAtividade, int idFonteFinanciamento, int idFolio)
+        {
+            return Convert.ToInt32(DB.Valor("SELECT COUNT(*) FROM OrcamentoDespesa WHERE FK_Escola = @escola AND Ano = @ano AND FK_Atividade = @atividade AND FK_FonteFinanciamento = @ff AND FK_Folio = @folio",
+                ("@escola", idEscola), ("@ano", ano), ("@atividade", idAtividade), ("@ff", idFonteFinanciamento), ("@folio", idFolio))) > 0;
+        }
+
+        /// <summary>
+        /// Cria o orçamento de despesa (pkOrcamento 0) ou altera-o; com criarLinhas, junta-lhe uma linha a zero por cada
+        /// classificação do fólio. Devolve a sua chave.
+        /// </summary>
+        public int SaveOrcamentoDespesa(int pkOrcamento, int idEscola, int ano, int idAtividade, int idFonteFinanciamento, int idFolio, bool importado, string logIP, bool criarLinhas)
+        {
+            int id = Convert.ToInt32(DB.Valor(pkOrcamento == 0
+                    ? "INSERT INTO OrcamentoDespesa (FK_Escola, Ano, FK_Atividade, FK_FonteFinanciamento, FK_Folio) VALUES (@escola, @ano, @atividade, @ff, @folio); SELECT last_insert_rowid()"
+                    : "UPDATE OrcamentoDespesa SET FK_Atividade = @atividade, FK_FonteFinanciamento = @ff, FK_Folio = @folio WHERE PK_Orcamento = @pk; SELECT @pk",
+                ("@pk", pkOrcamento), ("@escola", idEscola), ("@ano", ano), ("@atividade", idAtividade), ("@ff", idFonteFinanciamento), ("@folio", idFolio)));
+            if (criarLinhas)
+                DB.Valor("INSERT INTO OrcamentoDespesaLinha (FK_Orcamento, FK_ClassificacaoEconomica) SELECT @orcamento, c.PK_ClassificacaoEconomica FROM FolioClassificacao fc "
+                        + "JOIN ClassificacaoEconomica c ON c.PK_ClassificacaoEconomica = fc.FK_ClassificacaoEconomica WHERE fc.FK_Folio = @folio AND c.Ano = @ano "
+                        + "AND NOT EXISTS (SELECT 1 FROM OrcamentoDespesaLinha l WHERE l.FK_Orcamento = @orcamento AND l.FK_ClassificacaoEconomica = c.PK_ClassificacaoEconomica)",
+                    ("@orcamento", id), ("@folio", idFolio), ("@ano", ano));
+            return id;
+        }
+
+        /// <summary>Se foi importada uma proposta de orçamento para o ano (tabela PropostaOrcamentoImportada).</summary>
+        public bool TemImportacaoPropostaOrcamentoAssociadaNoAno(int ano)
+        {
+            return Convert.ToInt32(DB.Valor("SELECT COUNT(*) FROM PropostaOrcamentoImportada WHERE Ano = @ano", ("@ano", ano))) > 0;
+        }
+
+        /// <summary>O valor orçamentado da linha com os lançamentos por gravar: os saldos credores das contas 021 e 023.</summary>
+        public double GetValorOrcamentoDespesaParaGravar(DTOOrcamentoLinha linha, int ano)
+        {
+            return -(SNCOrcamentoService.Saldo(linha, "021") + SNCOrcamentoService.Saldo(linha, "023"));
+        }
+
+        /// <summary>Grava o valor orçamentado da linha e os seus lançamentos por gravar, que recebem a sua chave.</summary>
+        public void SaveLinhaOrcamentoDespesa(int idEscola, int ano, int pkOrcamento, DTOOrcamentoLinha linha, string logIP)
+        {
+            DB.Valor("UPDATE OrcamentoDespesaLinha SET Valor_Orcamentado = @valor WHERE PK_OrcamentoLinha = @linha AND FK_Orcamento = @orcamento",
+                ("@valor", linha.Valor_Orcamentado), ("@linha", linha.PK_OrcamentoLinha), ("@orcamento", pkOrcamento));
+            foreach (var l in SNCOrcamentoService.PorGravar(linha).ToList())
+            {
+                l._PKLancamentoConta = Convert.ToInt32(DB.Valor("INSERT INTO LancamentoConta (FK_Escola, Ano, Data, ContaPOC, FK_OrcamentoLinha, ValorDebito, ValorCredito, CodigoTipoLancamento, Descricao) "
+                        + "VALUES (@escola, @ano, @data, @conta, @linha, @debito, @credito, @tipo, @descricao); SELECT last_insert_rowid()",
+                    ("@escola", idEscola), ("@ano", ano), ("@data", l._DataLancamento.ToString("yyyy-MM-dd")), ("@conta", l._ContaPOC), ("@linha", linha.PK_OrcamentoLinha),
+                    ("@debito", l._ValorDebito), ("@credito", l._ValorCredito), ("@tipo", l._CodigoTipoLancamento ?? ""), ("@descricao", l._DescricaoLancamento ?? "")));
+            }
         }
     }
 }

@@ -1,7 +1,8 @@
 /*
- * Balances of the budget accounts for a budget line: the saved entries of the line in the
- * LancamentoConta table plus the entries the line still holds unsaved.
+ * Balances of the budget accounts for a budget line (débitos − créditos): the saved entries of the
+ * line in the LancamentoConta table plus the entries the line still holds unsaved.
  */
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using ContabilidadeDAL.DALContab;
@@ -11,16 +12,41 @@ namespace ContabilidadeDAL.DAL
 {
     public class SNCOrcamentoService
     {
-        /// <summary>O saldo da conta 024 (débitos − créditos), com os lançamentos por gravar da linha.</summary>
+        public const string Saldo021Negativo = "O orçamento inicial da rubrica (saldo da conta 021) não pode ficar negativo.";
+
         public double GetSaldoConta024_ParaGravarOrcDesp(DTOOrcamentoLinha linha)
         {
-            double gravado = System.Convert.ToDouble(DB.Valor("SELECT COALESCE(SUM(ValorDebito - ValorCredito), 0) FROM LancamentoConta WHERE FK_OrcamentoLinha = @linha AND ContaPOC LIKE '024%'",
-                ("@linha", linha.PK_OrcamentoLinha)));
-            var porGravar = new[] { linha._RegistosPOCInicial, linha._RegistoPOCReforco, linha._RegistoPOCAnulacao,
+            return Saldo(linha, "024");
+        }
+
+        public List<string> CheckSaldoConta021_ParaGravarOrcDesp(DTOOrcamentoLinha linha)
+        {
+            return Saldo(linha, "021") > 0 ? new List<string> { Saldo021Negativo } : new List<string>();
+        }
+
+        /// <summary>Junta aos lançamentos gravados os que os anulam, com a data indicada.</summary>
+        public void AnulaMovimentosOrcExistentes_NovosRegistos(List<DTOLancamentoContaPOC> lancamentos, DateTime data)
+        {
+            lancamentos.AddRange(lancamentos.Where(l => l._PKLancamentoConta > 0).ToList().Select(l => new DTOLancamentoContaPOC
+            {
+                _ContaPOC = l._ContaPOC, _ValorDebito = l._ValorCredito, _ValorCredito = l._ValorDebito, _CodigoTipoLancamento = l._CodigoTipoLancamento,
+                _DescricaoLancamento = "Anulação: " + l._DescricaoLancamento, _DataLancamento = data
+            }));
+        }
+
+        /// <summary>Os lançamentos da linha ainda por gravar.</summary>
+        public static IEnumerable<DTOLancamentoContaPOC> PorGravar(DTOOrcamentoLinha linha)
+        {
+            return new[] { linha._RegistosPOCInicial, linha._RegistoPOCReforco, linha._RegistoPOCAnulacao,
                     linha._RegistoPOCCreditosEspeciais, linha._RegistoPOCDotacoesRetCativos, linha._RegistoPOCDotacoesRetDescativos }
-                .Where(l => l != null).SelectMany(l => l)
-                .Where(l => l._PKLancamentoConta <= 0 && (l._ContaPOC ?? "").StartsWith("024"));
-            return gravado + porGravar.Sum(l => l._ValorDebito - l._ValorCredito);
+                .Where(l => l != null).SelectMany(l => l).Where(l => l._PKLancamentoConta <= 0);
+        }
+
+        public static double Saldo(DTOOrcamentoLinha linha, string conta)
+        {
+            double gravado = Convert.ToDouble(DB.Valor("SELECT COALESCE(SUM(ValorDebito - ValorCredito), 0) FROM LancamentoConta WHERE FK_OrcamentoLinha = @linha AND ContaPOC LIKE @conta",
+                ("@linha", linha.PK_OrcamentoLinha), ("@conta", conta + "%")));
+            return gravado + PorGravar(linha).Where(l => (l._ContaPOC ?? "").StartsWith(conta)).Sum(l => l._ValorDebito - l._ValorCredito);
         }
     }
 }

@@ -3,12 +3,14 @@
  * Portuguese tax number (NIF) check.
  */
 using System;
+using System.Collections.Generic;
+using ContabilidadeDAL.DALContab;
 using System.Globalization;
 using System.Linq;
 
 namespace ContabilidadeDAL.DAL
 {
-    public static class UtilService
+    public class UtilService
     {
         private static readonly string[] FormatosData = { "dd-MM-yyyy", "dd/MM/yyyy", "yyyy-MM-dd", "dd-MM-yyyy HH:mm:ss", "yyyy-MM-dd HH:mm:ss" };
 
@@ -21,6 +23,12 @@ namespace ContabilidadeDAL.DAL
         public static int GetAnoCivilCorreto(int ano)
         {
             return ano;
+        }
+
+        /// <summary>Os meses (1 a 12) fechados à escrita na escola e ano (tabela MesBloqueado).</summary>
+        public List<int> GetListaMesesBloqueado(int idEscola, int ano)
+        {
+            return DB.Lista("SELECT Mes FROM MesBloqueado WHERE FK_Escola = @escola AND Ano = @ano", r => r.GetInt32(0), ("@escola", idEscola), ("@ano", ano));
         }
 
         /// <summary>A data como a base de dados a guarda (dd-MM-yyyy); falha com FormatException.</summary>

@@ -19,12 +19,19 @@ CREATE TABLE ClassificacaoEconomica (
     PK_ClassificacaoEconomica INTEGER PRIMARY KEY, Ano INTEGER NOT NULL, Classificacao_Economica TEXT NOT NULL,
     Classif_Alinea TEXT NOT NULL DEFAULT '', Classif_SubAlinea TEXT NOT NULL DEFAULT '', Classif_Descricao TEXT NOT NULL);
 CREATE TABLE FolioClassificacao (FK_Folio INTEGER NOT NULL, FK_ClassificacaoEconomica INTEGER NOT NULL);
-CREATE TABLE OrcamentoDespesa (PK_Orcamento INTEGER PRIMARY KEY AUTOINCREMENT, FK_Escola INTEGER NOT NULL, Ano INTEGER NOT NULL, FK_Folio INTEGER NOT NULL);
+CREATE TABLE OrcamentoDespesa (
+    PK_Orcamento INTEGER PRIMARY KEY AUTOINCREMENT, FK_Escola INTEGER NOT NULL, Ano INTEGER NOT NULL, FK_Atividade INTEGER NOT NULL, FK_FonteFinanciamento INTEGER NOT NULL, FK_Folio INTEGER NOT NULL);
+CREATE TABLE PropostaOrcamentoImportada (Ano INTEGER NOT NULL);
+CREATE TABLE MesBloqueado (FK_Escola INTEGER NOT NULL, Ano INTEGER NOT NULL, Mes INTEGER NOT NULL);
+CREATE TABLE PlanoContas (Conta TEXT PRIMARY KEY, Descricao TEXT NOT NULL);
 CREATE TABLE OrcamentoDespesaLinha (
     PK_OrcamentoLinha INTEGER PRIMARY KEY AUTOINCREMENT, FK_Orcamento INTEGER NOT NULL, FK_ClassificacaoEconomica INTEGER NOT NULL, Valor_Orcamentado REAL NOT NULL DEFAULT 0);
 -- Ledger entries; Data is yyyy-MM-dd.
 CREATE TABLE LancamentoConta (
     PK_LancamentoConta INTEGER PRIMARY KEY AUTOINCREMENT, FK_Escola INTEGER NOT NULL, Ano INTEGER NOT NULL, Data TEXT NOT NULL, ContaPOC TEXT NOT NULL,
-    FK_OrcamentoLinha INTEGER NOT NULL DEFAULT 0, ValorDebito REAL NOT NULL DEFAULT 0, ValorCredito REAL NOT NULL DEFAULT 0);
+    FK_OrcamentoLinha INTEGER NOT NULL DEFAULT 0, ValorDebito REAL NOT NULL DEFAULT 0, ValorCredito REAL NOT NULL DEFAULT 0,
+    CodigoTipoLancamento TEXT NOT NULL DEFAULT '', Descricao TEXT NOT NULL DEFAULT '');
 -- Reference data.
 INSERT INTO Perfis (Ordem, NomePerfil) VALUES (1, 'SUPERVISOR'), (2, 'CONTABILIDADE'), (3, 'TESOURARIA'), (4, 'CONSULTA');
+INSERT INTO PlanoContas (Conta, Descricao) VALUES
+    ('021', 'Dotações iniciais'), ('023', 'Modificações orçamentais'), ('024', 'Dotações disponíveis'), ('025', 'Cabimentos');

@@ -1,3 +1,5 @@
+using System;
+
 namespace ContabilidadeDAL.DALDTOs
 {
     /// <summary>Um lançamento numa conta; por gravar enquanto _PKLancamentoConta não é positivo.</summary>
@@ -8,5 +10,7 @@ namespace ContabilidadeDAL.DALDTOs
         public string _DescricaoLancamento { get; set; }
         public double _ValorDebito { get; set; }
         public double _ValorCredito { get; set; }
+        public string _CodigoTipoLancamento { get; set; }
+        public DateTime _DataLancamento { get; set; }
     }
 }
