@@ -5,10 +5,10 @@ namespace ContabilidadeDAL.Acessibilidade
 {
     public enum AcaoMenu
     {
-        Ver,
         Criar,
         Editar,
         Gravar,
-        Apagar
+        Apagar,
+        Ver
     }
 }

@@ -214,15 +214,6 @@ namespace ContabilidadeDAL.Acessibilidade
         public List<LinhaRNVoz> Linhas { get; set; } = new List<LinhaRNVoz>();
     }
 
-    public enum AcaoMenu
-    {
-        Criar,
-        Editar,
-        Gravar,
-        Apagar,
-        Ver
-    }
-
     /// <summary>
     /// Preparar accepts only Cabimentada and Autorizada as requested targets.
     /// </summary>
