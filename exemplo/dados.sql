@@ -5,7 +5,8 @@ INSERT INTO configuracaodeAcesso (NomePerfil, DescMenuPai, DescSubMenu, AcessoTo
     ('TESOURARIA', 'Movimentos', 'Compromissos', 0, 1, 0, 0, 0),
     ('TESOURARIA', 'Movimentos', 'Recibos', 0, 1, 1, 1, 0),
     ('CONTABILIDADE', 'Tabelas', 'Recibos', 1, 1, 1, 1, 1),
-    ('CONTABILIDADE', 'Movimentos', 'Orçamento', 1, 1, 1, 1, 1);
+    ('CONTABILIDADE', 'Movimentos', 'Orçamento', 1, 1, 1, 1, 1),
+    ('CONTABILIDADE', 'Movimentos', 'RN/Cabimento', 1, 1, 1, 1, 1);
 INSERT INTO Fornecedor (PK_Fornecedor, Nome_Fornecedor, NIF) VALUES (1, 'Papelaria Central, Lda', '501234560'), (2, 'Limpezas do Norte, SA', '509876544');
 INSERT INTO Recibo (FK_Escola, Ano, FK_Fornecedor, Numero_Recibo, Data_Recibo, NIF_Entidade, Nome_Entidade, Descricao_Recibo, Valor_Recibo, Forma_Pagamento, Numero_Cheque, Nome_Banco) VALUES
     (1, 2026, 1, '1', '15-01-2026', '501234560', 'Papelaria Central, Lda', 'Material de escritório', 120.5, 'T', '', ''),
@@ -25,3 +26,12 @@ INSERT INTO OrcamentoDespesaLinha (PK_OrcamentoLinha, FK_Orcamento, FK_Classific
 INSERT INTO LancamentoConta (FK_Escola, Ano, Data, ContaPOC, FK_OrcamentoLinha, ValorDebito, ValorCredito, CodigoTipoLancamento) VALUES
     (1, 2026, '2026-01-02', '024', 1, 5000, 0, 'ORCINI'), (1, 2026, '2026-01-02', '021', 1, 0, 5000, 'ORCINI'), (1, 2026, '2026-02-10', '025', 1, 1200, 0, ''),
     (1, 2026, '2026-01-02', '024', 4, 1500, 0, 'ORCINI'), (1, 2026, '2026-01-02', '021', 4, 0, 1500, 'ORCINI');
+INSERT INTO Produto (PK_Produto, FK_Fornecedor, Nome_Produto, FK_IVA) VALUES
+    (1, 1, 'Papel A4 (resma)', 4), (2, 1, 'Encadernação', 4), (3, 2, 'Detergente multiusos 5 L', 4);
+INSERT INTO ProdutoClassificacao (FK_Produto, FK_ClassificacaoEconomica) VALUES (1, 1), (2, 3), (3, 2);
+INSERT INTO Requisitante (PK_Requisitante, FK_Escola, Nome_Requisitante, FK_Utilizador) VALUES (1, 1, 'Secretaria', 1), (2, 1, 'Biblioteca', 0);
+INSERT INTO UtilizadorTipoAcesso (FK_Utilizador, TipoAcesso) VALUES (1, 'AUTOCAB');
+INSERT INTO RelacaoNecessidades (PK_RelacaoNecessidades, FK_Escola, AnoEconomico, Numero_Relacao, Data_Relacao, FK_Requisitante, Nome_Requisitante) VALUES
+    (1, 1, 2026, 1, '10-02-2026', 2, 'Biblioteca');
+INSERT INTO RelacaoNecessidadesValores (FK_RelacaoNecessidades, FK_Produto, Nome_Produto, Quantidade, Valor_Unitario, FK_Iva, Valor_IVA, ValorTotalComIva, FK_Folio, FK_ClassificacaoEconomica) VALUES
+    (1, 2, 'Encadernação', 10, 2, 4, '23,00%', 24.6, 1, 3);

@@ -1,6 +1,6 @@
 /*
  * Holds a supplier's identifier and name with no logic; EntidadesAcessService.PorNif fills it from
- * the supplier lookup.
+ * the supplier lookup, and the needs-request and commitment services as FornecedorRN.
  */
 namespace ContabilidadeDAL.Acessibilidade
 {
@@ -11,5 +11,10 @@ namespace ContabilidadeDAL.Acessibilidade
     {
         public int IdFornecedor { get; set; }
         public string Nome { get; set; }
+    }
+
+    /// <summary>Um fornecedor escolhido para uma RN, um compromisso ou um pagamento.</summary>
+    public class FornecedorRN : EntidadeVoz
+    {
     }
 }

@@ -1,6 +1,8 @@
 /*
- * The suppliers (table Fornecedor).
+ * The suppliers (table Fornecedor) and their fixed commitment numbers (table
+ * FornecedorCabimentoCompromisso).
  */
+using System.Collections.Generic;
 using System.Linq;
 using ContabilidadeDAL.DALContab;
 using ContabilidadeDAL.DALDTOs;
@@ -15,6 +17,27 @@ namespace ContabilidadeDAL.DAL
             return DB.Lista("SELECT PK_Fornecedor, Nome_Fornecedor FROM Fornecedor WHERE NIF = @nif",
                 r => new DTOFornecedor { PK_Fornecedor = r.GetInt32(0), Nome_Fornecedor = r.GetString(1) },
                 ("@nif", nif.ToString("000000000"))).FirstOrDefault();
+        }
+
+        /// <summary>
+        /// Os fornecedores (chave em texto, nome); o nome de quem não tem produtos com rubricas do ano
+        /// acaba em " (*)".
+        /// </summary>
+        public List<DTOGenericoIDValue> GetListaFornecedoresComIndicacaoClassifInativasAtivas(int idEscola, int ano)
+        {
+            return DB.Lista("SELECT f.PK_Fornecedor, f.Nome_Fornecedor || CASE WHEN EXISTS (SELECT 1 FROM Produto p JOIN ProdutoClassificacao pc ON pc.FK_Produto = p.PK_Produto "
+                    + "JOIN ClassificacaoEconomica c ON c.PK_ClassificacaoEconomica = pc.FK_ClassificacaoEconomica WHERE p.FK_Fornecedor = f.PK_Fornecedor AND c.Ano = @ano) "
+                    + "THEN '' ELSE ' (*)' END FROM Fornecedor f ORDER BY f.Nome_Fornecedor",
+                r => new DTOGenericoIDValue { PK_Tabela = r.GetInt32(0).ToString(), Valor_Tabela = r.GetString(1) },
+                ("@ano", ano));
+        }
+
+        /// <summary>O número de cabimento fixo do fornecedor, ou null.</summary>
+        public DTOfornecedorCabimentoComp GetNumCabimentoCompromisso(int idFornecedor, bool compromisso)
+        {
+            return DB.Lista("SELECT PK_FornecedorCabComp, NumCab FROM FornecedorCabimentoCompromisso WHERE FK_Fornecedor = @fornecedor",
+                r => new DTOfornecedorCabimentoComp { PK_FornecedorCabComp = r.GetInt32(0), NumCab = r.GetInt32(1) },
+                ("@fornecedor", idFornecedor)).FirstOrDefault();
         }
     }
 }

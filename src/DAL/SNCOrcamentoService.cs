@@ -1,6 +1,7 @@
 /*
  * Balances of the budget accounts for a budget line (débitos − créditos): the saved entries of the
- * line in the LancamentoConta table plus the entries the line still holds unsaved.
+ * line in the LancamentoConta table plus the entries the line still holds unsaved; and what a
+ * fólio's rubrica still has for new cabimentos.
  */
 using System;
 using System.Collections.Generic;
@@ -22,6 +23,19 @@ namespace ContabilidadeDAL.DAL
         public List<string> CheckSaldoConta021_ParaGravarOrcDesp(DTOOrcamentoLinha linha)
         {
             return Saldo(linha, "021") > 0 ? new List<string> { Saldo021Negativo } : new List<string>();
+        }
+
+        /// <summary>
+        /// O saldo da conta 024 da linha do orçamento do fólio e rubrica, menos as linhas de RN já cabimentadas
+        /// e ainda por autorizar, que não têm lançamentos.
+        /// </summary>
+        public double GetValorDisponivelParaCabimento_OrcDesp(int idEscola, int ano, int idClassificacao, int idFolio, bool temAse)
+        {
+            return Convert.ToDouble(DB.Valor("SELECT (SELECT COALESCE(SUM(m.ValorDebito - m.ValorCredito), 0) FROM LancamentoConta m JOIN OrcamentoDespesaLinha l ON l.PK_OrcamentoLinha = m.FK_OrcamentoLinha "
+                    + "JOIN OrcamentoDespesa o ON o.PK_Orcamento = l.FK_Orcamento WHERE o.FK_Escola = @escola AND o.Ano = @ano AND o.FK_Folio = @folio AND l.FK_ClassificacaoEconomica = @classificacao AND m.ContaPOC LIKE '024%') "
+                    + "- (SELECT COALESCE(SUM(v.ValorTotalComIva), 0) FROM RelacaoNecessidadesValores v JOIN RelacaoNecessidades r ON r.PK_RelacaoNecessidades = v.FK_RelacaoNecessidades "
+                    + "WHERE r.FK_Escola = @escola AND r.AnoEconomico = @ano AND v.FK_Folio = @folio AND v.FK_ClassificacaoEconomica = @classificacao AND v.Cabimentacao_Aceite = 1 AND v.Autorizacao_Aceite = 0)",
+                ("@escola", idEscola), ("@ano", ano), ("@folio", idFolio), ("@classificacao", idClassificacao)));
         }
 
         /// <summary>Junta aos lançamentos gravados os que os anulam, com a data indicada.</summary>

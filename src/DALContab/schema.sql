@@ -30,8 +30,31 @@ CREATE TABLE OrcamentoDespesaLinha (
 CREATE TABLE LancamentoConta (
     PK_LancamentoConta INTEGER PRIMARY KEY AUTOINCREMENT, FK_Escola INTEGER NOT NULL, Ano INTEGER NOT NULL, Data TEXT NOT NULL, ContaPOC TEXT NOT NULL,
     FK_OrcamentoLinha INTEGER NOT NULL DEFAULT 0, ValorDebito REAL NOT NULL DEFAULT 0, ValorCredito REAL NOT NULL DEFAULT 0,
-    CodigoTipoLancamento TEXT NOT NULL DEFAULT '', Descricao TEXT NOT NULL DEFAULT '');
+    CodigoTipoLancamento TEXT NOT NULL DEFAULT '', Descricao TEXT NOT NULL DEFAULT '', FK_RelacaoNecessidades INTEGER NOT NULL DEFAULT 0);
+-- Products of the suppliers, their VAT (Taxa is a fraction) and the rubricas each may have.
+CREATE TABLE Iva (PK_Iva INTEGER PRIMARY KEY, Taxa REAL NOT NULL);
+CREATE TABLE Produto (
+    PK_Produto INTEGER PRIMARY KEY, FK_Fornecedor INTEGER NOT NULL, Nome_Produto TEXT NOT NULL, FK_IVA INTEGER NOT NULL DEFAULT 0, CodigoInternoEscola TEXT NOT NULL DEFAULT '');
+CREATE TABLE ProdutoClassificacao (FK_Produto INTEGER NOT NULL, FK_ClassificacaoEconomica INTEGER NOT NULL, ClassifAA INTEGER NOT NULL DEFAULT 0);
+CREATE TABLE FornecedorCabimentoCompromisso (PK_FornecedorCabComp INTEGER PRIMARY KEY AUTOINCREMENT, FK_Fornecedor INTEGER NOT NULL, NumCab INTEGER NOT NULL DEFAULT 0);
+CREATE TABLE Requisitante (
+    PK_Requisitante INTEGER PRIMARY KEY, FK_Escola INTEGER NOT NULL, Nome_Requisitante TEXT NOT NULL, CodigoInterno TEXT NOT NULL DEFAULT '',
+    Ativo INTEGER NOT NULL DEFAULT 1, FK_Utilizador INTEGER NOT NULL DEFAULT 0);
+CREATE TABLE UtilizadorTipoAcesso (FK_Utilizador INTEGER NOT NULL, TipoAcesso TEXT NOT NULL);
+-- Needs requests (RN) and their lines; dates are dd-MM-yyyy, '' when not yet committed or authorised.
+CREATE TABLE RelacaoNecessidades (
+    PK_RelacaoNecessidades INTEGER PRIMARY KEY AUTOINCREMENT, FK_Escola INTEGER NOT NULL, AnoEconomico INTEGER NOT NULL, Numero_Relacao INTEGER NOT NULL,
+    Data_Relacao TEXT NOT NULL, FK_Requisitante INTEGER NOT NULL DEFAULT 0, Nome_Requisitante TEXT NOT NULL DEFAULT '', Observacoes TEXT NOT NULL DEFAULT '',
+    NumeroCabimento INTEGER NOT NULL DEFAULT 0, Data_Cabimento TEXT NOT NULL DEFAULT '', Data_Autorizacao TEXT NOT NULL DEFAULT '',
+    Medida INTEGER NOT NULL DEFAULT 17, Encerrada INTEGER NOT NULL DEFAULT 0, FK_RelacaoNecessidadesSASE INTEGER NOT NULL DEFAULT 0);
+CREATE TABLE RelacaoNecessidadesValores (
+    PK_RelacaoNecessidadesValor INTEGER PRIMARY KEY AUTOINCREMENT, FK_RelacaoNecessidades INTEGER NOT NULL, FK_Produto INTEGER NOT NULL, Nome_Produto TEXT NOT NULL,
+    Quantidade REAL NOT NULL, Valor_Unitario REAL NOT NULL, FK_Iva INTEGER NOT NULL DEFAULT 0, Valor_IVA TEXT NOT NULL DEFAULT '', ValorTotalComIva REAL NOT NULL,
+    FK_Folio INTEGER NOT NULL DEFAULT 0, FK_ClassificacaoEconomica INTEGER NOT NULL DEFAULT 0, Cabimentacao_Aceite INTEGER NOT NULL DEFAULT 0,
+    Autorizacao_Aceite INTEGER NOT NULL DEFAULT 0, FK_RDF INTEGER NOT NULL DEFAULT 0, FK_Requisicao INTEGER NOT NULL DEFAULT 0, Economato INTEGER NOT NULL DEFAULT 0,
+    FK_ContratoValor INTEGER NOT NULL DEFAULT 0);
 -- Reference data.
 INSERT INTO Perfis (Ordem, NomePerfil) VALUES (1, 'SUPERVISOR'), (2, 'CONTABILIDADE'), (3, 'TESOURARIA'), (4, 'CONSULTA');
 INSERT INTO PlanoContas (Conta, Descricao) VALUES
     ('021', 'Dotações iniciais'), ('023', 'Modificações orçamentais'), ('024', 'Dotações disponíveis'), ('025', 'Cabimentos');
+INSERT INTO Iva (PK_Iva, Taxa) VALUES (1, 0), (2, 0.06), (3, 0.13), (4, 0.23);

@@ -12,5 +12,6 @@ namespace ContabilidadeDAL.DALDTOs
         public double _ValorCredito { get; set; }
         public string _CodigoTipoLancamento { get; set; }
         public DateTime _DataLancamento { get; set; }
+        public int _FKOrcamentoLinha { get; set; }
     }
 }
