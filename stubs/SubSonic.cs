@@ -1,8 +1,9 @@
 /*
- * Replacement for the SubSonic query builder that DALContab's DB and table classes use: a table
- * and its columns, and Select/From/InnerJoin/Where/And/IsEqualTo/IsGreaterThan/OrderDesc rendered
- * as SQL with parameters and run on the connection the caller hands in. A "TOP n " prefix on a
- * selected column asks for the first n rows and becomes LIMIT n.
+ * Replacement for the SubSonic query builder and record base that DALContab's DB and table
+ * classes use: a table and its columns, Select/From/InnerJoin/Where/And/IsEqualTo/IsGreaterThan/
+ * OrderDesc rendered as SQL with parameters and run on the connection the caller hands in (a
+ * "TOP n " prefix on a selected column asks for the first n rows and becomes LIMIT n), and one
+ * row of a table loaded by its primary key.
  */
 using System;
 using System.Collections.Generic;
@@ -118,5 +119,38 @@ namespace SubSonic
         public SqlQuery IsEqualTo(object valor) { return _consulta.Condicao(_coluna, "=", valor); }
 
         public SqlQuery IsGreaterThan(object valor) { return _consulta.Condicao(_coluna, ">", valor); }
+    }
+
+    /// <summary>One row of a table, read by its primary key; IsNew when there is no such row.</summary>
+    public abstract class RecordBase
+    {
+        private readonly Dictionary<string, object> _valores = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+
+        protected RecordBase(Func<DbConnection> ligacao, TableSchema.Table tabela, string chave, object valor)
+        {
+            using (var l = ligacao())
+            using (var comando = l.CreateCommand())
+            {
+                comando.CommandText = "SELECT * FROM " + tabela.Name + " WHERE " + chave + " = @p0";
+                var p = comando.CreateParameter();
+                p.ParameterName = "@p0";
+                p.Value = valor;
+                comando.Parameters.Add(p);
+                using (var r = comando.ExecuteReader())
+                {
+                    if (r.Read())
+                        for (int i = 0; i < r.FieldCount; i++) _valores[r.GetName(i)] = r.GetValue(i);
+                }
+            }
+        }
+
+        public bool IsNew => _valores.Count == 0;
+
+        /// <summary>The column's value, or null when it is null or the row was not found.</summary>
+        protected object Valor(string coluna)
+        {
+            object v;
+            return _valores.TryGetValue(coluna, out v) && v != DBNull.Value ? v : null;
+        }
     }
 }

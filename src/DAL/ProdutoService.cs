@@ -37,7 +37,7 @@ namespace ContabilidadeDAL.DAL
         /// <summary>As rubricas do ano que o produto pode ter.</summary>
         public List<DTORelacaoProdutoClassEc> GetClEcProduto(int idProduto, int ano)
         {
-            return DB.Lista("SELECT c.PK_ClassificacaoEconomica, c.Classificacao_Economica, c.Classif_Alinea, c.Classif_SubAlinea, c.Classif_Descricao, pc.ClassifAA "
+            return DB.Lista("SELECT c.PK_ClassificacaoEconomica, c.Classificacao_Economica, c.Classif_Alinea, c.Classif_SubAlinea, c.Classif_Descricao, c.ClassifAA "
                     + "FROM ProdutoClassificacao pc JOIN ClassificacaoEconomica c ON c.PK_ClassificacaoEconomica = pc.FK_ClassificacaoEconomica "
                     + "WHERE pc.FK_Produto = @produto AND c.Ano = @ano ORDER BY c.Classificacao_Economica",
                 r => new DTORelacaoProdutoClassEc

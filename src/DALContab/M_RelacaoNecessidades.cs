@@ -1,7 +1,9 @@
 /*
  * The needs requests (table RelacaoNecessidades) and their lines (table
- * RelacaoNecessidadesValores), as the SubSonic query builder names them.
+ * RelacaoNecessidadesValores), as the SubSonic query builder names them; a line is also read as
+ * one record by its key.
  */
+using System;
 using SubSonic;
 
 namespace ContabilidadeDAL.DALContab
@@ -19,8 +21,13 @@ namespace ContabilidadeDAL.DALContab
         }
     }
 
-    public class M_RelacaoNecessidadesValores
+    public class M_RelacaoNecessidadesValores : RecordBase
     {
+        public M_RelacaoNecessidadesValores(int id) : base(DB.Ligacao, Schema, Columns.PK_RelacaoNecessidadesValor, id) { }
+
+        public double Quantidade => Convert.ToDouble(Valor("Quantidade") ?? 0d);
+        public double ValorTotalComIva => Convert.ToDouble(Valor("ValorTotalComIva") ?? 0d);
+
         public static readonly TableSchema.Table Schema = new TableSchema.Table("RelacaoNecessidadesValores");
         public static readonly TableSchema.TableColumn FK_RelacaoNecessidadesColumn = new TableSchema.TableColumn(Schema, Columns.FK_RelacaoNecessidades);
 

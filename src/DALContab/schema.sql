@@ -17,7 +17,7 @@ CREATE TABLE Folio (
     Descricao_Folio TEXT NOT NULL, FK_FonteFinanciamento INTEGER NOT NULL, FK_Atividade INTEGER NOT NULL, Ativo INTEGER NOT NULL DEFAULT 1);
 CREATE TABLE ClassificacaoEconomica (
     PK_ClassificacaoEconomica INTEGER PRIMARY KEY, Ano INTEGER NOT NULL, Classificacao_Economica TEXT NOT NULL,
-    Classif_Alinea TEXT NOT NULL DEFAULT '', Classif_SubAlinea TEXT NOT NULL DEFAULT '', Classif_Descricao TEXT NOT NULL);
+    Classif_Alinea TEXT NOT NULL DEFAULT '', Classif_SubAlinea TEXT NOT NULL DEFAULT '', Classif_Descricao TEXT NOT NULL, ClassifAA INTEGER NOT NULL DEFAULT 0);
 CREATE TABLE FolioClassificacao (FK_Folio INTEGER NOT NULL, FK_ClassificacaoEconomica INTEGER NOT NULL);
 CREATE TABLE OrcamentoDespesa (
     PK_Orcamento INTEGER PRIMARY KEY AUTOINCREMENT, FK_Escola INTEGER NOT NULL, Ano INTEGER NOT NULL, FK_Atividade INTEGER NOT NULL, FK_FonteFinanciamento INTEGER NOT NULL, FK_Folio INTEGER NOT NULL);
@@ -35,7 +35,7 @@ CREATE TABLE LancamentoConta (
 CREATE TABLE Iva (PK_Iva INTEGER PRIMARY KEY, Taxa REAL NOT NULL);
 CREATE TABLE Produto (
     PK_Produto INTEGER PRIMARY KEY, FK_Fornecedor INTEGER NOT NULL, Nome_Produto TEXT NOT NULL, FK_IVA INTEGER NOT NULL DEFAULT 0, CodigoInternoEscola TEXT NOT NULL DEFAULT '');
-CREATE TABLE ProdutoClassificacao (FK_Produto INTEGER NOT NULL, FK_ClassificacaoEconomica INTEGER NOT NULL, ClassifAA INTEGER NOT NULL DEFAULT 0);
+CREATE TABLE ProdutoClassificacao (FK_Produto INTEGER NOT NULL, FK_ClassificacaoEconomica INTEGER NOT NULL);
 CREATE TABLE FornecedorCabimentoCompromisso (PK_FornecedorCabComp INTEGER PRIMARY KEY AUTOINCREMENT, FK_Fornecedor INTEGER NOT NULL, NumCab INTEGER NOT NULL DEFAULT 0);
 CREATE TABLE Requisitante (
     PK_Requisitante INTEGER PRIMARY KEY, FK_Escola INTEGER NOT NULL, Nome_Requisitante TEXT NOT NULL, CodigoInterno TEXT NOT NULL DEFAULT '',
@@ -53,7 +53,21 @@ CREATE TABLE RelacaoNecessidadesValores (
     FK_Folio INTEGER NOT NULL DEFAULT 0, FK_ClassificacaoEconomica INTEGER NOT NULL DEFAULT 0, Cabimentacao_Aceite INTEGER NOT NULL DEFAULT 0,
     Autorizacao_Aceite INTEGER NOT NULL DEFAULT 0, FK_RDF INTEGER NOT NULL DEFAULT 0, FK_Requisicao INTEGER NOT NULL DEFAULT 0, Economato INTEGER NOT NULL DEFAULT 0,
     FK_ContratoValor INTEGER NOT NULL DEFAULT 0);
+-- Commitments, cash sheets, and operations begun and not yet ended; dates are yyyy-MM-dd.
+CREATE TABLE Encargo (
+    PK_Encargo INTEGER PRIMARY KEY AUTOINCREMENT, FK_Escola INTEGER NOT NULL, AnoEconomico INTEGER NOT NULL, FK_Fornecedor INTEGER NOT NULL DEFAULT 0,
+    NumeroCompromisso INTEGER NOT NULL DEFAULT 0, NumeroRDF INTEGER NOT NULL DEFAULT 0, DataRDF TEXT, DataAutorizacaoPagam TEXT, DataPagamento TEXT,
+    FK_FolhaCofre INTEGER, NumAutorizacao INTEGER NOT NULL DEFAULT 0);
+CREATE TABLE FolhaCofre (
+    PK_FolhaCofre INTEGER PRIMARY KEY AUTOINCREMENT, FK_Escola INTEGER NOT NULL, AnoEconomico INTEGER NOT NULL, Data TEXT NOT NULL,
+    FK_TipoMovimentoFolhaCofre INTEGER NOT NULL DEFAULT 0, NumeroDocumento INTEGER NOT NULL DEFAULT 0);
+CREATE TABLE ProcessamentoIncompleto (
+    PK_ProcessamentoIncompleto INTEGER PRIMARY KEY AUTOINCREMENT, FK_Escola INTEGER NOT NULL, AnoEconomico INTEGER NOT NULL, TipoRegisto TEXT NOT NULL,
+    TipoOperacao TEXT NOT NULL, FK_OrigemRegisto INTEGER, Descricao TEXT NOT NULL, LogIP TEXT NOT NULL DEFAULT '');
+-- The kinds of teaching of the installation (one row).
+CREATE TABLE Instalacao (TemRegular INTEGER NOT NULL DEFAULT 1, TemProfissional INTEGER NOT NULL DEFAULT 0, TemRecorrente INTEGER NOT NULL DEFAULT 0, TemEfa INTEGER NOT NULL DEFAULT 0);
 -- Reference data.
+INSERT INTO Instalacao DEFAULT VALUES;
 INSERT INTO Perfis (Ordem, NomePerfil) VALUES (1, 'SUPERVISOR'), (2, 'CONTABILIDADE'), (3, 'TESOURARIA'), (4, 'CONSULTA');
 INSERT INTO PlanoContas (Conta, Descricao) VALUES
     ('021', 'Dotações iniciais'), ('023', 'Modificações orçamentais'), ('024', 'Dotações disponíveis'), ('025', 'Cabimentos');
