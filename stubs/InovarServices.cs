@@ -19,3 +19,14 @@ namespace InovarMais.Core.Cabimentos
     {
     }
 }
+
+/*
+ * Replacement for the InovarMais.Core.DAL.Security namespace, which CompromissosAcessService
+ * imports without using any of its types; the one internal class only makes the namespace exist.
+ */
+namespace InovarMais.Core.DAL.Security
+{
+    internal static class Security
+    {
+    }
+}

@@ -1,9 +1,9 @@
 /*
  * Replacement for the SubSonic query builder and record base that DALContab's DB and table
- * classes use: a table and its columns, Select/From/InnerJoin/Where/And/IsEqualTo/IsGreaterThan/
- * OrderDesc rendered as SQL with parameters and run on the connection the caller hands in (a
- * "TOP n " prefix on a selected column asks for the first n rows and becomes LIMIT n), and one
- * row of a table loaded by its primary key.
+ * classes use: a table and its columns; Select/From/InnerJoin/Where/And/IsEqualTo/IsNotEqualTo/
+ * IsGreaterThan/IsGreaterThanOrEqualTo/OrderAsc/OrderDesc rendered as SQL with parameters and run
+ * on the connection the caller hands in (a "TOP n " prefix on a selected column asks for the first
+ * n rows and becomes LIMIT n); and one row of a table loaded by its primary key.
  */
 using System;
 using System.Collections.Generic;
@@ -69,6 +69,8 @@ namespace SubSonic
 
         public Constraint And(string coluna) { return new Constraint(this, coluna); }
 
+        public SqlQuery OrderAsc(params string[] colunas) { _ordem.AddRange(colunas); return this; }
+
         public SqlQuery OrderDesc(params string[] colunas) { _ordem.AddRange(colunas.Select(c => c + " DESC")); return this; }
 
         internal SqlQuery Condicao(string coluna, string operador, object valor)
@@ -118,7 +120,11 @@ namespace SubSonic
 
         public SqlQuery IsEqualTo(object valor) { return _consulta.Condicao(_coluna, "=", valor); }
 
+        public SqlQuery IsNotEqualTo(object valor) { return _consulta.Condicao(_coluna, "<>", valor); }
+
         public SqlQuery IsGreaterThan(object valor) { return _consulta.Condicao(_coluna, ">", valor); }
+
+        public SqlQuery IsGreaterThanOrEqualTo(object valor) { return _consulta.Condicao(_coluna, ">=", valor); }
     }
 
     /// <summary>One row of a table, read by its primary key; IsNew when there is no such row.</summary>
