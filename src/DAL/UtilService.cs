@@ -1,6 +1,6 @@
 /*
- * Shared helpers of the data layer: rounding, the dates as the database keeps them, and the
- * Portuguese tax number (NIF) check.
+ * Shared helpers of the data layer: rounding, the dates as the database keeps them, the national
+ * holidays, the program's log (table RegistoLOG), and the Portuguese tax number (NIF) check.
  */
 using System;
 using System.Collections.Generic;
@@ -35,6 +35,29 @@ namespace ContabilidadeDAL.DAL
         public static DateTime CDateMinha(string data)
         {
             return DateTime.ParseExact((data ?? "").Trim(), FormatosData, CultureInfo.InvariantCulture, DateTimeStyles.None);
+        }
+
+        /// <summary>Os feriados nacionais: os de data fixa, a Sexta-feira Santa e o Corpo de Deus.</summary>
+        public bool DiaFeriado(DateTime dia)
+        {
+            int[] fixos = { 101, 425, 501, 610, 815, 1005, 1101, 1201, 1208, 1225 };
+            var pascoa = Pascoa(dia.Year);
+            return fixos.Contains(dia.Month * 100 + dia.Day) || dia.Date == pascoa.AddDays(-2) || dia.Date == pascoa.AddDays(60);
+        }
+
+        /// <summary>O domingo de Páscoa do ano (calendário gregoriano).</summary>
+        private static DateTime Pascoa(int ano)
+        {
+            int a = ano % 19, b = ano / 100, c = ano % 100, d = b / 4, e = b % 4, f = (b + 8) / 25, g = (b - f + 1) / 3;
+            int h = (19 * a + b - d - g + 15) % 30, i = c / 4, k = c % 4, l = (32 + 2 * e + 2 * i - h - k) % 7, m = (a + 11 * h + 22 * l) / 451;
+            return new DateTime(ano, (h + l - 7 * m + 114) / 31, (h + l - 7 * m + 114) % 31 + 1);
+        }
+
+        /// <summary>Uma entrada do registo do programa: o tipo e o texto, com a data e o IP.</summary>
+        public void SaveRegistoLOG(int ano, string tipo, string texto, string detalhe, string logIP)
+        {
+            DB.Valor("INSERT INTO RegistoLOG (Ano, Data, Tipo, Texto, Detalhe, LogIP) VALUES (@ano, @data, @tipo, @texto, @detalhe, @ip)",
+                ("@ano", ano), ("@data", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")), ("@tipo", tipo ?? ""), ("@texto", texto ?? ""), ("@detalhe", detalhe ?? ""), ("@ip", logIP ?? ""));
         }
 
         /// <summary>

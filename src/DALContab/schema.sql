@@ -64,6 +64,7 @@ CREATE TABLE FolhaCofre (
 CREATE TABLE ProcessamentoIncompleto (
     PK_ProcessamentoIncompleto INTEGER PRIMARY KEY AUTOINCREMENT, FK_Escola INTEGER NOT NULL, AnoEconomico INTEGER NOT NULL, TipoRegisto TEXT NOT NULL,
     TipoOperacao TEXT NOT NULL, FK_OrigemRegisto INTEGER, Descricao TEXT NOT NULL, LogIP TEXT NOT NULL DEFAULT '');
+CREATE TABLE RegistoLOG (Ano INTEGER NOT NULL, Data TEXT NOT NULL, Tipo TEXT NOT NULL, Texto TEXT NOT NULL, Detalhe TEXT NOT NULL DEFAULT '', LogIP TEXT NOT NULL DEFAULT '');
 -- The kinds of teaching of the installation (one row).
 CREATE TABLE Instalacao (TemRegular INTEGER NOT NULL DEFAULT 1, TemProfissional INTEGER NOT NULL DEFAULT 0, TemRecorrente INTEGER NOT NULL DEFAULT 0, TemEfa INTEGER NOT NULL DEFAULT 0);
 -- Reference data.
