@@ -7,7 +7,8 @@ INSERT INTO configuracaodeAcesso (NomePerfil, DescMenuPai, DescSubMenu, AcessoTo
     ('CONTABILIDADE', 'Tabelas', 'Recibos', 1, 1, 1, 1, 1),
     ('CONTABILIDADE', 'Movimentos', 'Orçamento', 1, 1, 1, 1, 1),
     ('CONTABILIDADE', 'Movimentos', 'RN/Cabimento', 1, 1, 1, 1, 1);
-INSERT INTO Fornecedor (PK_Fornecedor, Nome_Fornecedor, NIF) VALUES (1, 'Papelaria Central, Lda', '501234560'), (2, 'Limpezas do Norte, SA', '509876544');
+INSERT INTO Fornecedor (PK_Fornecedor, Nome_Fornecedor, NIF, ValidadeCertidaoFinancas, ValidadeCertidaoSS) VALUES
+    (1, 'Papelaria Central, Lda', '501234560', '2027-06-30', '2027-06-30'), (2, 'Limpezas do Norte, SA', '509876544', '2027-06-30', '2026-01-31');
 INSERT INTO Recibo (FK_Escola, Ano, FK_Fornecedor, Numero_Recibo, Data_Recibo, NIF_Entidade, Nome_Entidade, Descricao_Recibo, Valor_Recibo, Forma_Pagamento, Numero_Cheque, Nome_Banco) VALUES
     (1, 2026, 1, '1', '15-01-2026', '501234560', 'Papelaria Central, Lda', 'Material de escritório', 120.5, 'T', '', ''),
     (1, 2026, 0, '2', '03-02-2026', '', 'Associação de Pais', 'Visita de estudo', 45, 'N', '', '');

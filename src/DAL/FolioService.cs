@@ -21,6 +21,14 @@ namespace ContabilidadeDAL.DAL
                 ("@escola", idEscola), ("@ano", ano), ("@apenasAtivos", apenasAtivos));
         }
 
+        /// <summary>Os fólios que não são do ASE.</summary>
+        public List<DTOFolio> GetFoliosSemAse(int idEscola, int ano, bool apenasAtivos)
+        {
+            return DB.Lista(Selecao + "WHERE f.FK_Escola = @escola AND f.Ano = @ano AND f.Ase = 0 AND (f.Ativo = 1 OR @apenasAtivos = 0) ORDER BY f.Tipo_Folio",
+                Ler,
+                ("@escola", idEscola), ("@ano", ano), ("@apenasAtivos", apenasAtivos));
+        }
+
         public DTOFolio GetDadosFolio(int idFolio)
         {
             return DB.Lista(Selecao + "WHERE f.PK_Folio = @folio",

@@ -1,6 +1,7 @@
 /*
  * The VAT rates (table Iva); a rate is a fraction, 0.23 for 23%.
  */
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using ContabilidadeDAL.DALContab;
@@ -12,6 +13,12 @@ namespace ContabilidadeDAL.DAL
         public Dictionary<int, double> GetDicionarioIvaValores()
         {
             return DB.Lista("SELECT PK_Iva, Taxa FROM Iva", r => (Id: r.GetInt32(0), Taxa: r.GetDouble(1))).ToDictionary(i => i.Id, i => i.Taxa);
+        }
+
+        /// <summary>O IVA do produto, ou 0.</summary>
+        public int GetPKIva_PeloPKProduto(int idProduto)
+        {
+            return Convert.ToInt32(DB.Valor("SELECT COALESCE(MAX(FK_IVA), 0) FROM Produto WHERE PK_Produto = @produto", ("@produto", idProduto)));
         }
     }
 }

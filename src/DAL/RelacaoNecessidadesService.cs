@@ -47,6 +47,41 @@ namespace ContabilidadeDAL.DAL
                 ("@rn", rn.PK_RelacaoNecessidades), ("@apenasContrato", apenasContrato));
         }
 
+        /// <summary>
+        /// As RNs da escola e ano com linhas autorizadas de produtos do fornecedor que ainda não têm requisição,
+        /// cada uma só com essas linhas.
+        /// </summary>
+        public Dictionary<DTORelacaoNecessidades, List<DTORelacaoNecessidadesValor>> GetRelacaoNecessidadesParaRequisicoes(int idEscola, int ano, int idFornecedor, string filtro)
+        {
+            var linhas = DB.Lista("SELECT v.FK_RelacaoNecessidades, v.PK_RelacaoNecessidadesValor FROM RelacaoNecessidadesValores v "
+                    + "JOIN RelacaoNecessidades r ON r.PK_RelacaoNecessidades = v.FK_RelacaoNecessidades JOIN Produto p ON p.PK_Produto = v.FK_Produto "
+                    + "WHERE r.FK_Escola = @escola AND r.AnoEconomico = @ano AND p.FK_Fornecedor = @fornecedor AND v.Autorizacao_Aceite = 1 AND v.FK_Requisicao = 0 "
+                    + "ORDER BY r.Numero_Relacao, v.PK_RelacaoNecessidadesValor",
+                r => (Rn: r.GetInt32(0), Linha: r.GetInt32(1)), ("@escola", idEscola), ("@ano", ano), ("@fornecedor", idFornecedor));
+            var resultado = new Dictionary<DTORelacaoNecessidades, List<DTORelacaoNecessidadesValor>>();
+            foreach (var g in linhas.GroupBy(l => l.Rn))
+            {
+                var rn = GetRelacaoNecessidades(idEscola, ano, g.Key, false);
+                var ids = new HashSet<int>(g.Select(l => l.Linha));
+                resultado[rn] = GetListaRelacaoNecessidadesValoresContrato(rn, false).Select(l => l.RNValor).Where(v => ids.Contains(v.PK_RelacaoNecessidadesValor)).ToList();
+            }
+            return resultado;
+        }
+
+        /// <summary>O número de cabimento da RN da linha.</summary>
+        public int GetNumeroCabimentoPorLinhaProduto(int idLinha)
+        {
+            return Convert.ToInt32(DB.Valor("SELECT COALESCE(MAX(r.NumeroCabimento), 0) FROM RelacaoNecessidadesValores v JOIN RelacaoNecessidades r ON r.PK_RelacaoNecessidades = v.FK_RelacaoNecessidades "
+                    + "WHERE v.PK_RelacaoNecessidadesValor = @linha", ("@linha", idLinha)));
+        }
+
+        /// <summary>As observações da RN da linha, ou null.</summary>
+        public string GetObservacoesPorLinhaProduto(int idLinha)
+        {
+            return (string)DB.Valor("SELECT r.Observacoes FROM RelacaoNecessidadesValores v JOIN RelacaoNecessidades r ON r.PK_RelacaoNecessidades = v.FK_RelacaoNecessidades "
+                    + "WHERE v.PK_RelacaoNecessidadesValor = @linha", ("@linha", idLinha));
+        }
+
         /// <summary>Os nomes dos fornecedores dos produtos da RN.</summary>
         public List<string> GetNomesFornecedores(int pkRelacaoNecessidades)
         {

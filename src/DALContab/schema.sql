@@ -5,7 +5,10 @@ CREATE TABLE configuracaodeAcesso (
     NomePerfil TEXT NOT NULL, DescMenuPai TEXT NOT NULL, DescSubMenu TEXT NOT NULL,
     AcessoTotal INTEGER NOT NULL DEFAULT 0, Visivel INTEGER NOT NULL DEFAULT 1,
     PCriar INTEGER NOT NULL DEFAULT 0, PEditar INTEGER NOT NULL DEFAULT 0, PApagar INTEGER NOT NULL DEFAULT 0);
-CREATE TABLE Fornecedor (PK_Fornecedor INTEGER PRIMARY KEY, Nome_Fornecedor TEXT NOT NULL, NIF TEXT NOT NULL);
+-- Certificates (Finanças, Segurança Social) are valid up to their yyyy-MM-dd date; '' is none.
+CREATE TABLE Fornecedor (
+    PK_Fornecedor INTEGER PRIMARY KEY, Nome_Fornecedor TEXT NOT NULL, NIF TEXT NOT NULL, Ativo INTEGER NOT NULL DEFAULT 1, CodigoInterno INTEGER NOT NULL DEFAULT 0,
+    ValidadeCertidaoFinancas TEXT NOT NULL DEFAULT '', ValidadeCertidaoSS TEXT NOT NULL DEFAULT '');
 CREATE TABLE Recibo (
     PK_Recibo INTEGER PRIMARY KEY AUTOINCREMENT, FK_Escola INTEGER NOT NULL, Ano INTEGER NOT NULL, FK_Fornecedor INTEGER NOT NULL DEFAULT 0,
     Numero_Recibo TEXT NOT NULL, Data_Recibo TEXT NOT NULL, NIF_Entidade TEXT NOT NULL, Nome_Entidade TEXT NOT NULL,
@@ -14,7 +17,8 @@ CREATE TABLE FonteFinanciamento (PK_FonteFinanciamento INTEGER PRIMARY KEY, Num_
 CREATE TABLE Atividade (PK_Atividade INTEGER PRIMARY KEY, Num_Atividade TEXT NOT NULL);
 CREATE TABLE Folio (
     PK_Folio INTEGER PRIMARY KEY AUTOINCREMENT, FK_Escola INTEGER NOT NULL, Ano INTEGER NOT NULL, Tipo_Folio INTEGER NOT NULL,
-    Descricao_Folio TEXT NOT NULL, FK_FonteFinanciamento INTEGER NOT NULL, FK_Atividade INTEGER NOT NULL, Ativo INTEGER NOT NULL DEFAULT 1);
+    Descricao_Folio TEXT NOT NULL, FK_FonteFinanciamento INTEGER NOT NULL, FK_Atividade INTEGER NOT NULL, Ativo INTEGER NOT NULL DEFAULT 1,
+    Ase INTEGER NOT NULL DEFAULT 0);
 CREATE TABLE ClassificacaoEconomica (
     PK_ClassificacaoEconomica INTEGER PRIMARY KEY, Ano INTEGER NOT NULL, Classificacao_Economica TEXT NOT NULL,
     Classif_Alinea TEXT NOT NULL DEFAULT '', Classif_SubAlinea TEXT NOT NULL DEFAULT '', Classif_Descricao TEXT NOT NULL, ClassifAA INTEGER NOT NULL DEFAULT 0);
@@ -36,7 +40,7 @@ CREATE TABLE Iva (PK_Iva INTEGER PRIMARY KEY, Taxa REAL NOT NULL);
 CREATE TABLE Produto (
     PK_Produto INTEGER PRIMARY KEY, FK_Fornecedor INTEGER NOT NULL, Nome_Produto TEXT NOT NULL, FK_IVA INTEGER NOT NULL DEFAULT 0, CodigoInternoEscola TEXT NOT NULL DEFAULT '');
 CREATE TABLE ProdutoClassificacao (FK_Produto INTEGER NOT NULL, FK_ClassificacaoEconomica INTEGER NOT NULL);
-CREATE TABLE FornecedorCabimentoCompromisso (PK_FornecedorCabComp INTEGER PRIMARY KEY AUTOINCREMENT, FK_Fornecedor INTEGER NOT NULL, NumCab INTEGER NOT NULL DEFAULT 0);
+CREATE TABLE FornecedorCabimentoCompromisso (PK_FornecedorCabComp INTEGER PRIMARY KEY AUTOINCREMENT, FK_Fornecedor INTEGER NOT NULL, NumCab INTEGER NOT NULL DEFAULT 0, NumComp INTEGER NOT NULL DEFAULT 0);
 CREATE TABLE Requisitante (
     PK_Requisitante INTEGER PRIMARY KEY, FK_Escola INTEGER NOT NULL, Nome_Requisitante TEXT NOT NULL, CodigoInterno TEXT NOT NULL DEFAULT '',
     Ativo INTEGER NOT NULL DEFAULT 1, FK_Utilizador INTEGER NOT NULL DEFAULT 0);
@@ -56,7 +60,7 @@ CREATE TABLE RelacaoNecessidadesValores (
 -- Commitments, cash sheets, and operations begun and not yet ended; dates are yyyy-MM-dd.
 CREATE TABLE Encargo (
     PK_Encargo INTEGER PRIMARY KEY AUTOINCREMENT, FK_Escola INTEGER NOT NULL, AnoEconomico INTEGER NOT NULL, FK_Fornecedor INTEGER NOT NULL DEFAULT 0,
-    NumeroCompromisso INTEGER NOT NULL DEFAULT 0, NumeroRDF INTEGER NOT NULL DEFAULT 0, DataRDF TEXT, DataAutorizacaoPagam TEXT, DataPagamento TEXT,
+    NumeroCompromisso INTEGER NOT NULL DEFAULT 0, DataCompromisso TEXT, NumeroRequisicao INTEGER NOT NULL DEFAULT 0, DataRequisicao TEXT, NumeroRDF INTEGER NOT NULL DEFAULT 0, DataRDF TEXT, DataAutorizacaoPagam TEXT, DataPagamento TEXT,
     FK_FolhaCofre INTEGER, NumAutorizacao INTEGER NOT NULL DEFAULT 0);
 CREATE TABLE FolhaCofre (
     PK_FolhaCofre INTEGER PRIMARY KEY AUTOINCREMENT, FK_Escola INTEGER NOT NULL, AnoEconomico INTEGER NOT NULL, Data TEXT NOT NULL,

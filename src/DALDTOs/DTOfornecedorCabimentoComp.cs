@@ -1,9 +1,10 @@
 namespace ContabilidadeDAL.DALDTOs
 {
-    /// <summary>O número de cabimento fixo de um fornecedor.</summary>
+    /// <summary>Os números de cabimento e de compromisso fixos de um fornecedor.</summary>
     public class DTOfornecedorCabimentoComp
     {
         public int PK_FornecedorCabComp { get; set; }
         public int NumCab { get; set; }
+        public int NumComp { get; set; }
     }
 }
