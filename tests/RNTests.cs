@@ -67,4 +67,22 @@ public class RNTests
         Assert.Equal(new object[] { 2460.0, "reforco" }, new object[] { resultado.Dados.Faltas.Single().Necessario, resultado.Dados.Faltas.Single().Tipo });
         Assert.Equal(RNAcessService.SemFaltaDeOrcamento, resultado.Erros.Last());
     }
+
+    [Fact]
+    public void RegrasDoEstadoEDasOpcoes()
+    {
+        Assert.Equal(new EstadoRN?[] { EstadoRN.SemCabimento, null, EstadoRN.Cabimentada, EstadoRN.Autorizada },
+            new[] { RegrasRN.Ler("sem cabimento, autorizada"), RegrasRN.Ler("sem autorização"), RegrasRN.Ler("cabimentada, não autorizada"), RegrasRN.Ler("Autorização") });
+        var cabimentada = new LinhaRNVoz { Total = 10, Cabimentada = true };
+        var autorizada = new LinhaRNVoz { Total = 5, Cabimentada = true, Autorizada = true };
+        Assert.Equal(EstadoRN.Parcial, RegrasRN.EstadoDe(new[] { cabimentada, autorizada, new LinhaRNVoz() }));
+        Assert.Equal(EstadoRN.Autorizada, RegrasRN.EstadoDe(new[] { autorizada, new LinhaRNVoz() }));
+        Assert.Equal(new[] { EstadoRN.SemCabimento, EstadoRN.Cabimentada }, RegrasRN.Opcoes(new[] { "contabilidade" }, false, false));
+        Assert.Equal(new[] { EstadoRN.SemCabimento }, RegrasRN.Opcoes(new[] { "Requisitante-AED", "SUPERVISOR" }, false, true));
+        Assert.True(RegrasRN.PerfilASE(new[] { " contabilidade ase " }, false));
+        Assert.Equal("Valide a RN antes de gravar.", new RNAcessService().Gravar(Contexto(), Pedido("cabimentada", 2, 1)).Erros.Single());
+        var semPermissao = Contexto();
+        semPermissao.Perfis = new[] { "CONSULTA" }.ToList();
+        Assert.Equal("Sem permissão para alterar relações de necessidades.", new RNEstadoAcessService().Validar(semPermissao, new PedidoEstadoRN { Numero = 1, Estado = "cabimentar" }).Erros.Single());
+    }
 }
