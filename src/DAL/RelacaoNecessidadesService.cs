@@ -102,11 +102,11 @@ namespace ContabilidadeDAL.DAL
                 ("@numero", numero), ("@ano", ano), ("@pk", pkExcluida))) > 0;
         }
 
-        /// <summary>A data mais tardia que uma RN nova pode ter: hoje, ou o último dia do ano quando o ano já passou.</summary>
+        /// <summary>A data de uma RN nova: hoje, posto dentro do ano civil (o último dia de um ano que já passou, o primeiro de um que vem).</summary>
         public DateTime GetUltimaDataValidaParaRN(int idEscola, int ano)
         {
             var anoCivil = UtilService.GetAnoCivilCorreto(ano);
-            return DateTime.Today.Year > anoCivil ? new DateTime(anoCivil, 12, 31) : DateTime.Today;
+            return DateTime.Today.Year > anoCivil ? new DateTime(anoCivil, 12, 31) : DateTime.Today.Year < anoCivil ? new DateTime(anoCivil, 1, 1) : DateTime.Today;
         }
 
         public int GetUltimoNumeroCabimento(int ano)
