@@ -106,12 +106,7 @@ namespace ContabilidadeDAL.DAL
             DB.Valor("UPDATE OrcamentoDespesaLinha SET Valor_Orcamentado = @valor WHERE PK_OrcamentoLinha = @linha AND FK_Orcamento = @orcamento",
                 ("@valor", linha.Valor_Orcamentado), ("@linha", linha.PK_OrcamentoLinha), ("@orcamento", pkOrcamento));
             foreach (var l in SNCOrcamentoService.PorGravar(linha).ToList())
-            {
-                l._PKLancamentoConta = Convert.ToInt32(DB.Valor("INSERT INTO LancamentoConta (FK_Escola, Ano, Data, ContaPOC, FK_OrcamentoLinha, ValorDebito, ValorCredito, CodigoTipoLancamento, Descricao) "
-                        + "VALUES (@escola, @ano, @data, @conta, @linha, @debito, @credito, @tipo, @descricao); SELECT last_insert_rowid()",
-                    ("@escola", idEscola), ("@ano", ano), ("@data", l._DataLancamento.ToString("yyyy-MM-dd")), ("@conta", l._ContaPOC), ("@linha", linha.PK_OrcamentoLinha),
-                    ("@debito", l._ValorDebito), ("@credito", l._ValorCredito), ("@tipo", l._CodigoTipoLancamento ?? ""), ("@descricao", l._DescricaoLancamento ?? "")));
-            }
+                l._PKLancamentoConta = SNCOrcamentoService.GravarLancamento(idEscola, ano, l, linha.PK_OrcamentoLinha, 0);
         }
     }
 }

@@ -15,13 +15,11 @@ namespace ContabilidadeDAL.DAL
         /// <summary>O preço unitário da linha de RN mais recente de cada produto que a tenha.</summary>
         public Dictionary<int, double> GetUltimoPrecoUnitarioProdutos(List<int> produtos)
         {
-            var precos = new Dictionary<int, double>();
-            foreach (var id in produtos)
-            {
-                var preco = DB.Valor("SELECT Valor_Unitario FROM RelacaoNecessidadesValores WHERE FK_Produto = @produto ORDER BY PK_RelacaoNecessidadesValor DESC LIMIT 1", ("@produto", id));
-                if (preco != null) precos[id] = Convert.ToDouble(preco);
-            }
-            return precos;
+            if (produtos.Count == 0) return new Dictionary<int, double>();
+            var parametros = produtos.Select((id, i) => ("@p" + i, (object)id)).ToArray();
+            return DB.Lista("SELECT v.FK_Produto, v.Valor_Unitario FROM RelacaoNecessidadesValores v WHERE v.FK_Produto IN (" + string.Join(", ", parametros.Select(p => p.Item1)) + ") "
+                    + "AND v.PK_RelacaoNecessidadesValor = (SELECT MAX(u.PK_RelacaoNecessidadesValor) FROM RelacaoNecessidadesValores u WHERE u.FK_Produto = v.FK_Produto)",
+                r => (Id: r.GetInt32(0), Preco: r.GetDouble(1)), parametros).ToDictionary(p => p.Id, p => p.Preco);
         }
 
         /// <summary>Os produtos do fornecedor com pelo menos uma rubrica do ano.</summary>

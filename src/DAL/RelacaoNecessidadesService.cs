@@ -150,12 +150,7 @@ namespace ContabilidadeDAL.DAL
             {
                 DB.Valor("DELETE FROM LancamentoConta WHERE FK_RelacaoNecessidades = @rn", ("@rn", id));
                 foreach (var l in lancamentos)
-                {
-                    l._PKLancamentoConta = Convert.ToInt32(DB.Valor("INSERT INTO LancamentoConta (FK_Escola, Ano, Data, ContaPOC, FK_OrcamentoLinha, ValorDebito, ValorCredito, CodigoTipoLancamento, Descricao, FK_RelacaoNecessidades) "
-                            + "VALUES (@escola, @ano, @data, @conta, @linha, @debito, @credito, @tipo, @descricao, @rn); SELECT last_insert_rowid()",
-                        ("@escola", idEscola), ("@ano", ano), ("@data", l._DataLancamento.ToString("yyyy-MM-dd")), ("@conta", l._ContaPOC), ("@linha", l._FKOrcamentoLinha),
-                        ("@debito", l._ValorDebito), ("@credito", l._ValorCredito), ("@tipo", l._CodigoTipoLancamento ?? ""), ("@descricao", l._DescricaoLancamento ?? ""), ("@rn", id)));
-                }
+                    l._PKLancamentoConta = SNCOrcamentoService.GravarLancamento(idEscola, ano, l, l._FKOrcamentoLinha, id);
             }
             return id;
         }
