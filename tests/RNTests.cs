@@ -3,6 +3,7 @@ using System.Linq;
 using ContabilidadeDAL.Acessibilidade;
 using Xunit;
 
+[Collection("RN")]
 public class RNTests
 {
     private static ContextoOperacao Contexto(int ano = 2026)

@@ -20,5 +20,11 @@ namespace ContabilidadeDAL.DAL
         {
             return Convert.ToInt32(DB.Valor("SELECT COALESCE(MAX(FK_IVA), 0) FROM Produto WHERE PK_Produto = @produto", ("@produto", idProduto)));
         }
+
+        /// <summary>O IVA de taxa zero, ou 0 quando não há.</summary>
+        public int GetPKIva_ValorZero()
+        {
+            return Convert.ToInt32(DB.Valor("SELECT COALESCE(MIN(PK_Iva), 0) FROM Iva WHERE Taxa = 0"));
+        }
     }
 }

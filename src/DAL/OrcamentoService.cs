@@ -1,7 +1,9 @@
 /*
  * The expense budgets of the budget sheets and their lines (tables OrcamentoDespesa and
  * OrcamentoDespesaLinha). A line's committed amount (cabimentos) is the balance of its entries
- * on the 025 accounts (débitos − créditos) within the dates asked.
+ * on the 025 to 028 accounts (débitos − créditos) within the dates asked, as a cabimento moves on
+ * to 026 (compromissos), 027 (obrigações) and 028 (pagamentos); its assumed commitments
+ * (encargos assumidos) that of the 026 to 028 accounts.
  */
 using System;
 using System.Collections.Generic;
@@ -15,17 +17,55 @@ namespace ContabilidadeDAL.DAL
 {
     public class OrcamentoService
     {
+        private const string SelecaoOrcamento = "SELECT o.PK_Orcamento, f.PK_Folio, f.Tipo_Folio, f.Descricao_Folio, f.FK_FonteFinanciamento, ff.Num_FonteFinanciamento, f.FK_Atividade, a.Num_Atividade "
+                    + "FROM OrcamentoDespesa o JOIN Folio f ON f.PK_Folio = o.FK_Folio JOIN FonteFinanciamento ff ON ff.PK_FonteFinanciamento = f.FK_FonteFinanciamento "
+                    + "JOIN Atividade a ON a.PK_Atividade = f.FK_Atividade ";
+
         public List<DTOOrcamento> GetOrcamentosDespesa(int idEscola, int ano)
         {
-            return DB.Lista("SELECT o.PK_Orcamento, f.PK_Folio, f.Tipo_Folio, f.Descricao_Folio, f.FK_FonteFinanciamento, ff.Num_FonteFinanciamento, f.FK_Atividade, a.Num_Atividade "
-                    + "FROM OrcamentoDespesa o JOIN Folio f ON f.PK_Folio = o.FK_Folio JOIN FonteFinanciamento ff ON ff.PK_FonteFinanciamento = f.FK_FonteFinanciamento "
-                    + "JOIN Atividade a ON a.PK_Atividade = f.FK_Atividade WHERE o.FK_Escola = @escola AND o.Ano = @ano ORDER BY f.Tipo_Folio",
-                r => new DTOOrcamento
+            return DB.Lista(SelecaoOrcamento + "WHERE o.FK_Escola = @escola AND o.Ano = @ano ORDER BY f.Tipo_Folio", LerOrcamento, ("@escola", idEscola), ("@ano", ano));
+        }
+
+        /// <summary>O orçamento de despesa pela sua chave, ou null.</summary>
+        public DTOOrcamento GetOrcamentosDespesa(int pkOrcamento)
+        {
+            return DB.Lista(SelecaoOrcamento + "WHERE o.PK_Orcamento = @orcamento", LerOrcamento, ("@orcamento", pkOrcamento)).FirstOrDefault();
+        }
+
+        /// <summary>A chave do orçamento de despesa do fólio no ano, ou 0.</summary>
+        public int GetPKOrcamentosDespesa(int idEscola, int ano, int idFolio)
+        {
+            return Convert.ToInt32(DB.Valor("SELECT COALESCE(MAX(PK_Orcamento), 0) FROM OrcamentoDespesa WHERE FK_Escola = @escola AND Ano = @ano AND FK_Folio = @folio",
+                ("@escola", idEscola), ("@ano", ano), ("@folio", idFolio)));
+        }
+
+        /// <summary>A chave da linha do orçamento do fólio e rubrica no ano, ou 0.</summary>
+        public int GetPKOrcamentoLinha(int idEscola, int ano, int idFolio, int idClassificacao)
+        {
+            return Convert.ToInt32(DB.Valor("SELECT COALESCE(MAX(l.PK_OrcamentoLinha), 0) FROM OrcamentoDespesaLinha l JOIN OrcamentoDespesa o ON o.PK_Orcamento = l.FK_Orcamento "
+                    + "WHERE o.FK_Escola = @escola AND o.Ano = @ano AND o.FK_Folio = @folio AND l.FK_ClassificacaoEconomica = @classificacao",
+                ("@escola", idEscola), ("@ano", ano), ("@folio", idFolio), ("@classificacao", idClassificacao)));
+        }
+
+        /// <summary>
+        /// Null quando a rubrica do fólio tem, do orçamentado, por assumir em compromissos (026 a 028) o
+        /// valor pedido; senão, a mensagem.
+        /// </summary>
+        public string CheckOrcamentoDisponivelParaEncargos(int idEscola, int ano, int idFolio, int idClassificacao, double valor, bool temAse)
+        {
+            double disponivel = Convert.ToDouble(DB.Valor("SELECT COALESCE(SUM(l.Valor_Orcamentado), 0) - (SELECT COALESCE(SUM(m.ValorDebito - m.ValorCredito), 0) FROM LancamentoConta m "
+                    + "WHERE m.FK_OrcamentoLinha = @linha AND substr(m.ContaPOC, 1, 3) BETWEEN '026' AND '028') FROM OrcamentoDespesaLinha l WHERE l.PK_OrcamentoLinha = @linha",
+                ("@linha", GetPKOrcamentoLinha(idEscola, ano, idFolio, idClassificacao))));
+            return Math.Round(valor, 2) > Math.Round(disponivel, 2) ? "Não existe disponibilidade orçamental na rubrica para este valor." : null;
+        }
+
+        private static DTOOrcamento LerOrcamento(Microsoft.Data.Sqlite.SqliteDataReader r)
+        {
+            return new DTOOrcamento
                 {
                     PK_Orcamento = r.GetInt32(0), _FKFolio = r.GetInt32(1), _NumFolio = r.GetInt32(2), _DescricaoFolio = r.GetString(3),
                     fk_FonteFinanciamento = r.GetInt32(4), Num_FonteFinanciamento = r.GetString(5), FK_Atividade = r.GetInt32(6), Num_Atividade = r.GetString(7)
-                },
-                ("@escola", idEscola), ("@ano", ano));
+                };
         }
 
         /// <summary>
@@ -36,15 +76,17 @@ namespace ContabilidadeDAL.DAL
             bool detalhe, bool temAse, int idClassificacao, List<int> classificacoes = null, DataTable tabela = null, ProgressReporter progresso = null, bool recalcular = false)
         {
             var linhas = DB.Lista("SELECT l.PK_OrcamentoLinha, c.PK_ClassificacaoEconomica, c.Classificacao_Economica, c.Classif_Alinea, c.Classif_SubAlinea, c.Classif_Descricao, l.Valor_Orcamentado, "
-                    + "(SELECT COALESCE(SUM(m.ValorDebito - m.ValorCredito), 0) FROM LancamentoConta m WHERE m.FK_OrcamentoLinha = l.PK_OrcamentoLinha AND m.ContaPOC LIKE '025%' AND m.Data BETWEEN @de AND @ate), "
-                    + "(SELECT COALESCE(SUM(m.ValorCredito - m.ValorDebito), 0) FROM LancamentoConta m WHERE m.FK_OrcamentoLinha = l.PK_OrcamentoLinha AND m.ContaPOC LIKE '021%') "
+                    + "(SELECT COALESCE(SUM(m.ValorDebito - m.ValorCredito), 0) FROM LancamentoConta m WHERE m.FK_OrcamentoLinha = l.PK_OrcamentoLinha AND substr(m.ContaPOC, 1, 3) BETWEEN '025' AND '028' AND m.Data BETWEEN @de AND @ate), "
+                    + "(SELECT COALESCE(SUM(m.ValorCredito - m.ValorDebito), 0) FROM LancamentoConta m WHERE m.FK_OrcamentoLinha = l.PK_OrcamentoLinha AND m.ContaPOC LIKE '021%'), "
+                    + "(SELECT COALESCE(SUM(m.ValorDebito - m.ValorCredito), 0) FROM LancamentoConta m WHERE m.FK_OrcamentoLinha = l.PK_OrcamentoLinha AND substr(m.ContaPOC, 1, 3) BETWEEN '026' AND '028' AND m.Data BETWEEN @de AND @ate) "
                     + "FROM OrcamentoDespesaLinha l JOIN OrcamentoDespesa o ON o.PK_Orcamento = l.FK_Orcamento JOIN ClassificacaoEconomica c ON c.PK_ClassificacaoEconomica = l.FK_ClassificacaoEconomica "
                     + "WHERE o.PK_Orcamento = @orcamento AND o.FK_Escola = @escola AND o.Ano = @ano AND (@classificacao <= 0 OR c.PK_ClassificacaoEconomica = @classificacao) ORDER BY c.Classificacao_Economica",
                 r => new DTOOrcamentoLinha
                 {
                     PK_OrcamentoLinha = r.GetInt32(0), FK_ClassificacaoEconomica = r.GetInt32(1), Classificacao_Economica = r.GetString(2),
                     Classif_Alinea = r.GetString(3), Classif_SubAlinea = r.GetString(4), Classif_Descricao = r.GetString(5),
-                    Valor_Orcamentado = r.GetDouble(6), _ValorPocCabimentos = r.GetDouble(7), _ValorPocOrcamentoInicial = r.GetDouble(8)
+                    Valor_Orcamentado = r.GetDouble(6), _ValorPocCabimentos = r.GetDouble(7), _ValorPocOrcamentoInicial = r.GetDouble(8),
+                    Encargos_Assumidos = r.GetDouble(9)
                 },
                 ("@orcamento", orcamento.PK_Orcamento), ("@escola", idEscola), ("@ano", ano), ("@classificacao", idClassificacao),
                 ("@de", dataDe.ToString("yyyy-MM-dd")), ("@ate", dataAte.ToString("yyyy-MM-dd")));

@@ -51,5 +51,12 @@ namespace ContabilidadeDAL.DAL
         {
             return Convert.ToInt32(DB.Valor("SELECT COUNT(*) FROM Produto WHERE PK_Produto = @produto AND CodigoInternoEscola <> ''", ("@produto", idProduto))) > 0;
         }
+
+        /// <summary>Os produtos com código interno da escola, pelo nome.</summary>
+        public Dictionary<int, string> GetListaProdutos_CodigoEscola(int idEscola)
+        {
+            return DB.Lista("SELECT PK_Produto, Nome_Produto FROM Produto WHERE CodigoInternoEscola <> ''", r => (Id: r.GetInt32(0), Nome: r.GetString(1)))
+                .ToDictionary(p => p.Id, p => p.Nome);
+        }
     }
 }

@@ -154,5 +154,37 @@ namespace ContabilidadeDAL.DAL
             }
             return id;
         }
+
+        /// <summary>
+        /// A RN de um compromisso simplificado: com o número seguinte, cabimentada e autorizada na data da
+        /// requisição, uma linha por produto na rubrica e fólio dados, e os seus lançamentos; cada produto fica
+        /// ligado à sua linha. O número de cabimento é o fixo do fornecedor, quando o há, ou o seguinte.
+        /// </summary>
+        public void CreateRelacaoNecessidadesEncargoSimplificado(List<DTOEncargoProduto> produtos, List<DTOLancamentoContaPOC> lancamentos, int idClassificacao,
+            int idFolio, int idRequisitante, DateTime dataRequisicao, int idEscola, int ano, string logIP, int? numeroCabimentoFixo)
+        {
+            string data = dataRequisicao.ToString("dd-MM-yyyy");
+            var nome = (string)DB.Valor("SELECT Nome_Requisitante FROM Requisitante WHERE PK_Requisitante = @requisitante", ("@requisitante", idRequisitante)) ?? "";
+            var rn = new DTORelacaoNecessidades(0, GetUltimoNumeroRelacao(ano) + 1, "", data, idRequisitante, nome, "", "", "", data, "", data,
+                "", "", "", false, 0, false, 0, "", 0, null, numeroCabimentoFixo ?? GetUltimoNumeroCabimento(ano) + 1, null, false, 0);
+            var linhas = produtos.Select(p => new LinhasContratoValoresRN(0, false, new DTORelacaoNecessidadesValor(0, p.FK_Produto, p.Nome_Produto, p.Quantidade_Requisitada,
+                p.Quantidade_Requisitada == 0 ? 0 : p.Preco_SemIva / p.Quantidade_Requisitada, p.FK_Iva, "", p.Valor_TotalComIva, 0, idClassificacao, "", idFolio, "", "", "", "",
+                true, true, "", "", 0, 0, 0, "", "", false, null, DateTime.MinValue, ""))).ToList();
+            SaveRelacaoNecessidades(idEscola, ano, rn, linhas, lancamentos);
+            for (int i = 0; i < produtos.Count; i++)
+                produtos[i].FK_RelacaoNecessidadesValor = linhas[i].RNValor.PK_RelacaoNecessidadesValor;
+        }
+
+        /// <summary>O orçamentado da rubrica do fólio e o que já tem cabimentado (os lançamentos da 025 à 028 e as linhas de RN cabimentadas por autorizar).</summary>
+        public Tuple<double, double> GetValorCabimentoFolioDisponivel(int idEscola, int ano, int idFolio, int idClassificacao, int ultimaRelacao, bool temAse)
+        {
+            int linha = new OrcamentoService().GetPKOrcamentoLinha(idEscola, ano, idFolio, idClassificacao);
+            double orcamentado = Convert.ToDouble(DB.Valor("SELECT COALESCE(SUM(Valor_Orcamentado), 0) FROM OrcamentoDespesaLinha WHERE PK_OrcamentoLinha = @linha", ("@linha", linha)));
+            double cabimentado = Convert.ToDouble(DB.Valor("SELECT (SELECT COALESCE(SUM(ValorDebito - ValorCredito), 0) FROM LancamentoConta WHERE FK_OrcamentoLinha = @linha AND substr(ContaPOC, 1, 3) BETWEEN '025' AND '028') "
+                    + "+ (SELECT COALESCE(SUM(v.ValorTotalComIva), 0) FROM RelacaoNecessidadesValores v JOIN RelacaoNecessidades r ON r.PK_RelacaoNecessidades = v.FK_RelacaoNecessidades "
+                    + "WHERE r.FK_Escola = @escola AND r.AnoEconomico = @ano AND v.FK_Folio = @folio AND v.FK_ClassificacaoEconomica = @classificacao AND v.Cabimentacao_Aceite = 1 AND v.Autorizacao_Aceite = 0)",
+                ("@linha", linha), ("@escola", idEscola), ("@ano", ano), ("@folio", idFolio), ("@classificacao", idClassificacao)));
+            return Tuple.Create(orcamentado, cabimentado);
+        }
     }
 }

@@ -49,13 +49,14 @@ namespace ContabilidadeDAL.DALContab
             return lista;
         }
 
-        /// <summary>O primeiro valor de um comando com parâmetros (nome, valor).</summary>
+        /// <summary>O primeiro valor de um comando com parâmetros (nome, valor); null quando é nulo ou não há.</summary>
         public static object Valor(string sql, params (string Nome, object Valor)[] parametros)
         {
             using (var ligacao = Ligacao())
             using (var comando = Comando(ligacao, sql, parametros))
             {
-                return comando.ExecuteScalar();
+                var valor = comando.ExecuteScalar();
+                return valor is DBNull ? null : valor;
             }
         }
 
@@ -63,7 +64,7 @@ namespace ContabilidadeDAL.DALContab
         {
             var comando = ligacao.CreateCommand();
             comando.CommandText = sql;
-            foreach (var p in parametros) comando.Parameters.AddWithValue(p.Nome, p.Valor);
+            foreach (var p in parametros) comando.Parameters.AddWithValue(p.Nome, p.Valor ?? DBNull.Value);
             return comando;
         }
     }

@@ -1,5 +1,5 @@
 -- The tables this layer reads and writes, created when the database file is new.
-CREATE TABLE Escola (IdEscola INTEGER PRIMARY KEY, Nome TEXT NOT NULL, TemAse INTEGER NOT NULL DEFAULT 0);
+CREATE TABLE Escola (IdEscola INTEGER PRIMARY KEY, Nome TEXT NOT NULL, TemAse INTEGER NOT NULL DEFAULT 0, CodigoMisi TEXT NOT NULL DEFAULT '');
 CREATE TABLE Perfis (Ordem INTEGER PRIMARY KEY, NomePerfil TEXT NOT NULL);
 CREATE TABLE configuracaodeAcesso (
     NomePerfil TEXT NOT NULL, DescMenuPai TEXT NOT NULL, DescSubMenu TEXT NOT NULL,
@@ -34,7 +34,8 @@ CREATE TABLE OrcamentoDespesaLinha (
 CREATE TABLE LancamentoConta (
     PK_LancamentoConta INTEGER PRIMARY KEY AUTOINCREMENT, FK_Escola INTEGER NOT NULL, Ano INTEGER NOT NULL, Data TEXT NOT NULL, ContaPOC TEXT NOT NULL,
     FK_OrcamentoLinha INTEGER NOT NULL DEFAULT 0, ValorDebito REAL NOT NULL DEFAULT 0, ValorCredito REAL NOT NULL DEFAULT 0,
-    CodigoTipoLancamento TEXT NOT NULL DEFAULT '', Descricao TEXT NOT NULL DEFAULT '', FK_RelacaoNecessidades INTEGER NOT NULL DEFAULT 0);
+    CodigoTipoLancamento TEXT NOT NULL DEFAULT '', Descricao TEXT NOT NULL DEFAULT '', FK_RelacaoNecessidades INTEGER NOT NULL DEFAULT 0,
+    FK_Encargo INTEGER NOT NULL DEFAULT 0, NumeroLancamento INTEGER NOT NULL DEFAULT 0);
 -- Products of the suppliers, their VAT (Taxa is a fraction) and the rubricas each may have.
 CREATE TABLE Iva (PK_Iva INTEGER PRIMARY KEY, Taxa REAL NOT NULL);
 CREATE TABLE Produto (
@@ -61,7 +62,19 @@ CREATE TABLE RelacaoNecessidadesValores (
 CREATE TABLE Encargo (
     PK_Encargo INTEGER PRIMARY KEY AUTOINCREMENT, FK_Escola INTEGER NOT NULL, AnoEconomico INTEGER NOT NULL, FK_Fornecedor INTEGER NOT NULL DEFAULT 0,
     NumeroCompromisso INTEGER NOT NULL DEFAULT 0, DataCompromisso TEXT, NumeroRequisicao INTEGER NOT NULL DEFAULT 0, DataRequisicao TEXT, NumeroRDF INTEGER NOT NULL DEFAULT 0, DataRDF TEXT, DataAutorizacaoPagam TEXT, DataPagamento TEXT,
-    FK_FolhaCofre INTEGER, NumAutorizacao INTEGER NOT NULL DEFAULT 0);
+    FK_FolhaCofre INTEGER, NumAutorizacao INTEGER NOT NULL DEFAULT 0, NumeroFatura TEXT NOT NULL DEFAULT '', DataFatura TEXT,
+    ValorTotalSemIva REAL NOT NULL DEFAULT 0, ValorIva REAL NOT NULL DEFAULT 0, ValorTotalComIva REAL NOT NULL DEFAULT 0, FK_Folio INTEGER NOT NULL DEFAULT 0,
+    FK_ClassificacaoEconomica INTEGER NOT NULL DEFAULT 0, FK_EncargoSASE INTEGER NOT NULL DEFAULT 0, ExtraOrcamental INTEGER NOT NULL DEFAULT 0,
+    FK_EncargoEstornado INTEGER NOT NULL DEFAULT 0, KeyEncargoSimplificado TEXT NOT NULL DEFAULT '');
+-- The products of a commitment (TaxaIva a fraction, TotalSemIva the line total) and the commitment's
+-- IRS withholdings, cost centres and transfers to the next year.
+CREATE TABLE EncargoProduto (
+    PK_EncargoProduto INTEGER PRIMARY KEY AUTOINCREMENT, FK_Encargo INTEGER NOT NULL, FK_Produto INTEGER NOT NULL DEFAULT 0, FK_RelacaoNecessidadesValor INTEGER NOT NULL DEFAULT 0,
+    Nome_Produto TEXT NOT NULL DEFAULT '', FK_Iva INTEGER NOT NULL DEFAULT 0, TaxaIva REAL NOT NULL DEFAULT 0, Quantidade REAL NOT NULL DEFAULT 0,
+    TotalSemIva REAL NOT NULL DEFAULT 0, TotalComIva REAL NOT NULL DEFAULT 0);
+CREATE TABLE EncargoIRS (PK_EncargoIRS INTEGER PRIMARY KEY AUTOINCREMENT, FK_Encargo INTEGER NOT NULL, Tipo TEXT NOT NULL);
+CREATE TABLE EncargoCentroCusto (FK_Encargo INTEGER NOT NULL, FK_CentroCusto INTEGER NOT NULL);
+CREATE TABLE CompromissoTransitar (PK_CompromissoTransitar INTEGER PRIMARY KEY AUTOINCREMENT, FK_Encargo INTEGER NOT NULL, Encerrado INTEGER NOT NULL DEFAULT 0);
 CREATE TABLE FolhaCofre (
     PK_FolhaCofre INTEGER PRIMARY KEY AUTOINCREMENT, FK_Escola INTEGER NOT NULL, AnoEconomico INTEGER NOT NULL, Data TEXT NOT NULL,
     FK_TipoMovimentoFolhaCofre INTEGER NOT NULL DEFAULT 0, NumeroDocumento INTEGER NOT NULL DEFAULT 0);
@@ -69,11 +82,24 @@ CREATE TABLE ProcessamentoIncompleto (
     PK_ProcessamentoIncompleto INTEGER PRIMARY KEY AUTOINCREMENT, FK_Escola INTEGER NOT NULL, AnoEconomico INTEGER NOT NULL, TipoRegisto TEXT NOT NULL,
     TipoOperacao TEXT NOT NULL, FK_OrigemRegisto INTEGER, Descricao TEXT NOT NULL, LogIP TEXT NOT NULL DEFAULT '');
 CREATE TABLE RegistoLOG (Ano INTEGER NOT NULL, Data TEXT NOT NULL, Tipo TEXT NOT NULL, Texto TEXT NOT NULL, Detalhe TEXT NOT NULL DEFAULT '', LogIP TEXT NOT NULL DEFAULT '');
+-- The official mapping of economic classifications to chart accounts; the analytic plan of each
+-- school year (TipoEnsino: Todos, Grupo, Regular, Profissional, Recorrente or Efa) and the entry
+-- templates with the level-5 accounts and weights (pupils) they open.
+CREATE TABLE MapeamentoPOC (Classificacao TEXT NOT NULL, ContaPOC TEXT NOT NULL);
+CREATE TABLE DadosAnalitica (
+    AnoLetivo INTEGER NOT NULL, CodNivel1 TEXT NOT NULL, CodNivel2 TEXT NOT NULL, CodNivel3 TEXT NOT NULL, CodNivel4 TEXT NOT NULL, CodNivel5 TEXT NOT NULL,
+    Nivel1 TEXT NOT NULL, Nivel2 TEXT NOT NULL, Nivel3 TEXT NOT NULL, Nivel4 TEXT NOT NULL, Nivel5 TEXT NOT NULL, ContaRefletida TEXT NOT NULL, TipoEnsino TEXT NOT NULL DEFAULT 'Todos');
+CREATE TABLE LancamentoTipo (PK_LancamentosTipo INTEGER PRIMARY KEY AUTOINCREMENT, Sigla TEXT NOT NULL, Nome TEXT NOT NULL, Ativo INTEGER NOT NULL DEFAULT 1);
+CREATE TABLE LancamentoTipoLinha (FK_LancamentoTipo INTEGER NOT NULL, CodNivel5 TEXT NOT NULL, NumAlunos INTEGER NOT NULL DEFAULT 1);
 -- The kinds of teaching of the installation (one row).
 CREATE TABLE Instalacao (TemRegular INTEGER NOT NULL DEFAULT 1, TemProfissional INTEGER NOT NULL DEFAULT 0, TemRecorrente INTEGER NOT NULL DEFAULT 0, TemEfa INTEGER NOT NULL DEFAULT 0);
 -- Reference data.
 INSERT INTO Instalacao DEFAULT VALUES;
 INSERT INTO Perfis (Ordem, NomePerfil) VALUES (1, 'SUPERVISOR'), (2, 'CONTABILIDADE'), (3, 'TESOURARIA'), (4, 'CONSULTA');
 INSERT INTO PlanoContas (Conta, Descricao) VALUES
-    ('021', 'Dotações iniciais'), ('023', 'Modificações orçamentais'), ('024', 'Dotações disponíveis'), ('025', 'Cabimentos');
+    ('021', 'Dotações iniciais'), ('023', 'Modificações orçamentais'), ('024', 'Dotações disponíveis'), ('025', 'Cabimentos'),
+    ('026', 'Compromissos'), ('027', 'Obrigações'), ('028', 'Pagamentos'), ('3121', 'Compras de mercadorias'), ('4361', 'Equipamento informático'),
+    ('6238', 'Outros materiais de consumo'), ('6263', 'Limpeza, higiene e conforto'), ('6268', 'Outros serviços');
+INSERT INTO MapeamentoPOC (Classificacao, ContaPOC) VALUES
+    ('02.01.21', '6238'), ('02.02.02', '6263'), ('02.02.25', '6268'), ('07.01.07', '4361');
 INSERT INTO Iva (PK_Iva, Taxa) VALUES (1, 0), (2, 0.06), (3, 0.13), (4, 0.23);

@@ -9,5 +9,7 @@ namespace ContabilidadeDAL.DALDTOs
         public string Classif_SubAlinea { get; set; }
         public string Classif_Descricao { get; set; }
         public string Classif_1Parte { get; set; }
+        /// <summary>Uma rubrica de aquisição de AA (só até 2022).</summary>
+        public bool ClassifAA { get; set; }
     }
 }

@@ -13,5 +13,8 @@ namespace ContabilidadeDAL.DALDTOs
         public string _CodigoTipoLancamento { get; set; }
         public DateTime _DataLancamento { get; set; }
         public int _FKOrcamentoLinha { get; set; }
+        public int _FKEncargo { get; set; }
+        /// <summary>O movimento a que o lançamento pertence, dentro de um documento.</summary>
+        public int _NumeroLancamento { get; set; }
     }
 }

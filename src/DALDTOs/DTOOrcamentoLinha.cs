@@ -14,6 +14,7 @@ namespace ContabilidadeDAL.DALDTOs
         public double Valor_Orcamentado { get; set; }
         public double _ValorPocCabimentos { get; set; }
         public double _ValorPocOrcamentoInicial { get; set; }
+        public double Encargos_Assumidos { get; set; }
         public List<DTOLancamentoContaPOC> _RegistosPOCInicial { get; set; }
         public List<DTOLancamentoContaPOC> _RegistoPOCReforco { get; set; }
         public List<DTOLancamentoContaPOC> _RegistoPOCAnulacao { get; set; }
