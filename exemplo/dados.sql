@@ -33,7 +33,7 @@ INSERT INTO Produto (PK_Produto, FK_Fornecedor, Nome_Produto, FK_IVA) VALUES
     (1, 1, 'Papel A4 (resma)', 4), (2, 1, 'Encadernação', 4), (3, 2, 'Detergente multiusos 5 L', 4);
 INSERT INTO ProdutoClassificacao (FK_Produto, FK_ClassificacaoEconomica) VALUES (1, 1), (2, 3), (3, 2);
 INSERT INTO Requisitante (PK_Requisitante, FK_Escola, Nome_Requisitante, FK_Utilizador) VALUES (1, 1, 'Secretaria', 1), (2, 1, 'Biblioteca', 0);
-INSERT INTO UtilizadorTipoAcesso (FK_Utilizador, TipoAcesso) VALUES (1, 'AUTOCAB');
+INSERT INTO UtilizadorTipoAcesso (FK_Utilizador, TipoAcesso) VALUES (1, 'AUTOCAB'), (1, 'AUTOPAGTO');
 INSERT INTO RelacaoNecessidades (PK_RelacaoNecessidades, FK_Escola, AnoEconomico, Numero_Relacao, Data_Relacao, FK_Requisitante, Nome_Requisitante) VALUES
     (1, 1, 2026, 1, '10-02-2026', 2, 'Biblioteca');
 INSERT INTO RelacaoNecessidadesValores (FK_RelacaoNecessidades, FK_Produto, Nome_Produto, Quantidade, Valor_Unitario, FK_Iva, Valor_IVA, ValorTotalComIva, FK_Folio, FK_ClassificacaoEconomica) VALUES

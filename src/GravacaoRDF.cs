@@ -30,12 +30,6 @@ namespace ContabilidadeDAL.Acessibilidade
             _ctx = ctx;
         }
 
-        /// <summary>A conta do fornecedor no plano: 2211 seguida da chave do fornecedor em quatro algarismos.</summary>
-        public static string ContaDoFornecedor(int idFornecedor)
-        {
-            return "2211" + idFornecedor.ToString("0000");
-        }
-
         /// <summary>
         /// Os lançamentos do RDF na data do documento. anular diz se os lançamentos da requisição
         /// guardados são anulados e refeitos com o novo valor.
@@ -48,7 +42,7 @@ namespace ContabilidadeDAL.Acessibilidade
             double total = UtilService.Arredonda(p.TotalComIva, 2);
             string conta = PreparacaoRDF.SemPontos(p.Conta);
             var gerados = new List<DTOLancamentoContaPOC>();
-            Par(gerados, conta, ContaDoFornecedor(enc.FK_Fornecedor), total, TipoRDF, 1, 0, data);
+            Par(gerados, conta, ContasService.ContaDoFornecedor(enc.FK_Fornecedor), total, TipoRDF, 1, 0, data);
             Par(gerados, "027", "026", total, TipoObrigacao, 2, linha, data);
 
             var compromisso = ContasService.GetLancamentosSemAnulacoes(guardados)

@@ -99,7 +99,8 @@ namespace SubSonic
                 {
                     var p = comando.CreateParameter();
                     p.ParameterName = "@p" + i;
-                    p.Value = _valores[i];
+                    // A date is given as its day, the form the tables keep dates in.
+                    p.Value = _valores[i] is DateTime dia ? dia.ToString("yyyy-MM-dd") : _valores[i];
                     comando.Parameters.Add(p);
                 }
                 var ds = new DataSet();

@@ -50,11 +50,25 @@ namespace ContabilidadeDAL.DAL
                 l._PKLancamentoConta = SNCOrcamentoService.GravarLancamento(idEscola, ano, l, l._FKOrcamentoLinha, 0);
         }
 
+        /// <summary>Grava os lançamentos de um pagamento e os orçamentais que os acompanham, todos na folha do cofre dos primeiros.</summary>
+        public void RegistarLancamentosPOC_Pagamento(int ano, int idEscola, List<DTOLancamentoContaPOC> lancamentos, List<DTOLancamentoContaPOCExtra> extra, string logIP)
+        {
+            var todos = lancamentos.Concat(extra).ToList();
+            extra.ForEach(x => x._FKFolhaCofre = lancamentos.Count == 0 ? 0 : lancamentos[0]._FKFolhaCofre);
+            SaveLancamentoPOC(idEscola, ano, ref todos, true, logIP, null);
+        }
+
         /// <summary>As contas do plano que começam por um dos algarismos dados.</summary>
         public List<DTOContas> CarregaContasNoPlano(int idEscola, int ano, List<string> digitos, bool movimento, bool ativas, bool todas)
         {
             return DB.Lista("SELECT Conta, Descricao FROM PlanoContas ORDER BY Conta", r => new DTOContas { _CodigoConta = r.GetString(0), _DescricaoConta = r.GetString(1) })
                 .Where(c => digitos.Any(d => c._CodigoConta.StartsWith(d, StringComparison.Ordinal))).ToList();
+        }
+
+        /// <summary>A conta do fornecedor no plano: 2211 seguida da chave do fornecedor em quatro algarismos.</summary>
+        public static string ContaDoFornecedor(int idFornecedor)
+        {
+            return "2211" + idFornecedor.ToString("0000");
         }
 
         /// <summary>Acrescenta a conta ao plano quando ainda não está.</summary>

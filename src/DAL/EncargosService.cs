@@ -180,16 +180,64 @@ namespace ContabilidadeDAL.DAL
             return Convert.ToInt32(DB.Valor("SELECT COUNT(*) FROM Encargo WHERE PK_Encargo = @pk AND (FK_FolhaCofre > 0 OR DataPagamento IS NOT NULL)", ("@pk", pkEncargo))) > 0;
         }
 
-        /// <summary>Um compromisso está anulado quando os seus lançamentos na 026 foram anulados (o saldo é zero).</summary>
+        /// <summary>Um compromisso está anulado quando os seus lançamentos de compromisso na 026 foram anulados (o saldo é zero).</summary>
         public bool checkCompromissoAnulado(int ano, int pkEncargo, int fkEncargoSase, int numeroRDF, int numeroRequisicao, double valor, bool extraOrcamental)
         {
-            return Convert.ToInt32(DB.Valor("SELECT COUNT(*) FROM LancamentoConta WHERE FK_Encargo = @pk AND ContaPOC LIKE '026%' HAVING COUNT(*) > 0 AND ROUND(SUM(ValorDebito - ValorCredito), 2) = 0",
+            return Convert.ToInt32(DB.Valor("SELECT COUNT(*) FROM LancamentoConta WHERE FK_Encargo = @pk AND ContaPOC LIKE '026%' AND CodigoTipoLancamento = 'COMP' HAVING COUNT(*) > 0 AND ROUND(SUM(ValorDebito - ValorCredito), 2) = 0",
                 ("@pk", pkEncargo)) ?? 0) > 0;
         }
 
         public List<DTOEncargoCentroCusto> GetCentroCustosEncargo(int pkEncargo, bool detalhe)
         {
             return DB.Lista("SELECT FK_Encargo FROM EncargoCentroCusto WHERE FK_Encargo = @pk", r => new DTOEncargoCentroCusto { FK_Encargo = r.GetInt32(0) }, ("@pk", pkEncargo));
+        }
+
+        /// <summary>Os compromissos da escola no ano com RDF e por pagar (sem folha do cofre).</summary>
+        public List<DTOEncargo> GetEncargosParaAutorizarPagamento(int idEscola, int ano, bool temAse)
+        {
+            return Encargos("NumeroRDF > 0 AND FK_FolhaCofre = 0 AND DataPagamento IS NULL", ("@escola", idEscola), ("@ano", ano));
+        }
+
+        /// <summary>Os compromissos com o pagamento autorizado e por pagar.</summary>
+        public List<DTOEncargo> GetEncargosParaPagamento(int idEscola, int ano, bool temAse)
+        {
+            return Encargos("NumeroRDF > 0 AND DataAutorizacaoPagam IS NOT NULL AND FK_FolhaCofre = 0 AND DataPagamento IS NULL", ("@escola", idEscola), ("@ano", ano));
+        }
+
+        /// <summary>Os compromissos do fornecedor com o pagamento autorizado e por pagar.</summary>
+        public List<DTOEncargo> GetEncargosParaPagamentoDoFornecedor(int idEscola, int ano, int idFornecedor, string nome, bool temAse)
+        {
+            return Encargos("NumeroRDF > 0 AND DataAutorizacaoPagam IS NOT NULL AND FK_FolhaCofre = 0 AND DataPagamento IS NULL AND FK_Fornecedor = @fornecedor",
+                ("@escola", idEscola), ("@ano", ano), ("@fornecedor", idFornecedor));
+        }
+
+        public int GetUltimoNumeroAutorizacaoEncargo(int idEscola, int ano)
+        {
+            return Convert.ToInt32(DB.Valor("SELECT COALESCE(MAX(NumAutorizacao), 0) FROM Encargo WHERE FK_Escola = @escola AND AnoEconomico = @ano", ("@escola", idEscola), ("@ano", ano)));
+        }
+
+        /// <summary>
+        /// A data de autorização do pagamento (dd-MM-yyyy) nos compromissos do lote; os que ainda não têm
+        /// número de autorização ficam com o seguinte do ano.
+        /// </summary>
+        public void UpdateDataAutorizacaoPagamento(int idEscola, string data, List<DTOEncargo> lote, int ano, string logIP)
+        {
+            int numero = GetUltimoNumeroAutorizacaoEncargo(idEscola, ano) + 1;
+            foreach (var e in lote)
+                DB.Valor("UPDATE Encargo SET DataAutorizacaoPagam = @data, NumAutorizacao = CASE WHEN NumAutorizacao > 0 THEN NumAutorizacao ELSE @numero END WHERE PK_Encargo = @pk",
+                    ("@data", Base(data)), ("@numero", numero), ("@pk", e.PK_Encargo));
+        }
+
+        /// <summary>Se o compromisso ainda tem este número de RDF.</summary>
+        public bool CheckCompromissoMantemNumeroRDF(int pkEncargo, int numeroRDF)
+        {
+            return Convert.ToInt32(DB.Valor("SELECT COUNT(*) FROM Encargo WHERE PK_Encargo = @pk AND NumeroRDF = @rdf", ("@pk", pkEncargo), ("@rdf", numeroRDF))) > 0;
+        }
+
+        private List<DTOEncargo> Encargos(string condicao, params (string, object)[] parametros)
+        {
+            return DB.Lista("SELECT PK_Encargo FROM Encargo WHERE FK_Escola = @escola AND AnoEconomico = @ano AND " + condicao + " ORDER BY NumeroRDF, PK_Encargo",
+                r => r.GetInt32(0), parametros).Select(GetEncargo).ToList();
         }
 
         private static string Ecra(Microsoft.Data.Sqlite.SqliteDataReader r, int coluna)

@@ -59,11 +59,11 @@ namespace ContabilidadeDAL.DAL
         /// <summary>Grava um lançamento na linha do orçamento (e na RN, quando idRelacaoNecessidades é positivo); devolve a sua chave.</summary>
         public static int GravarLancamento(int idEscola, int ano, DTOLancamentoContaPOC l, int idOrcamentoLinha, int idRelacaoNecessidades)
         {
-            return Convert.ToInt32(DB.Valor("INSERT INTO LancamentoConta (FK_Escola, Ano, Data, ContaPOC, FK_OrcamentoLinha, ValorDebito, ValorCredito, CodigoTipoLancamento, Descricao, FK_RelacaoNecessidades, FK_Encargo, NumeroLancamento) "
-                    + "VALUES (@escola, @ano, @data, @conta, @linha, @debito, @credito, @tipo, @descricao, @rn, @encargo, @numero); SELECT last_insert_rowid()",
+            return Convert.ToInt32(DB.Valor("INSERT INTO LancamentoConta (FK_Escola, Ano, Data, ContaPOC, FK_OrcamentoLinha, ValorDebito, ValorCredito, CodigoTipoLancamento, Descricao, FK_RelacaoNecessidades, FK_Encargo, NumeroLancamento, FK_FolhaCofre) "
+                    + "VALUES (@escola, @ano, @data, @conta, @linha, @debito, @credito, @tipo, @descricao, @rn, @encargo, @numero, @folha); SELECT last_insert_rowid()",
                 ("@escola", idEscola), ("@ano", ano), ("@data", l._DataLancamento.ToString("yyyy-MM-dd")), ("@conta", l._ContaPOC), ("@linha", idOrcamentoLinha),
                 ("@debito", l._ValorDebito), ("@credito", l._ValorCredito), ("@tipo", l._CodigoTipoLancamento ?? ""), ("@descricao", l._DescricaoLancamento ?? ""), ("@rn", idRelacaoNecessidades),
-                ("@encargo", l._FKEncargo), ("@numero", l._NumeroLancamento)));
+                ("@encargo", l._FKEncargo), ("@numero", l._NumeroLancamento), ("@folha", l._FKFolhaCofre)));
         }
 
         public static double Saldo(DTOOrcamentoLinha linha, string conta)

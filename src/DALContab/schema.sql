@@ -35,7 +35,7 @@ CREATE TABLE LancamentoConta (
     PK_LancamentoConta INTEGER PRIMARY KEY AUTOINCREMENT, FK_Escola INTEGER NOT NULL, Ano INTEGER NOT NULL, Data TEXT NOT NULL, ContaPOC TEXT NOT NULL,
     FK_OrcamentoLinha INTEGER NOT NULL DEFAULT 0, ValorDebito REAL NOT NULL DEFAULT 0, ValorCredito REAL NOT NULL DEFAULT 0,
     CodigoTipoLancamento TEXT NOT NULL DEFAULT '', Descricao TEXT NOT NULL DEFAULT '', FK_RelacaoNecessidades INTEGER NOT NULL DEFAULT 0,
-    FK_Encargo INTEGER NOT NULL DEFAULT 0, NumeroLancamento INTEGER NOT NULL DEFAULT 0);
+    FK_Encargo INTEGER NOT NULL DEFAULT 0, NumeroLancamento INTEGER NOT NULL DEFAULT 0, FK_FolhaCofre INTEGER NOT NULL DEFAULT 0);
 -- Products of the suppliers, their VAT (Taxa is a fraction) and the rubricas each may have.
 CREATE TABLE Iva (PK_Iva INTEGER PRIMARY KEY, Taxa REAL NOT NULL);
 CREATE TABLE Produto (
@@ -62,7 +62,7 @@ CREATE TABLE RelacaoNecessidadesValores (
 CREATE TABLE Encargo (
     PK_Encargo INTEGER PRIMARY KEY AUTOINCREMENT, FK_Escola INTEGER NOT NULL, AnoEconomico INTEGER NOT NULL, FK_Fornecedor INTEGER NOT NULL DEFAULT 0,
     NumeroCompromisso INTEGER NOT NULL DEFAULT 0, DataCompromisso TEXT, NumeroRequisicao INTEGER NOT NULL DEFAULT 0, DataRequisicao TEXT, NumeroRDF INTEGER NOT NULL DEFAULT 0, DataRDF TEXT, DataAutorizacaoPagam TEXT, DataPagamento TEXT,
-    FK_FolhaCofre INTEGER, NumAutorizacao INTEGER NOT NULL DEFAULT 0, NumeroFatura TEXT NOT NULL DEFAULT '', DataFatura TEXT,
+    FK_FolhaCofre INTEGER NOT NULL DEFAULT 0, NumAutorizacao INTEGER NOT NULL DEFAULT 0, NumeroFatura TEXT NOT NULL DEFAULT '', DataFatura TEXT,
     ValorTotalSemIva REAL NOT NULL DEFAULT 0, ValorIva REAL NOT NULL DEFAULT 0, ValorTotalComIva REAL NOT NULL DEFAULT 0, FK_Folio INTEGER NOT NULL DEFAULT 0,
     FK_ClassificacaoEconomica INTEGER NOT NULL DEFAULT 0, FK_EncargoSASE INTEGER NOT NULL DEFAULT 0, ExtraOrcamental INTEGER NOT NULL DEFAULT 0,
     FK_EncargoEstornado INTEGER NOT NULL DEFAULT 0, KeyEncargoSimplificado TEXT NOT NULL DEFAULT '');
@@ -77,7 +77,8 @@ CREATE TABLE EncargoCentroCusto (FK_Encargo INTEGER NOT NULL, FK_CentroCusto INT
 CREATE TABLE CompromissoTransitar (PK_CompromissoTransitar INTEGER PRIMARY KEY AUTOINCREMENT, FK_Encargo INTEGER NOT NULL, Encerrado INTEGER NOT NULL DEFAULT 0);
 CREATE TABLE FolhaCofre (
     PK_FolhaCofre INTEGER PRIMARY KEY AUTOINCREMENT, FK_Escola INTEGER NOT NULL, AnoEconomico INTEGER NOT NULL, Data TEXT NOT NULL,
-    FK_TipoMovimentoFolhaCofre INTEGER NOT NULL DEFAULT 0, NumeroDocumento INTEGER NOT NULL DEFAULT 0);
+    FK_TipoMovimentoFolhaCofre INTEGER NOT NULL DEFAULT 0, NumeroDocumento INTEGER NOT NULL DEFAULT 0, NumeroCheque TEXT NOT NULL DEFAULT '',
+    Descricao TEXT NOT NULL DEFAULT '', Valor REAL NOT NULL DEFAULT 0);
 CREATE TABLE ProcessamentoIncompleto (
     PK_ProcessamentoIncompleto INTEGER PRIMARY KEY AUTOINCREMENT, FK_Escola INTEGER NOT NULL, AnoEconomico INTEGER NOT NULL, TipoRegisto TEXT NOT NULL,
     TipoOperacao TEXT NOT NULL, FK_OrigemRegisto INTEGER, Descricao TEXT NOT NULL, LogIP TEXT NOT NULL DEFAULT '');
@@ -98,7 +99,7 @@ INSERT INTO Instalacao DEFAULT VALUES;
 INSERT INTO Perfis (Ordem, NomePerfil) VALUES (1, 'SUPERVISOR'), (2, 'CONTABILIDADE'), (3, 'TESOURARIA'), (4, 'CONSULTA');
 INSERT INTO PlanoContas (Conta, Descricao) VALUES
     ('021', 'Dotações iniciais'), ('023', 'Modificações orçamentais'), ('024', 'Dotações disponíveis'), ('025', 'Cabimentos'),
-    ('026', 'Compromissos'), ('027', 'Obrigações'), ('028', 'Pagamentos'), ('3121', 'Compras de mercadorias'), ('4361', 'Equipamento informático'),
+    ('026', 'Compromissos'), ('027', 'Obrigações'), ('028', 'Pagamentos'), ('111', 'Caixa'), ('121', 'Depósitos à ordem'), ('3121', 'Compras de mercadorias'), ('4361', 'Equipamento informático'),
     ('6238', 'Outros materiais de consumo'), ('6263', 'Limpeza, higiene e conforto'), ('6268', 'Outros serviços');
 INSERT INTO MapeamentoPOC (Classificacao, ContaPOC) VALUES
     ('02.01.21', '6238'), ('02.02.02', '6263'), ('02.02.25', '6268'), ('07.01.07', '4361');

@@ -14,7 +14,13 @@ namespace ContabilidadeDAL.DALDTOs
         public DateTime _DataLancamento { get; set; }
         public int _FKOrcamentoLinha { get; set; }
         public int _FKEncargo { get; set; }
+        public int _FKFolhaCofre { get; set; }
         /// <summary>O movimento a que o lançamento pertence, dentro de um documento.</summary>
         public int _NumeroLancamento { get; set; }
+    }
+
+    /// <summary>Um lançamento que acompanha os de um documento (o orçamental de um pagamento).</summary>
+    public class DTOLancamentoContaPOCExtra : DTOLancamentoContaPOC
+    {
     }
 }
