@@ -37,6 +37,10 @@ public class CompromissoTests
         var servico = new CompromissosAcessService();
         Assert.Equal(1, servico.Fornecedores(ctx, "papel").Dados.Single().IdFornecedor);
         Assert.Contains(servico.RNParaRequisicao(ctx, 1, 1).Dados.Itens.Single(r => r.Numero == 2).Linhas, l => l.IdLinhaRN == 2);
+        Assert.StartsWith("A quantidade de Papel A4 (resma) na RN nº 2 tem de ser maior que zero e até 100", servico.Validar(ctx, Pedido(2, 150)).Erros.Single());
+        var outraRN = Pedido(2, 10);
+        outraRN.Relacoes[0].Numero = 9;
+        Assert.Equal("A RN nº 9 não tem linhas autorizadas por requisitar deste fornecedor.", servico.Validar(ctx, outraRN).Erros.Single());
 
         var gravado = Comprometer(ctx, Pedido(2, 100)).Dados;
         Assert.Equal(new object[] { 492.0, 0 }, new object[] { gravado.TotalComIva, gravado.NumeroRDF });
@@ -59,13 +63,16 @@ public class CompromissoTests
         Assert.Equal("6238", servico.Contas(ctx, numero, "gastos", "").Dados.Single().Conta);
 
         var pedido = new PedidoRDF { NumeroCompromisso = numero, DataRDF = "2026-03-28", NumeroFatura = "FT 31", TipoConta = "gastos", LancamentoTipo = "ciclos" };
-        var previa = servico.Validar(ctx, pedido).Dados;
-        Assert.Equal(new[] { 98.4, 147.6 }, previa.Analitica.Linhas.Select(l => l.Valor));
+        Assert.Equal(new[] { 98.4, 147.6 }, servico.Validar(ctx, pedido).Dados.Analitica.Linhas.Select(l => l.Valor));
+        pedido.TotalComIva = 250;
+        var validado = servico.Validar(ctx, pedido);
+        var previa = validado.Dados;
+        Assert.Equal(new object[] { 100.0, 150.0, true }, new object[] { previa.Analitica.Linhas[0].Valor, previa.Analitica.Linhas[1].Valor, validado.Avisos.Contains(RDFAcessService.AvisoOutroValor) });
         pedido.IdCompromisso = previa.IdCompromisso;
         pedido.NumeroRDF = previa.NumeroRDF;
         pedido.Conta = previa.Conta;
         pedido.IdLancamentoTipo = previa.Analitica.IdLancamentoTipo;
-        Assert.Equal(previa.NumeroRDF, servico.Gravar(ctx, pedido).Dados.NumeroRDF);
+        Assert.Equal(new object[] { previa.NumeroRDF, 250.0 }, new object[] { servico.Gravar(ctx, pedido).Dados.NumeroRDF, new CatalogoRDF(ctx).Compromisso(numero, new List<string>()).Valor_TotalComIva });
         Assert.Equal(RegrasRDF.JaTemRDF, servico.Validar(ctx, pedido).Erros.Single());
     }
 

@@ -72,5 +72,18 @@ public class PagamentoTests
         var pago = servico.Gravar(ctx, pedido).Dados;
         Assert.Equal(new object[] { previa.NumeroDocumento, 70.0, null }, new object[] { pago.NumeroDocumento, pago.Total, pago.Falhou });
         Assert.DoesNotContain(servico.PorPagar(ctx, "", "", 1).Dados.Itens, i => i.NumeroRDF == rdf);
+
+        // A document dated before the one just written takes its number, and that one moves up.
+        int anterior = RDFPorAutorizar(ctx, 80);
+        Autorizar(ctx, anterior);
+        pedido.Data = "2026-03-30";
+        pedido.Compromissos = new List<PedidoCompromissoPagamento> { new PedidoCompromissoPagamento { NumeroRDF = anterior } };
+        previa = servico.Validar(ctx, pedido).Dados;
+        Assert.Equal(new[] { pago.NumeroDocumento, 1 }, new[] { previa.NumeroDocumento, previa.FolhasPosteriores });
+        pedido.NumeroDocumento = previa.NumeroDocumento;
+        pedido.Compromissos[0].IdCompromisso = previa.Compromissos[0].IdCompromisso;
+        pedido.Compromissos[0].TotalComIva = previa.Compromissos[0].TotalComIva;
+        Assert.Null(servico.Gravar(ctx, pedido).Dados.Falhou);
+        Assert.Equal(pago.NumeroDocumento + 1, new CatalogoPagamentos(ctx).ProximoNumeroDocumento(new System.DateTime(2026, 3, 31)) - 1);
     }
 }
