@@ -43,7 +43,7 @@ namespace ContabilidadeDAL.Acessibilidade
             // The VAT rate is zero, so the total with VAT equals the total without it, and both
             // equal Valor.
             return new DTOEncargoProduto(
-                idProduto: 0, idFornecedor: 0, idArtigo: 0, idTipoProduto: 0, descricao: r.Descricao,
+                idProduto: r.IdProdutoExistente, idFornecedor: 0, idArtigo: 0, idTipoProduto: 0, descricao: r.Descricao,
                 precoVenda: r.Valor, idIva: idIvaZero, taxaIva: 0,
                 quantidade: 1, totalComIva: r.Valor, aRegularizar: false,
                 precoUnitSemIva: 1, totalSemIva: r.Valor,

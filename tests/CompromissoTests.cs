@@ -92,6 +92,15 @@ public class CompromissoTests
         for (int i = 0; i < 2; i++) { pedido.Registos[i].IdFolio = previa.Registos[i].IdFolio; pedido.Registos[i].IdClassificacao = previa.Registos[i].IdClassificacao; }
         var gravado = servico.Gravar(ctx, pedido).Dados;
         Assert.Equal(new object[] { 200.5, 2, null }, new object[] { gravado.Total, gravado.Gravados.Select(g => g.NumeroRN).Distinct().Count(), gravado.Falhou });
+        // The same description again is the product created by the first save, not a new one.
+        pedido.Registos.RemoveAt(1);
+        pedido.NumeroCompromisso = pedido.NumeroRequisicao = null;
+        var outra = servico.Validar(ctx, pedido);
+        Assert.DoesNotContain(outra.Avisos, a => a.Contains("produto novo"));
+        pedido.NumeroCompromisso = outra.Dados.NumeroCompromisso;
+        pedido.NumeroRequisicao = outra.Dados.NumeroRequisicao;
+        Assert.Null(servico.Gravar(ctx, pedido).Dados.Falhou);
+        Assert.Single(new CatalogoSimplificado(ctx).ProdutosEscola().Values, "Limpeza do refeitório");
 
         var rdf = new PedidoRDF { NumeroCompromisso = gravado.NumeroCompromisso, Fornecedor = "Limpezas", DataRDF = "2026-03-28",
             Registos = new[] { 1, 2 }.Select(r => new PedidoRegistoRDF { Registo = r, NumeroFatura = "F" + r, TipoConta = "gastos", Conta = "6268", IdLancamentoTipo = 1 }).ToList() };

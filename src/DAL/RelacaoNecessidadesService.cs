@@ -157,13 +157,18 @@ namespace ContabilidadeDAL.DAL
 
         /// <summary>
         /// A RN de um compromisso simplificado: com o número seguinte, cabimentada e autorizada na data da
-        /// requisição, uma linha por produto na rubrica e fólio dados, e os seus lançamentos; cada produto fica
+        /// requisição; um produto novo (chave 0) fica criado como produto da escola, com código interno. A RN tem
+        /// uma linha por produto na rubrica e fólio dados, e os seus lançamentos; cada produto fica
         /// ligado à sua linha. O número de cabimento é o fixo do fornecedor, quando o há, ou o seguinte.
         /// </summary>
         public void CreateRelacaoNecessidadesEncargoSimplificado(List<DTOEncargoProduto> produtos, List<DTOLancamentoContaPOC> lancamentos, int idClassificacao,
             int idFolio, int idRequisitante, DateTime dataRequisicao, int idEscola, int ano, string logIP, int? numeroCabimentoFixo)
         {
             string data = dataRequisicao.ToString("dd-MM-yyyy");
+            foreach (var p in produtos.Where(p => p.FK_Produto == 0))
+                p.FK_Produto = Convert.ToInt32(DB.Valor("INSERT INTO Produto (FK_Fornecedor, Nome_Produto, FK_IVA, CodigoInternoEscola) "
+                        + "VALUES (0, @nome, @iva, (SELECT COALESCE(MAX(PK_Produto), 0) + 1 FROM Produto)); SELECT last_insert_rowid()",
+                    ("@nome", p.Nome_Produto ?? ""), ("@iva", p.FK_Iva)));
             var nome = (string)DB.Valor("SELECT Nome_Requisitante FROM Requisitante WHERE PK_Requisitante = @requisitante", ("@requisitante", idRequisitante)) ?? "";
             var rn = new DTORelacaoNecessidades(0, GetUltimoNumeroRelacao(ano) + 1, "", data, idRequisitante, nome, "", "", "", data, "", data,
                 "", "", "", false, 0, false, 0, "", 0, null, numeroCabimentoFixo ?? GetUltimoNumeroCabimento(ano) + 1, null, false, 0);
