@@ -3,7 +3,8 @@
  * OrcamentoDespesaLinha). A line's committed amount (cabimentos) is the balance of its entries
  * on the 025 to 028 accounts (débitos − créditos) within the dates asked, as a cabimento moves on
  * to 026 (compromissos), 027 (obrigações) and 028 (pagamentos); its assumed commitments
- * (encargos assumidos) that of the 026 to 028 accounts.
+ * (encargos assumidos) that of the 027 and 028 accounts: the documents already processed, so a
+ * commitment still waiting for its RDF does not count against its own RDF.
  */
 using System;
 using System.Collections.Generic;
@@ -48,13 +49,13 @@ namespace ContabilidadeDAL.DAL
         }
 
         /// <summary>
-        /// Null quando a rubrica do fólio tem, do orçamentado, por assumir em compromissos (026 a 028) o
+        /// Null quando a rubrica do fólio tem, do orçamentado, por assumir em documentos (027 e 028) o
         /// valor pedido; senão, a mensagem.
         /// </summary>
         public string CheckOrcamentoDisponivelParaEncargos(int idEscola, int ano, int idFolio, int idClassificacao, double valor, bool temAse)
         {
             double disponivel = Convert.ToDouble(DB.Valor("SELECT COALESCE(SUM(l.Valor_Orcamentado), 0) - (SELECT COALESCE(SUM(m.ValorDebito - m.ValorCredito), 0) FROM LancamentoConta m "
-                    + "WHERE m.FK_OrcamentoLinha = @linha AND substr(m.ContaPOC, 1, 3) BETWEEN '026' AND '028') FROM OrcamentoDespesaLinha l WHERE l.PK_OrcamentoLinha = @linha",
+                    + "WHERE m.FK_OrcamentoLinha = @linha AND substr(m.ContaPOC, 1, 3) BETWEEN '027' AND '028') FROM OrcamentoDespesaLinha l WHERE l.PK_OrcamentoLinha = @linha",
                 ("@linha", GetPKOrcamentoLinha(idEscola, ano, idFolio, idClassificacao))));
             return Math.Round(valor, 2) > Math.Round(disponivel, 2) ? "Não existe disponibilidade orçamental na rubrica para este valor." : null;
         }
@@ -78,7 +79,7 @@ namespace ContabilidadeDAL.DAL
             var linhas = DB.Lista("SELECT l.PK_OrcamentoLinha, c.PK_ClassificacaoEconomica, c.Classificacao_Economica, c.Classif_Alinea, c.Classif_SubAlinea, c.Classif_Descricao, l.Valor_Orcamentado, "
                     + "(SELECT COALESCE(SUM(m.ValorDebito - m.ValorCredito), 0) FROM LancamentoConta m WHERE m.FK_OrcamentoLinha = l.PK_OrcamentoLinha AND substr(m.ContaPOC, 1, 3) BETWEEN '025' AND '028' AND m.Data BETWEEN @de AND @ate), "
                     + "(SELECT COALESCE(SUM(m.ValorCredito - m.ValorDebito), 0) FROM LancamentoConta m WHERE m.FK_OrcamentoLinha = l.PK_OrcamentoLinha AND m.ContaPOC LIKE '021%'), "
-                    + "(SELECT COALESCE(SUM(m.ValorDebito - m.ValorCredito), 0) FROM LancamentoConta m WHERE m.FK_OrcamentoLinha = l.PK_OrcamentoLinha AND substr(m.ContaPOC, 1, 3) BETWEEN '026' AND '028' AND m.Data BETWEEN @de AND @ate) "
+                    + "(SELECT COALESCE(SUM(m.ValorDebito - m.ValorCredito), 0) FROM LancamentoConta m WHERE m.FK_OrcamentoLinha = l.PK_OrcamentoLinha AND substr(m.ContaPOC, 1, 3) BETWEEN '027' AND '028' AND m.Data BETWEEN @de AND @ate) "
                     + "FROM OrcamentoDespesaLinha l JOIN OrcamentoDespesa o ON o.PK_Orcamento = l.FK_Orcamento JOIN ClassificacaoEconomica c ON c.PK_ClassificacaoEconomica = l.FK_ClassificacaoEconomica "
                     + "WHERE o.PK_Orcamento = @orcamento AND o.FK_Escola = @escola AND o.Ano = @ano AND (@classificacao <= 0 OR c.PK_ClassificacaoEconomica = @classificacao) ORDER BY c.Classificacao_Economica",
                 r => new DTOOrcamentoLinha
