@@ -75,7 +75,7 @@ namespace ContabilidadeDAL.Acessibilidade
             double debito = UtilService.Arredonda(lancamentos.Sum(l => l._ValorDebito), 2);
             double credito = UtilService.Arredonda(lancamentos.Sum(l => l._ValorCredito), 2);
             if (lancamentos.Count == 0 || debito != credito || debito != UtilService.Arredonda(total, 2))
-                erros.Add("O Valor Total da Fatura não coincide com os valores da Conta SNC");
+                erros.Add(RegrasRDF.TotalFatura);
             if (lancamentos.Any(l => l._FKOrcamentoLinha <= 0))
                 erros.Add("A rubrica " + classificacaoCombo + " não está no orçamento do fólio.");
             var invalidas = new ValidacaoService().CheckContasPocValidas(_ctx.Ano, lancamentos.Select(l => l._ContaPOC).ToList());

@@ -75,10 +75,8 @@ namespace ContabilidadeDAL.Acessibilidade
             string descricao, int idEncargo)
         {
             DateTime data = lancamentos.Count == 0 ? DateTime.Today : lancamentos[0]._DataLancamento;
-            double valor = UtilService.Arredonda(ContasService.GetLancamentosSemAnulacoes(lancamentos)
-                .FindAll(k => (k._ContaPOC ?? "").StartsWith("6", StringComparison.Ordinal)).Sum(k => k._ValorDebito - k._ValorCredito), 2);
             var l9 = new List<DTOLancamentoContaPOC>();
-            foreach (var l in AnaliticaRDF.Repartir(valor, analitica).Where(x => x.Custo != 0))
+            foreach (var l in AnaliticaRDF.Repartir(PreparacaoRDF.ValorConta6(lancamentos), analitica).Where(x => x.Custo != 0))
                 Par(l9, l.ContaAnalitica, l.ContaRefletida, l.Custo, TipoAnalitica, 5, 0, data);
             l9.ForEach(x => { x._FKEncargo = idEncargo; x._DescricaoLancamento = descricao; });
             return l9;

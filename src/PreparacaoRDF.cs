@@ -415,7 +415,7 @@ namespace ContabilidadeDAL.Acessibilidade
         }
 
         /// <summary>Valor a carregar na analítica: o débito da 6 do ORDCP, já sem as anulações.</summary>
-        static double ValorConta6(List<DTOLancamentoContaPOC> l)
+        internal static double ValorConta6(List<DTOLancamentoContaPOC> l)
         {
             // Entries left after removing annulments are filtered to accounts starting with 6. A
             // debit counts as positive, and an entry with only a credit counts as negative.

@@ -198,16 +198,18 @@ namespace ContabilidadeDAL.DAL
             return Encargos("NumeroRDF > 0 AND FK_FolhaCofre = 0 AND DataPagamento IS NULL", ("@escola", idEscola), ("@ano", ano));
         }
 
+        private const string PorPagar = "NumeroRDF > 0 AND DataAutorizacaoPagam IS NOT NULL AND FK_FolhaCofre = 0 AND DataPagamento IS NULL";
+
         /// <summary>Os compromissos com o pagamento autorizado e por pagar.</summary>
         public List<DTOEncargo> GetEncargosParaPagamento(int idEscola, int ano, bool temAse)
         {
-            return Encargos("NumeroRDF > 0 AND DataAutorizacaoPagam IS NOT NULL AND FK_FolhaCofre = 0 AND DataPagamento IS NULL", ("@escola", idEscola), ("@ano", ano));
+            return Encargos(PorPagar, ("@escola", idEscola), ("@ano", ano));
         }
 
         /// <summary>Os compromissos do fornecedor com o pagamento autorizado e por pagar.</summary>
         public List<DTOEncargo> GetEncargosParaPagamentoDoFornecedor(int idEscola, int ano, int idFornecedor, string nome, bool temAse)
         {
-            return Encargos("NumeroRDF > 0 AND DataAutorizacaoPagam IS NOT NULL AND FK_FolhaCofre = 0 AND DataPagamento IS NULL AND FK_Fornecedor = @fornecedor",
+            return Encargos(PorPagar + " AND FK_Fornecedor = @fornecedor",
                 ("@escola", idEscola), ("@ano", ano), ("@fornecedor", idFornecedor));
         }
 

@@ -29,11 +29,11 @@ namespace ContabilidadeDAL.DAL
         /// </summary>
         public double GetSaldoParaDocumentoDespesa(int idFolio, int ano, int idEscola, int idClassificacao)
         {
-            int linha = new OrcamentoService().GetPKOrcamentoLinha(idEscola, ano, idFolio, idClassificacao);
-            return Convert.ToDouble(DB.Valor("SELECT (SELECT COALESCE(SUM(Valor_Orcamentado), 0) FROM OrcamentoDespesaLinha WHERE PK_OrcamentoLinha = @linha) "
-                    + "- (SELECT COALESCE(SUM(ValorTotalComIva), 0) FROM Encargo WHERE FK_Escola = @escola AND AnoEconomico = @ano AND FK_Folio = @folio "
-                    + "AND FK_ClassificacaoEconomica = @classificacao AND DataAutorizacaoPagam IS NOT NULL)",
-                ("@linha", linha), ("@escola", idEscola), ("@ano", ano), ("@folio", idFolio), ("@classificacao", idClassificacao)));
+            var orcamento = new OrcamentoService();
+            return orcamento.GetValorOrcamentado(orcamento.GetPKOrcamentoLinha(idEscola, ano, idFolio, idClassificacao))
+                - Convert.ToDouble(DB.Valor("SELECT COALESCE(SUM(ValorTotalComIva), 0) FROM Encargo WHERE FK_Escola = @escola AND AnoEconomico = @ano AND FK_Folio = @folio "
+                    + "AND FK_ClassificacaoEconomica = @classificacao AND DataAutorizacaoPagam IS NOT NULL",
+                ("@escola", idEscola), ("@ano", ano), ("@folio", idFolio), ("@classificacao", idClassificacao)));
         }
 
         /// <summary>
@@ -96,7 +96,7 @@ namespace ContabilidadeDAL.DAL
             }).ToList();
             l.Add(new DTOLancamentoContaPOC
             {
-                _ContaPOC = tesouraria, _ValorCredito = Math.Round(compromissos.Sum(e => e.Valor_TotalComIva), 2), _FKFolhaCofre = idFolha,
+                _ContaPOC = tesouraria, _ValorCredito = UtilService.Arredonda(compromissos.Sum(e => e.Valor_TotalComIva), 2), _FKFolhaCofre = idFolha,
                 _CodigoTipoLancamento = TipoPagamento, _DataLancamento = data, _DescricaoLancamento = "Pagamento - " + forma
             });
             return l;
@@ -108,11 +108,12 @@ namespace ContabilidadeDAL.DAL
         /// <summary>O pagamento no orçamento do compromisso: o que a conta do fornecedor recebe, a débito da 028 e a crédito da 027.</summary>
         public List<DTOLancamentoContaPOCExtra> CreateLancamentoPocExtra(int ano, int pkEncargo, List<DTOLancamentoContaPOC> lancamentos, bool ase)
         {
-            double valor = Math.Round(lancamentos.Where(l => (l._ContaPOC ?? "").StartsWith("22", StringComparison.Ordinal)).Sum(l => l._ValorDebito - l._ValorCredito), 2);
+            double valor = UtilService.Arredonda(lancamentos.Where(l => (l._ContaPOC ?? "").StartsWith("22", StringComparison.Ordinal)).Sum(l => l._ValorDebito - l._ValorCredito), 2);
             if (valor == 0 || lancamentos.Count == 0)
                 return new List<DTOLancamentoContaPOCExtra>();
-            int linha = Convert.ToInt32(DB.Valor("SELECT COALESCE(MAX(l.PK_OrcamentoLinha), 0) FROM Encargo e JOIN OrcamentoDespesa o ON o.FK_Escola = e.FK_Escola AND o.Ano = e.AnoEconomico AND o.FK_Folio = e.FK_Folio "
-                    + "JOIN OrcamentoDespesaLinha l ON l.FK_Orcamento = o.PK_Orcamento AND l.FK_ClassificacaoEconomica = e.FK_ClassificacaoEconomica WHERE e.PK_Encargo = @pk", ("@pk", pkEncargo)));
+            var registo = new M_Encargo(pkEncargo);
+            var encargo = new EncargosService().GetEncargo(pkEncargo);
+            int linha = new OrcamentoService().GetPKOrcamentoLinha(registo.FK_Escola, registo.AnoEconomico, encargo.FK_Folio, encargo.FK_ClassificacaoEconomica);
             var modelo = lancamentos[0];
             return new List<DTOLancamentoContaPOCExtra>
             {

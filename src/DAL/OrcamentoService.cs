@@ -54,10 +54,22 @@ namespace ContabilidadeDAL.DAL
         /// </summary>
         public string CheckOrcamentoDisponivelParaEncargos(int idEscola, int ano, int idFolio, int idClassificacao, double valor, bool temAse)
         {
-            double disponivel = Convert.ToDouble(DB.Valor("SELECT COALESCE(SUM(l.Valor_Orcamentado), 0) - (SELECT COALESCE(SUM(m.ValorDebito - m.ValorCredito), 0) FROM LancamentoConta m "
-                    + "WHERE m.FK_OrcamentoLinha = @linha AND substr(m.ContaPOC, 1, 3) BETWEEN '027' AND '028') FROM OrcamentoDespesaLinha l WHERE l.PK_OrcamentoLinha = @linha",
-                ("@linha", GetPKOrcamentoLinha(idEscola, ano, idFolio, idClassificacao))));
-            return Math.Round(valor, 2) > Math.Round(disponivel, 2) ? "Não existe disponibilidade orçamental na rubrica para este valor." : null;
+            int linha = GetPKOrcamentoLinha(idEscola, ano, idFolio, idClassificacao);
+            double disponivel = GetValorOrcamentado(linha) - SaldoContas(linha, "027", "028");
+            return UtilService.Arredonda(valor, 2) > UtilService.Arredonda(disponivel, 2) ? "Não existe disponibilidade orçamental na rubrica para este valor." : null;
+        }
+
+        /// <summary>O orçamentado da linha do orçamento; 0 sem linha.</summary>
+        public double GetValorOrcamentado(int idOrcamentoLinha)
+        {
+            return Convert.ToDouble(DB.Valor("SELECT COALESCE(SUM(Valor_Orcamentado), 0) FROM OrcamentoDespesaLinha WHERE PK_OrcamentoLinha = @linha", ("@linha", idOrcamentoLinha)));
+        }
+
+        /// <summary>O saldo (débitos − créditos) dos lançamentos da linha nas contas orçamentais de «de» a «ate» (três algarismos).</summary>
+        public static double SaldoContas(int idOrcamentoLinha, string de, string ate)
+        {
+            return Convert.ToDouble(DB.Valor("SELECT COALESCE(SUM(ValorDebito - ValorCredito), 0) FROM LancamentoConta WHERE FK_OrcamentoLinha = @linha AND substr(ContaPOC, 1, 3) BETWEEN @de AND @ate",
+                ("@linha", idOrcamentoLinha), ("@de", de), ("@ate", ate)));
         }
 
         private static DTOOrcamento LerOrcamento(Microsoft.Data.Sqlite.SqliteDataReader r)

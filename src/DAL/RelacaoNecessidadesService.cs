@@ -183,13 +183,10 @@ namespace ContabilidadeDAL.DAL
         /// <summary>O orçamentado da rubrica do fólio e o que já tem cabimentado (os lançamentos da 025 à 028 e as linhas de RN cabimentadas por autorizar).</summary>
         public Tuple<double, double> GetValorCabimentoFolioDisponivel(int idEscola, int ano, int idFolio, int idClassificacao, int ultimaRelacao, bool temAse)
         {
-            int linha = new OrcamentoService().GetPKOrcamentoLinha(idEscola, ano, idFolio, idClassificacao);
-            double orcamentado = Convert.ToDouble(DB.Valor("SELECT COALESCE(SUM(Valor_Orcamentado), 0) FROM OrcamentoDespesaLinha WHERE PK_OrcamentoLinha = @linha", ("@linha", linha)));
-            double cabimentado = Convert.ToDouble(DB.Valor("SELECT (SELECT COALESCE(SUM(ValorDebito - ValorCredito), 0) FROM LancamentoConta WHERE FK_OrcamentoLinha = @linha AND substr(ContaPOC, 1, 3) BETWEEN '025' AND '028') "
-                    + "+ (SELECT COALESCE(SUM(v.ValorTotalComIva), 0) FROM RelacaoNecessidadesValores v JOIN RelacaoNecessidades r ON r.PK_RelacaoNecessidades = v.FK_RelacaoNecessidades "
-                    + "WHERE r.FK_Escola = @escola AND r.AnoEconomico = @ano AND v.FK_Folio = @folio AND v.FK_ClassificacaoEconomica = @classificacao AND v.Cabimentacao_Aceite = 1 AND v.Autorizacao_Aceite = 0)",
-                ("@linha", linha), ("@escola", idEscola), ("@ano", ano), ("@folio", idFolio), ("@classificacao", idClassificacao)));
-            return Tuple.Create(orcamentado, cabimentado);
+            var orcamento = new OrcamentoService();
+            int linha = orcamento.GetPKOrcamentoLinha(idEscola, ano, idFolio, idClassificacao);
+            return Tuple.Create(orcamento.GetValorOrcamentado(linha),
+                OrcamentoService.SaldoContas(linha, "025", "028") + SNCOrcamentoService.RNCabimentadasPorAutorizar(idEscola, ano, idFolio, idClassificacao));
         }
     }
 }

@@ -32,9 +32,16 @@ namespace ContabilidadeDAL.DAL
         public double GetValorDisponivelParaCabimento_OrcDesp(int idEscola, int ano, int idClassificacao, int idFolio, bool temAse)
         {
             return Convert.ToDouble(DB.Valor("SELECT (SELECT COALESCE(SUM(m.ValorDebito - m.ValorCredito), 0) FROM LancamentoConta m JOIN OrcamentoDespesaLinha l ON l.PK_OrcamentoLinha = m.FK_OrcamentoLinha "
-                    + "JOIN OrcamentoDespesa o ON o.PK_Orcamento = l.FK_Orcamento WHERE o.FK_Escola = @escola AND o.Ano = @ano AND o.FK_Folio = @folio AND l.FK_ClassificacaoEconomica = @classificacao AND m.ContaPOC LIKE '024%') "
-                    + "- (SELECT COALESCE(SUM(v.ValorTotalComIva), 0) FROM RelacaoNecessidadesValores v JOIN RelacaoNecessidades r ON r.PK_RelacaoNecessidades = v.FK_RelacaoNecessidades "
-                    + "WHERE r.FK_Escola = @escola AND r.AnoEconomico = @ano AND v.FK_Folio = @folio AND v.FK_ClassificacaoEconomica = @classificacao AND v.Cabimentacao_Aceite = 1 AND v.Autorizacao_Aceite = 0)",
+                    + "JOIN OrcamentoDespesa o ON o.PK_Orcamento = l.FK_Orcamento WHERE o.FK_Escola = @escola AND o.Ano = @ano AND o.FK_Folio = @folio AND l.FK_ClassificacaoEconomica = @classificacao AND m.ContaPOC LIKE '024%')",
+                ("@escola", idEscola), ("@ano", ano), ("@folio", idFolio), ("@classificacao", idClassificacao)))
+                - RNCabimentadasPorAutorizar(idEscola, ano, idFolio, idClassificacao);
+        }
+
+        /// <summary>O total das linhas de RN do fólio e rubrica já cabimentadas e ainda por autorizar, que não têm lançamentos.</summary>
+        public static double RNCabimentadasPorAutorizar(int idEscola, int ano, int idFolio, int idClassificacao)
+        {
+            return Convert.ToDouble(DB.Valor("SELECT COALESCE(SUM(v.ValorTotalComIva), 0) FROM RelacaoNecessidadesValores v JOIN RelacaoNecessidades r ON r.PK_RelacaoNecessidades = v.FK_RelacaoNecessidades "
+                    + "WHERE r.FK_Escola = @escola AND r.AnoEconomico = @ano AND v.FK_Folio = @folio AND v.FK_ClassificacaoEconomica = @classificacao AND v.Cabimentacao_Aceite = 1 AND v.Autorizacao_Aceite = 0",
                 ("@escola", idEscola), ("@ano", ano), ("@folio", idFolio), ("@classificacao", idClassificacao)));
         }
 
