@@ -58,10 +58,7 @@ namespace ContabilidadeDAL.Acessibilidade
             string descricao = RegrasCompromisso.DescricaoLancamentos(p.NumeroCompromisso, p.Fornecedor) + " " + classificacao;
             var lancamentos = new List<DTOLancamentoContaPOC>();
             foreach (var produto in produtos.Where(x => x.Valor_TotalComIva != 0))
-            {
-                lancamentos.Add(new DTOLancamentoContaPOC { _ContaPOC = "026", _ValorDebito = produto.Valor_TotalComIva, _CodigoTipoLancamento = TipoCompromisso, _DescricaoLancamento = descricao, _DataLancamento = data, _FKOrcamentoLinha = linha });
-                lancamentos.Add(new DTOLancamentoContaPOC { _ContaPOC = "025", _ValorCredito = produto.Valor_TotalComIva, _CodigoTipoLancamento = TipoCompromisso, _DescricaoLancamento = descricao, _DataLancamento = data, _FKOrcamentoLinha = linha });
-            }
+                ContasService.AcrescentarPar(lancamentos, "026", "025", produto.Valor_TotalComIva, TipoCompromisso, 0, linha, data, descricao);
             return lancamentos;
         }
 

@@ -42,8 +42,8 @@ namespace ContabilidadeDAL.Acessibilidade
             double total = UtilService.Arredonda(p.TotalComIva, 2);
             string conta = PreparacaoRDF.SemPontos(p.Conta);
             var gerados = new List<DTOLancamentoContaPOC>();
-            Par(gerados, conta, ContasService.ContaDoFornecedor(enc.FK_Fornecedor), total, TipoRDF, 1, 0, data);
-            Par(gerados, "027", "026", total, TipoObrigacao, 2, linha, data);
+            ContasService.AcrescentarPar(gerados, conta, ContasService.ContaDoFornecedor(enc.FK_Fornecedor), total, TipoRDF, 1, 0, data);
+            ContasService.AcrescentarPar(gerados, "027", "026", total, TipoObrigacao, 2, linha, data);
 
             var compromisso = ContasService.GetLancamentosSemAnulacoes(guardados)
                 .FindAll(x => x._CodigoTipoLancamento == GravacaoCompromisso.TipoCompromisso && x._PKLancamentoConta > 0);
@@ -58,7 +58,7 @@ namespace ContabilidadeDAL.Acessibilidade
                 }));
             }
             if (compromisso.Count == 0 || anular)
-                Par(gerados, "026", "025", total, GravacaoCompromisso.TipoCompromisso, 4, linha, data);
+                ContasService.AcrescentarPar(gerados, "026", "025", total, GravacaoCompromisso.TipoCompromisso, 4, linha, data);
             RegrasRDF.AcertarDatasEDescricoes(gerados, data, RegrasRDF.DescricaoMovimento(p.NumeroRDF, p.Fornecedor) + " " + classificacao);
             return gerados;
         }
@@ -77,7 +77,7 @@ namespace ContabilidadeDAL.Acessibilidade
             DateTime data = lancamentos.Count == 0 ? DateTime.Today : lancamentos[0]._DataLancamento;
             var l9 = new List<DTOLancamentoContaPOC>();
             foreach (var l in AnaliticaRDF.Repartir(PreparacaoRDF.ValorConta6(lancamentos), analitica).Where(x => x.Custo != 0))
-                Par(l9, l.ContaAnalitica, l.ContaRefletida, l.Custo, TipoAnalitica, 5, 0, data);
+                ContasService.AcrescentarPar(l9, l.ContaAnalitica, l.ContaRefletida, l.Custo, TipoAnalitica, 5, 0, data);
             l9.ForEach(x => { x._FKEncargo = idEncargo; x._DescricaoLancamento = descricao; });
             return l9;
         }
@@ -156,30 +156,16 @@ namespace ContabilidadeDAL.Acessibilidade
         public string GravarNovo(DTOEncargo encargo, List<DTOEncargoProduto> produtos, PreviaRDF rdf, List<DTOLancamentoContaPOC> lancamentos,
             List<DTOLancamentoContaPOC> lancamentos9, List<LinhaAnaliticaVoz> analitica, int? fixo, out int id)
         {
-            id = 0;
-            try
-            {
-                CriarContaFornecedor(lancamentos, encargo.Nome_Fornecedor);
-            }
-            catch (Exception)
-            {
-                return "Não foi possível criar a conta do fornecedor; o compromisso não ficou gravado.";
-            }
-            string passo = "O compromisso não ficou gravado.";
-            try
-            {
-                PreencherEncargo(encargo, produtos, rdf);
-                id = new EncargosService().SaveEncargo(encargo, produtos, new List<DTOEncargoCentroCusto>(), _ctx.IdEscola, _ctx.Ano, null, _ctx.LogIP);
-                if (fixo.HasValue)
-                    new EncargosServiceNew().SaveLogNumeroCompromisso(_ctx.Ano, id, 0, fixo.Value, encargo.Numero_Compromisso, _ctx.LogIP);
-                passo = "O compromisso ficou gravado com o RDF, mas os lançamentos não ficaram todos gravados.";
-                GravarDepoisDoEncargoSimplificado(id, encargo, produtos, rdf, lancamentos, lancamentos9, analitica, false, "", ref passo);
+            // The same steps as a record's RDF; SaveEncargo gives the new commitment its key.
+            string falha = GravarRegistoSimplificado(encargo, produtos, rdf, lancamentos, lancamentos9, analitica, false);
+            id = encargo.PK_Encargo;
+            if (id > 0 && fixo.HasValue)
+                new EncargosServiceNew().SaveLogNumeroCompromisso(_ctx.Ano, id, 0, fixo.Value, encargo.Numero_Compromisso, _ctx.LogIP);
+            if (falha == null)
                 return null;
-            }
-            catch (Exception)
-            {
-                return passo;
-            }
+            if (falha == FalhaContaFornecedor)
+                return "Não foi possível criar a conta do fornecedor; o compromisso não ficou gravado.";
+            return id > 0 ? "O compromisso ficou gravado com o RDF, mas os lançamentos não ficaram todos gravados." : "O compromisso não ficou gravado.";
         }
 
         /// <summary>Grava os lançamentos do RDF e da analítica, já com o compromisso gravado.</summary>
@@ -190,12 +176,6 @@ namespace ContabilidadeDAL.Acessibilidade
             var todos = lancamentos.Concat(lancamentos9).ToList();
             todos.ForEach(l => l._FKEncargo = idEncargo);
             new ContasService().SaveLancamentoPOC(_ctx.IdEscola, _ctx.Ano, ref todos, true, _ctx.LogIP, null);
-        }
-
-        private static void Par(List<DTOLancamentoContaPOC> l, string debito, string credito, double valor, string tipo, int numero, int linha, DateTime data)
-        {
-            l.Add(new DTOLancamentoContaPOC { _ContaPOC = debito, _ValorDebito = valor, _CodigoTipoLancamento = tipo, _NumeroLancamento = numero, _FKOrcamentoLinha = linha, _DataLancamento = data });
-            l.Add(new DTOLancamentoContaPOC { _ContaPOC = credito, _ValorCredito = valor, _CodigoTipoLancamento = tipo, _NumeroLancamento = numero, _FKOrcamentoLinha = linha, _DataLancamento = data });
         }
     }
 }

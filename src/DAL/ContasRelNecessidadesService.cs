@@ -21,8 +21,7 @@ namespace ContabilidadeDAL.DAL
                 if (!v.Autorizacao_Aceite || v.ValorTotal_ComIva == 0) continue;
                 int linhaOrcamento = new OrcamentoService().GetPKOrcamentoLinha(idEscola, ano, v.FK_Folio, v.FK_ClassificacaoEconomica);
                 var texto = (descricao + " " + v.Nome_Produto).Trim();
-                lancamentos.Add(new DTOLancamentoContaPOC { _ContaPOC = "025", _ValorDebito = v.ValorTotal_ComIva, _CodigoTipoLancamento = TipoRelacaoNecessidades, _DescricaoLancamento = texto, _DataLancamento = data, _FKOrcamentoLinha = linhaOrcamento });
-                lancamentos.Add(new DTOLancamentoContaPOC { _ContaPOC = "024", _ValorCredito = v.ValorTotal_ComIva, _CodigoTipoLancamento = TipoRelacaoNecessidades, _DescricaoLancamento = texto, _DataLancamento = data, _FKOrcamentoLinha = linhaOrcamento });
+                ContasService.AcrescentarPar(lancamentos, "025", "024", v.ValorTotal_ComIva, TipoRelacaoNecessidades, 0, linhaOrcamento, data, texto);
             }
             return lancamentos;
         }

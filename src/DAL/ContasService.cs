@@ -58,6 +58,14 @@ namespace ContabilidadeDAL.DAL
             SaveLancamentoPOC(idEscola, ano, ref todos, true, logIP, null);
         }
 
+        /// <summary>Acrescenta um movimento de duas linhas: o valor a débito de uma conta e a crédito da outra.</summary>
+        public static void AcrescentarPar(List<DTOLancamentoContaPOC> l, string debito, string credito, double valor, string tipo, int numero, int linha, DateTime data,
+            string descricao = null)
+        {
+            l.Add(new DTOLancamentoContaPOC { _ContaPOC = debito, _ValorDebito = valor, _CodigoTipoLancamento = tipo, _NumeroLancamento = numero, _FKOrcamentoLinha = linha, _DataLancamento = data, _DescricaoLancamento = descricao });
+            l.Add(new DTOLancamentoContaPOC { _ContaPOC = credito, _ValorCredito = valor, _CodigoTipoLancamento = tipo, _NumeroLancamento = numero, _FKOrcamentoLinha = linha, _DataLancamento = data, _DescricaoLancamento = descricao });
+        }
+
         /// <summary>As contas do plano que começam por um dos algarismos dados.</summary>
         public List<DTOContas> CarregaContasNoPlano(int idEscola, int ano, List<string> digitos, bool movimento, bool ativas, bool todas)
         {
