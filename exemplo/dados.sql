@@ -26,7 +26,7 @@ INSERT INTO MesBloqueado (FK_Escola, Ano, Mes) VALUES (1, 2026, 1);
 INSERT INTO OrcamentoDespesaLinha (PK_OrcamentoLinha, FK_Orcamento, FK_ClassificacaoEconomica, Valor_Orcamentado) VALUES
     (1, 1, 1, 5000), (2, 1, 2, 0), (3, 1, 4, 0), (4, 1, 3, 1500), (5, 2, 3, 1000);
 INSERT INTO LancamentoConta (FK_Escola, Ano, Data, ContaPOC, FK_OrcamentoLinha, ValorDebito, ValorCredito, CodigoTipoLancamento) VALUES
-    (1, 2026, '2026-01-02', '024', 1, 5000, 0, 'ORCINI'), (1, 2026, '2026-01-02', '021', 1, 0, 5000, 'ORCINI'), (1, 2026, '2026-02-10', '025', 1, 1230, 0, 'RN'),
+    (1, 2026, '2026-01-02', '024', 1, 5000, 0, 'ORCINI'), (1, 2026, '2026-01-02', '021', 1, 0, 5000, 'ORCINI'), (1, 2026, '2026-02-10', '025', 1, 1230, 0, 'RN'), (1, 2026, '2026-02-10', '024', 1, 0, 1230, 'RN'),
     (1, 2026, '2026-01-02', '024', 4, 1500, 0, 'ORCINI'), (1, 2026, '2026-01-02', '021', 4, 0, 1500, 'ORCINI'),
     (1, 2026, '2026-01-02', '024', 5, 1000, 0, 'ORCINI'), (1, 2026, '2026-01-02', '021', 5, 0, 1000, 'ORCINI');
 INSERT INTO Produto (PK_Produto, FK_Fornecedor, Nome_Produto, FK_IVA) VALUES

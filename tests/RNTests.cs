@@ -49,14 +49,15 @@ public class RNTests
     public void CabimentarEAutorizarComLancamentos()
     {
         var ctx = Contexto();
-        int numero = Criar(ctx, Pedido("sem cabimento", 2, 5));
+        int numero = Criar(ctx, Pedido("sem cabimento", 2, 600));
         var servico = new RNEstadoAcessService();
         Assert.Equal("cabimentada", servico.Gravar(ctx, new PedidoEstadoRN { Numero = numero, Estado = "cabimentar", Data = "2026-03-15" }).Dados.Estado);
         var autorizar = new PedidoEstadoRN { Numero = numero, Estado = "autorizar", Data = "2026-03-16" };
         var previa = servico.Validar(ctx, autorizar).Dados;
-        Assert.Equal(new object[] { "cabimentada", "autorizada", 12.3 }, new object[] { previa.EstadoAntes, previa.EstadoDepois, previa.TotalAMudar });
+        Assert.Equal(new object[] { "cabimentada", "autorizada", 1476.0 }, new object[] { previa.EstadoAntes, previa.EstadoDepois, previa.TotalAMudar });
         Assert.Equal("autorizada", servico.Gravar(ctx, autorizar).Dados.Estado);
-        Assert.Equal(12.3, new OrcamentoConsultaAcessService().Rubricas(ctx, "1", "02.02.25").Dados.Single().Cabimentado);
+        var rubrica = new OrcamentoConsultaAcessService().Rubricas(ctx, "1", "02.02.25").Dados.Single();
+        Assert.Equal(new[] { 1500.0, 1476.0, 24.0 }, new[] { rubrica.Orcamentado, rubrica.Cabimentado, rubrica.Disponivel });
         Assert.Equal("A RN nº " + numero + " já está cabimentada.", servico.Validar(ctx, new PedidoEstadoRN { Numero = numero, Estado = "cabimentar" }).Erros.Single());
     }
 

@@ -180,13 +180,12 @@ namespace ContabilidadeDAL.DAL
                 produtos[i].FK_RelacaoNecessidadesValor = linhas[i].RNValor.PK_RelacaoNecessidadesValor;
         }
 
-        /// <summary>O orçamentado da rubrica do fólio e o que já tem cabimentado (os lançamentos da 025 à 028 e as linhas de RN cabimentadas por autorizar).</summary>
+        /// <summary>O orçamentado da rubrica do fólio e o que já tem cabimentado (os lançamentos da 025 à 028).</summary>
         public Tuple<double, double> GetValorCabimentoFolioDisponivel(int idEscola, int ano, int idFolio, int idClassificacao, int ultimaRelacao, bool temAse)
         {
             var orcamento = new OrcamentoService();
             int linha = orcamento.GetPKOrcamentoLinha(idEscola, ano, idFolio, idClassificacao);
-            return Tuple.Create(orcamento.GetValorOrcamentado(linha),
-                OrcamentoService.SaldoContas(linha, "025", "028") + SNCOrcamentoService.RNCabimentadasPorAutorizar(idEscola, ano, idFolio, idClassificacao));
+            return Tuple.Create(orcamento.GetValorOrcamentado(linha), OrcamentoService.SaldoContas(linha, "025", "028"));
         }
     }
 }

@@ -15,9 +15,13 @@ namespace ContabilidadeDAL.DAL
     {
         public const string Saldo021Negativo = "O orçamento inicial da rubrica (saldo da conta 021) não pode ficar negativo.";
 
+        /// <summary>
+        /// O saldo da conta 024 antes dos cabimentos: o que dela saiu para a 025 (e seguiu para a 026 a
+        /// 028) volta a contar, pois o disponível tira os cabimentos à parte.
+        /// </summary>
         public double GetSaldoConta024_ParaGravarOrcDesp(DTOOrcamentoLinha linha)
         {
-            return Saldo(linha, "024");
+            return Saldo(linha, "024") + OrcamentoService.SaldoContas(linha.PK_OrcamentoLinha, "025", "028");
         }
 
         public List<string> CheckSaldoConta021_ParaGravarOrcDesp(DTOOrcamentoLinha linha)
@@ -26,22 +30,13 @@ namespace ContabilidadeDAL.DAL
         }
 
         /// <summary>
-        /// O saldo da conta 024 da linha do orçamento do fólio e rubrica, menos as linhas de RN já cabimentadas
-        /// e ainda por autorizar, que não têm lançamentos.
+        /// O saldo da conta 024 da linha do orçamento do fólio e rubrica: o orçamento sem os cabimentos já
+        /// lançados, que são os das linhas de RN autorizadas.
         /// </summary>
         public double GetValorDisponivelParaCabimento_OrcDesp(int idEscola, int ano, int idClassificacao, int idFolio, bool temAse)
         {
-            return Convert.ToDouble(DB.Valor("SELECT (SELECT COALESCE(SUM(m.ValorDebito - m.ValorCredito), 0) FROM LancamentoConta m JOIN OrcamentoDespesaLinha l ON l.PK_OrcamentoLinha = m.FK_OrcamentoLinha "
-                    + "JOIN OrcamentoDespesa o ON o.PK_Orcamento = l.FK_Orcamento WHERE o.FK_Escola = @escola AND o.Ano = @ano AND o.FK_Folio = @folio AND l.FK_ClassificacaoEconomica = @classificacao AND m.ContaPOC LIKE '024%')",
-                ("@escola", idEscola), ("@ano", ano), ("@folio", idFolio), ("@classificacao", idClassificacao)))
-                - RNCabimentadasPorAutorizar(idEscola, ano, idFolio, idClassificacao);
-        }
-
-        /// <summary>O total das linhas de RN do fólio e rubrica já cabimentadas e ainda por autorizar, que não têm lançamentos.</summary>
-        public static double RNCabimentadasPorAutorizar(int idEscola, int ano, int idFolio, int idClassificacao)
-        {
-            return Convert.ToDouble(DB.Valor("SELECT COALESCE(SUM(v.ValorTotalComIva), 0) FROM RelacaoNecessidadesValores v JOIN RelacaoNecessidades r ON r.PK_RelacaoNecessidades = v.FK_RelacaoNecessidades "
-                    + "WHERE r.FK_Escola = @escola AND r.AnoEconomico = @ano AND v.FK_Folio = @folio AND v.FK_ClassificacaoEconomica = @classificacao AND v.Cabimentacao_Aceite = 1 AND v.Autorizacao_Aceite = 0",
+            return Convert.ToDouble(DB.Valor("SELECT COALESCE(SUM(m.ValorDebito - m.ValorCredito), 0) FROM LancamentoConta m JOIN OrcamentoDespesaLinha l ON l.PK_OrcamentoLinha = m.FK_OrcamentoLinha "
+                    + "JOIN OrcamentoDespesa o ON o.PK_Orcamento = l.FK_Orcamento WHERE o.FK_Escola = @escola AND o.Ano = @ano AND o.FK_Folio = @folio AND l.FK_ClassificacaoEconomica = @classificacao AND m.ContaPOC LIKE '024%'",
                 ("@escola", idEscola), ("@ano", ano), ("@folio", idFolio), ("@classificacao", idClassificacao)));
         }
 
