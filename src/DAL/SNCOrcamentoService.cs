@@ -35,9 +35,7 @@ namespace ContabilidadeDAL.DAL
         /// </summary>
         public double GetValorDisponivelParaCabimento_OrcDesp(int idEscola, int ano, int idClassificacao, int idFolio, bool temAse)
         {
-            return Convert.ToDouble(DB.Valor("SELECT COALESCE(SUM(m.ValorDebito - m.ValorCredito), 0) FROM LancamentoConta m JOIN OrcamentoDespesaLinha l ON l.PK_OrcamentoLinha = m.FK_OrcamentoLinha "
-                    + "JOIN OrcamentoDespesa o ON o.PK_Orcamento = l.FK_Orcamento WHERE o.FK_Escola = @escola AND o.Ano = @ano AND o.FK_Folio = @folio AND l.FK_ClassificacaoEconomica = @classificacao AND m.ContaPOC LIKE '024%'",
-                ("@escola", idEscola), ("@ano", ano), ("@folio", idFolio), ("@classificacao", idClassificacao)));
+            return OrcamentoService.SaldoContas(new OrcamentoService().GetPKOrcamentoLinha(idEscola, ano, idFolio, idClassificacao), "024", "024");
         }
 
         /// <summary>Junta aos lançamentos gravados os que os anulam, com a data indicada.</summary>
