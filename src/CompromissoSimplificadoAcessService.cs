@@ -493,8 +493,7 @@ namespace ContabilidadeDAL.Acessibilidade
                     rdfX.Add(prep);
                     rdfP.Add(rp.Dados);
                     // Os avisos do RDF valem para a criação inteira — entram uma vez.
-                    foreach (string a in rp.Avisos.Select(a => RegrasRDF.PrefixoRegisto(r.Registo, a))
-                                                   .Where(a => !avisos.Contains(a)))
+                    foreach (string a in rp.Avisos.Where(a => !avisos.Contains(a)))
                         avisos.Add(a);
                 }
             }

@@ -111,10 +111,12 @@ namespace ContabilidadeDAL.Acessibilidade
                 .GroupBy(e => string.IsNullOrWhiteSpace(e._KeyEncargoSimplificado) ? "PK" + e.PK_Encargo : "S" + e._KeyEncargoSimplificado.Trim())
                 .Select(g => g.OrderBy(e => e.PK_Encargo).ToList())
                 .ToList();
-            // When every record is filtered out, the first record by primary key is returned with
-            // no error, so the caller still gets a commitment rather than a refusal.
+            // When every record is filtered out, none is chosen: the request is refused.
             if (grupos.Count == 0)
-                return todos[0];
+            {
+                erros.Add($"O compromisso nº {numero} está anulado, ligado à ASE ou é extra-orçamental.");
+                return null;
+            }
 
             if (!string.IsNullOrWhiteSpace(fornecedor))
             {

@@ -108,8 +108,8 @@ namespace ContabilidadeDAL.Acessibilidade
                 idFolio: r.IdFolio,                  // folio-chave da linha
                 tipoFolio: tipoFolio,
                 anoFolio: "",
-                origemFinanciamento: folio.Descricao_FonteFinanciamento,
-                atividade: folio.Descricao_Atividade,
+                origemFinanciamento: folio == null ? "" : folio.Descricao_FonteFinanciamento,
+                atividade: folio == null ? "" : folio.Descricao_Atividade,
                 anaClassif: true, anaFolio: true, anoLetivo: "",
                 criteriosObs: "", idLocalProgramadorDestino: 0,
                 custeioDestino: 0, custeioDestinoValor: 0,

@@ -49,7 +49,7 @@ namespace ContabilidadeDAL.Acessibilidade
                 Numero = dto.Numero_Relacao,
                 NumeroCabimento = dto.NumeroCabimento,
                 Estado = preparado.Dados.EstadoDepois
-            }, null);
+            }, preparado.Avisos);
         }
 
         /// <summary>

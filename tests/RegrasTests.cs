@@ -38,6 +38,9 @@ public class RegrasTests
         Assert.Equal(2, CatalogoRDF.EscolherDoNumero(todos, 7, erros, "limpezas").PK_Encargo);
         todos[1].Numero_RDF = 4;
         Assert.Equal(1, CatalogoRDF.EscolherDoNumero(todos, 7, erros).PK_Encargo);
+        var anulado = new List<DTOEncargo> { new DTOEncargo { PK_Encargo = 3, _KeyEncargoSimplificado = "" } };
+        Assert.Null(CatalogoRDF.EscolherDoNumero(anulado, 8, erros));
+        Assert.Equal("O compromisso nº 8 está anulado, ligado à ASE ou é extra-orçamental.", erros.Last());
     }
 
     [Fact]
