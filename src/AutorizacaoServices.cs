@@ -212,9 +212,9 @@ namespace ContabilidadeDAL.Acessibilidade
             // as 1, but an id and an RDF of the same commitment count as 2, because they only
             // merge after reading.
             int limite = Distintos(ditos);
-            if (limite > 10)
+            if (limite > RegrasAutorizacao.MaximoPorLote)
                 return ResultadoOperacao<PreviaAutorizacao>.Falha(string.Format(
-                    "São {0} compromissos; autorize no máximo 10 de cada vez.", limite));
+                    RegrasAutorizacao.MuitosCompromissos, limite));
             DateTime? dataPedida = null;
             // The date is optional and must be exactly yyyy-MM-dd. "2024-3-5" gives DataInvalida,
             // and a missing date is replaced later by DataPorDefeito.
@@ -254,9 +254,9 @@ namespace ContabilidadeDAL.Acessibilidade
                 List<EstadoPagamentoVoz> pendentes = catalogo.PorAutorizar(rn.IdFornecedor);
                 if (pendentes.Count == 0)
                     return ResultadoOperacao<PreviaAutorizacao>.Falha(string.Format(SemPendentes, rn.Nome));
-                if (pendentes.Count > 10)
+                if (pendentes.Count > RegrasAutorizacao.MaximoPorLote)
                     return ResultadoOperacao<PreviaAutorizacao>.Falha(string.Format(
-                        "São {0} compromissos; autorize no máximo 10 de cada vez.", pendentes.Count));
+                        RegrasAutorizacao.MuitosCompromissos, pendentes.Count));
                 EncargosService envolve = new EncargosService();
                 foreach (EstadoPagamentoVoz e in pendentes)
                 {

@@ -226,9 +226,9 @@ public class PagamentoAcessService
 
         var rdfsDistintos = AutorizacaoAcessService.Distintos(compromissos);
         // The limit uses the count from Distintos, not the raw list length.
-        if (rdfsDistintos > 10)
+        if (rdfsDistintos > RegrasPagamento.MaximoPorLote)
         {
-            erros.Add(string.Format("São {0} compromissos; pague no máximo 10 de cada vez.", rdfsDistintos));
+            erros.Add(string.Format(RegrasPagamento.MuitosCompromissos, rdfsDistintos));
             return erros;
         }
         if (string.IsNullOrWhiteSpace(pedido.Forma)) { erros.Add("Não indicou a Forma de Pagamento"); return erros; }
@@ -478,7 +478,7 @@ public class PagamentoAcessService
             }
             // The limit of 10 is applied here because ValidarPedido could not count the batch when
             // only a supplier was given.
-            if (pendentes.Count > 10) return ResultadoOperacao<PreviaPagamento>.Falha(new [] { string.Format("São {0} compromissos; pague no máximo 10 de cada vez.", pendentes.Count) });
+            if (pendentes.Count > RegrasPagamento.MaximoPorLote) return ResultadoOperacao<PreviaPagamento>.Falha(new [] { string.Format(RegrasPagamento.MuitosCompromissos, pendentes.Count) });
             var encargos = new ContabilidadeDAL.DAL.EncargosService();
             foreach (var e in pendentes)
             {
