@@ -155,8 +155,8 @@ namespace ContabilidadeDAL.Acessibilidade
         {
             // Validation is the same preparation with saving off. The out values are discarded, so
             // only the preview, errors and warnings reach the caller.
-            PreparadoRDF x; List<PreparadoRDF> xs; List<PreviaRDF> previas;
-            return Preparar(ctx, pedido, false, out x, out xs, out previas);
+            PreparadoRDF preparado; List<PreparadoRDF> preparados; List<PreviaRDF> previas;
+            return Preparar(ctx, pedido, false, out preparado, out preparados, out previas);
         }
 
         public ResultadoOperacao<RDFGravado> Gravar(ContextoOperacao ctx, PedidoRDF pedido)
@@ -171,14 +171,14 @@ namespace ContabilidadeDAL.Acessibilidade
             // An access failure message takes precedence over the incompleteness message.
             if (inv != null) return ResultadoOperacao<RDFGravado>.Falha(CompromissosAcessService.Acesso(ctx) ?? inv);
 
-            PreparadoRDF p; List<PreparadoRDF> xs; List<PreviaRDF> previas;
-            var v = Preparar(ctx, pedido, true, out p, out xs, out previas);
+            PreparadoRDF p; List<PreparadoRDF> preparados; List<PreviaRDF> previas;
+            var v = Preparar(ctx, pedido, true, out p, out preparados, out previas);
             if (!v.Sucesso) return ResultadoOperacao<RDFGravado>.Falha(v.Erros.ToArray());
             var prev = v.Dados;
             // Only the simplified path fills Registos on the preview, with one entry per prepared
             // record, so a non-empty list sends saving record by record.
             if (prev.Registos.Count > 0)
-                return GravarSimplificado(ctx, prev, xs, previas, v.Avisos);
+                return GravarSimplificado(ctx, prev, preparados, previas, v.Avisos);
 
             var resultado = new RDFGravado
             {
@@ -227,15 +227,15 @@ namespace ContabilidadeDAL.Acessibilidade
 
         /// <summary>
         /// The out values are set to empty objects before any early return, so callers never
-        /// receive null. On the simplified path x stays empty and the results go into xs and
-        /// previas.
+        /// receive null. On the simplified path preparado stays empty and the results go into
+        /// preparados and previas.
         /// </summary>
         private ResultadoOperacao<PreviaRDF> Preparar(
             ContextoOperacao ctx, PedidoRDF pedido, bool gravar,
-            out PreparadoRDF x, out List<PreparadoRDF> xs, out List<PreviaRDF> previas)
+            out PreparadoRDF preparado, out List<PreparadoRDF> preparados, out List<PreviaRDF> previas)
         {
-            x = new PreparadoRDF();
-            xs = new List<PreparadoRDF>();
+            preparado = new PreparadoRDF();
+            preparados = new List<PreparadoRDF>();
             previas = new List<PreviaRDF>();
             var a = CompromissosAcessService.Acesso(ctx);
             if (a != null) return ResultadoOperacao<PreviaRDF>.Falha(a);
@@ -261,7 +261,7 @@ namespace ContabilidadeDAL.Acessibilidade
             // A simplified commitment returns here, before the regular checks on commitment id,
             // state and value.
             if (!string.IsNullOrWhiteSpace(e._KeyEncargoSimplificado))
-                return PrepararSimplificado(ctx, pedido, gravar, catalogo, e, xs, previas);
+                return PrepararSimplificado(ctx, pedido, gravar, catalogo, e, preparados, previas);
             // A request that brings records for a regular commitment is checked with the regular
             // rule when saving. Gravar had already applied the simplified rule to it.
             if (gravar && TemRegistos(pedido))
@@ -334,13 +334,13 @@ namespace ContabilidadeDAL.Acessibilidade
             };
             // The request's own default-analytics flag is used here, whereas the simplified path
             // always passes false.
-            return prep.Preparar(d, dados, pedido.AnaliticaPorDefeito, numeroRDF, dataRDFData, out x);
+            return prep.Preparar(d, dados, pedido.AnaliticaPorDefeito, numeroRDF, dataRDFData, out preparado);
         }
 
         private ResultadoOperacao<PreviaRDF> PrepararSimplificado(
             ContextoOperacao ctx,
             PedidoRDF pedido, bool gravar, CatalogoRDF catalogo,
-            ContabilidadeDAL.DALDTOs.DTOEncargo e, List<PreparadoRDF> xs, List<PreviaRDF> previas)
+            ContabilidadeDAL.DALDTOs.DTOEncargo e, List<PreparadoRDF> preparados, List<PreviaRDF> previas)
         {
             // The simplified voice flow needs a school with ASE. Without records it also fails, so
             // the screen is left for those cases.
@@ -430,18 +430,18 @@ namespace ContabilidadeDAL.Acessibilidade
                     DataFatura = p.DataFatura, TipoConta = p.TipoConta, Conta = p.Conta,
                     IdLancamentoTipo = p.IdLancamentoTipo, LancamentoTipo = p.LancamentoTipo,
                 };
-                PreparadoRDF x_;
+                PreparadoRDF preparado;
                 // Default analytics is off for every record here.
-                var r = prep.Preparar(dp, dados, false, iniciais[i], dataRDFData, out x_);
+                var r = prep.Preparar(dp, dados, false, iniciais[i], dataRDFData, out preparado);
                 if (!r.Sucesso)
                     erros.AddRange(r.Erros.Select(m => RegrasRDF.PrefixoRegisto(p.Registo, m)));
                 else
                 {
                     var pr = r.Dados;
-                    // xs and previas grow only on success, in record order. Any error fails the
-                    // whole call at the check after the loop, so a successful result always has
-                    // xs, previas and Registos aligned by index.
-                    xs.Add(x_);
+                    // preparados and previas grow only on success, in record order. Any error fails
+                    // the whole call at the check after the loop, so a successful result always has
+                    // preparados, previas and Registos aligned by index.
+                    preparados.Add(preparado);
                     previas.Add(pr);
                     // Warnings are prefixed with the record and added only when that exact text is
                     // not already in the list.
@@ -482,7 +482,7 @@ namespace ContabilidadeDAL.Acessibilidade
         /// listed in r.Registos and reported through FalhaParcialSimplificado.
         /// </summary>
         private static ResultadoOperacao<RDFGravado> GravarSimplificado(
-            ContextoOperacao ctx, PreviaRDF p, List<PreparadoRDF> xs, List<PreviaRDF> previas, List<string> avisos)
+            ContextoOperacao ctx, PreviaRDF p, List<PreparadoRDF> preparados, List<PreviaRDF> previas, List<string> avisos)
         {
             var r = new RDFGravado { IdCompromisso = p.IdCompromisso, NumeroCompromisso = p.NumeroCompromisso,
                 NumeroRDF = p.NumeroRDF, DataRDF = p.DataRDF, TotalComIva = p.TotalComIva };
@@ -490,11 +490,11 @@ namespace ContabilidadeDAL.Acessibilidade
             for (var i = 0; i < p.Registos.Count; i++)
             {
                 var g = p.Registos[i];
-                // xs[i] and previas[i] line up with p.Registos[i] because PrepararSimplificado
+                // preparados[i] and previas[i] line up with p.Registos[i] because PrepararSimplificado
                 // builds all three in the same loop.
-                var x = xs[i];
+                var preparado = preparados[i];
                 var falha = gravacao.GravarRegistoSimplificado(
-                    x.Encargo, x.Produtos, previas[i], x.Lancamentos, x.Lancamentos9, x.Analitica, x.Anular);
+                    preparado.Encargo, preparado.Produtos, previas[i], preparado.Lancamentos, preparado.Lancamentos9, preparado.Analitica, preparado.Anular);
                 if (falha != null)
                 {
                     // A supplier-account failure on the first record, with nothing saved yet,
