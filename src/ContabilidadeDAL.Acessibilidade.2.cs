@@ -268,9 +268,8 @@ namespace ContabilidadeDAL.Acessibilidade
             foreach (int id in (compromissos ?? Enumerable.Empty<DTOEncargo>())
                 .Select(e => e.PK_Encargo).Distinct())
             {
-                int id2 = id;
                 r.Add(new KeyValuePair<int, List<DTOLancamentoContaPOC>>(
-                    id2, f.Where(x => x._FKEncargo == id2).ToList()));
+                    id, f.Where(x => x._FKEncargo == id).ToList()));
             }
             return r;
         }

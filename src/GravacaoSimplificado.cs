@@ -260,7 +260,7 @@ namespace ContabilidadeDAL.Acessibilidade
         /// <paramref name="passo"/> descreve o ponto da gravação em curso. Devolve o id do compromisso.</summary>
         public int GravarRegistoComRDF(
             PreviaCompromissoSimplificado p, RegistoSimplificadoVoz r, string chave, int idIvaZero,
-            List<DTOLancamentoContaPOC> lancRN, PreparadoRDF x, PreviaRDF rdf,
+            List<DTOLancamentoContaPOC> lancRN, PreparadoRDF preparado, PreviaRDF rdf,
             int? ultimoParaLog, out int numeroRN, ref string passo)
         {
             // numeroRN is out and therefore written directly into the caller's variable, so a
@@ -277,7 +277,7 @@ namespace ContabilidadeDAL.Acessibilidade
             var folio = new FolioService().GetDadosFolio(r.IdFolio);
             // The supplier account is created from the RDF entries before the needs list or the
             // commitment is written.
-            gravacaoRDF.CriarContaFornecedor(x.Lancamentos, p.Fornecedor);
+            gravacaoRDF.CriarContaFornecedor(preparado.Lancamentos, p.Fornecedor);
 
             passo = "ocorreu um erro ao gravar";
             var dto = Encargo(p, r, chave);
@@ -293,7 +293,7 @@ namespace ContabilidadeDAL.Acessibilidade
             // passo is passed by ref so that the RDF saving can refine the message for the stage
             // where it fails.
             gravacaoRDF.GravarDepoisDoEncargoSimplificado(idCompromisso, dto, produtos, rdf,
-                x.Lancamentos, x.Lancamentos9, x.Analitica, false,
+                preparado.Lancamentos, preparado.Lancamentos9, preparado.Analitica, false,
                 folio == null ? "" : folio.Descricao_Atividade, ref passo);
 
             return idCompromisso;

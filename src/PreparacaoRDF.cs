@@ -193,11 +193,11 @@ namespace ContabilidadeDAL.Acessibilidade
         // Preparação completa: lançamentos, cabimento, analítica e avisos.
         // Os números já foram validados.
         public ResultadoOperacao<PreviaRDF> Preparar(DadosCompromissoRDF d, PedidoRDFCriacao pedido, bool analiticaPorDefeito,
-            int numeroRDF, DateTime dataRDF, out PreparadoRDF x)
+            int numeroRDF, DateTime dataRDF, out PreparadoRDF preparado)
         {
-            // x is created first, so it carries the commitment and products on every return; its
-            // entry lists stay empty until CriarLancamentos runs.
-            x = new PreparadoRDF { Encargo = d.Encargo, Produtos = d.Produtos };
+            // preparado is created first, so it carries the commitment and products on every return;
+            // its entry lists stay empty until CriarLancamentos runs.
+            preparado = new PreparadoRDF { Encargo = d.Encargo, Produtos = d.Produtos };
             DTOEncargo enc = d.Encargo;
             List<string> avisos = new List<string>();
             // d.Total is the single amount used for the budget check, the entry validation and the
@@ -297,12 +297,12 @@ namespace ContabilidadeDAL.Acessibilidade
                 return new ResultadoOperacao<PreviaRDF> { Sucesso = false, Erros = errosOrc, Dados = p };
             }
 
-            // CriarLancamentos builds the ledger entries and sets x.Anular; the supplier account
-            // shown in the preview is then read back from those entries.
+            // CriarLancamentos builds the ledger entries and sets preparado.Anular; the supplier
+            // account shown in the preview is then read back from those entries.
             GravacaoRDF gr = new GravacaoRDF(_ctx);
-            x.Lancamentos = gr.CriarLancamentos(enc, p, RegrasCompromisso.ClassificacaoParaLancamentos(rubrica.Classificacao_Economica, rubrica.Classif_Alinea, rubrica.Classif_SubAlinea, _ctx.Ano),
-                d.Guardados, out x.Anular, d.Simplificado);
-            p.ContaFornecedor = GravacaoRDF.ContaFornecedor(x.Lancamentos);
+            preparado.Lancamentos = gr.CriarLancamentos(enc, p, RegrasCompromisso.ClassificacaoParaLancamentos(rubrica.Classificacao_Economica, rubrica.Classif_Alinea, rubrica.Classif_SubAlinea, _ctx.Ano),
+                d.Guardados, out preparado.Anular, d.Simplificado);
+            p.ContaFornecedor = GravacaoRDF.ContaFornecedor(preparado.Lancamentos);
 
             // Descrição dos lançamentos da analítica.
             string descMovimento = RegrasRDF.DescricaoMovimento(numeroRDF, d.Fornecedor);
@@ -312,19 +312,19 @@ namespace ContabilidadeDAL.Acessibilidade
             // before the analytic entries exist.
             if (SemPontos(conta.Conta).StartsWith("6", StringComparison.Ordinal))
             {
-                p.Analitica = Analitica(_catalogo, pedido, analiticaPorDefeito, dataRDF, avisos, out x.Analitica);
+                p.Analitica = Analitica(_catalogo, pedido, analiticaPorDefeito, dataRDF, avisos, out preparado.Analitica);
                 if (avisos.Count > 0) { return ResultadoOperacao<PreviaRDF>.Falha(avisos.ToArray()); }
-                x.Lancamentos9 = gr.LancamentosAnalitica(x.Lancamentos, x.Analitica, descMovimento, enc.PK_Encargo);
+                preparado.Lancamentos9 = gr.LancamentosAnalitica(preparado.Lancamentos, preparado.Analitica, descMovimento, enc.PK_Encargo);
                 // The lines shown are the 6-account value from ValorConta6, split by Repartir over
                 // the chosen analytic lines, each cost rounded to two places.
-                p.Analitica.Linhas = AnaliticaRDF.Repartir(ValorConta6(x.Lancamentos), x.Analitica)
+                p.Analitica.Linhas = AnaliticaRDF.Repartir(ValorConta6(preparado.Lancamentos), preparado.Analitica)
                     .Select(l => new LinhaContaVoz { Conta = l.CodNivel5, Valor = UtilService.Arredonda(l.Custo, 2) }).ToList();
             }
 
             // Validation covers the ledger and analytic entries together; when no analytic was
             // built, Lancamentos9 is still the empty list created with PreparadoRDF. Any error
             // fails the preparation.
-            List<string> errosLanc = gr.ValidarLancamentos(x.Lancamentos, x.Lancamentos9, total, enc.FK_ClassificacaoEconomica, 
+            List<string> errosLanc = gr.ValidarLancamentos(preparado.Lancamentos, preparado.Lancamentos9, total, enc.FK_ClassificacaoEconomica, 
                 RegrasCompromisso.ClassificacaoDaCombo(rubrica.Classificacao_Economica, rubrica.Classif_Alinea,rubrica.Classif_SubAlinea, _ctx.Ano),
                 enc.PK_Encargo);
             if (errosLanc.Count > 0) { return ResultadoOperacao<PreviaRDF>.Falha(errosLanc.ToArray()); }
@@ -334,10 +334,10 @@ namespace ContabilidadeDAL.Acessibilidade
             // Certificate warnings are fetched only for a positive supplier key. The appropriation
             // value is known only when every product links to a requisition value; otherwise no
             // appropriation warning is produced.
-            double? cab = Cabimento(x.Produtos);
+            double? cab = Cabimento(preparado.Produtos);
             string avisoCab = cab.HasValue ? RegrasRDF.AvisoCabimento(total, cab.Value) : null;
             if (avisoCab != null) { avisosFin.Add(avisoCab); }
-            if (x.Anular) { avisosFin.Add(AvisoOutroValor); }
+            if (preparado.Anular) { avisosFin.Add(AvisoOutroValor); }
             p.Avisos = avisosFin;
 
             // On success, the same warning list is both stored in p.Avisos and passed as the

@@ -8,7 +8,7 @@ using ContabilidadeDAL.DALDTOs;
 namespace ContabilidadeDAL.Acessibilidade
 {
     /// <summary>
-    /// "Que compromissos podem ir ao RDF por voz, e em que estado o deixo" (spec §5.4).
+    /// "Que compromissos podem ir ao RDF por voz, e em que estado o deixo".
     /// Recusas, valores por defeito, validações e mensagens do RDF.
     /// </summary>
     public static class RegrasRDF
@@ -53,7 +53,7 @@ namespace ContabilidadeDAL.Acessibilidade
         const string RdfLibertMont = "RDFLIBERTMONT";
 
         /// <summary>
-        /// A primeira fronteira (§5.4.3): as recusas que se sabem da leitura do
+        /// A primeira fronteira: as recusas que se sabem da leitura do
         /// compromisso, antes de preencher nada.
         /// </summary>
         public static string Recusa(EstadoCompromissoRDF e)
@@ -78,7 +78,7 @@ namespace ContabilidadeDAL.Acessibilidade
         }
 
         /// <summary>
-        /// Data de defeito (§5.4.4): hoje, ou 31/12 do ano civil se hoje já passou desse
+        /// Data de defeito: hoje, ou 31/12 do ano civil se hoje já passou desse
         /// ano; nunca anterior à última data válida.
         /// </summary>
         public static DateTime DataPorDefeito(DateTime hoje, int anoCivil, DateTime? ultimaValida)
@@ -95,7 +95,7 @@ namespace ContabilidadeDAL.Acessibilidade
         }
 
         /// <summary>
-        /// As recusas da data do documento (§5.4.3) e do mês bloqueado.
+        /// As recusas da data do documento e do mês bloqueado.
         /// </summary>
         public static List<string> ValidarData(DateTime? data, int anoCivil,
             ICollection<int> mesesBloqueados)
@@ -120,7 +120,7 @@ namespace ContabilidadeDAL.Acessibilidade
         }
 
         /// <summary>
-        /// Defeito do tipo de conta pela rubrica (§5.4.5): rubrica 07... → ativo,
+        /// Defeito do tipo de conta pela rubrica: rubrica 07... → ativo,
         /// outras → gastos.
         /// </summary>
         public static string TipoContaPorDefeito(string rubrica)
@@ -138,7 +138,7 @@ namespace ContabilidadeDAL.Acessibilidade
         }
 
         /// <summary>
-        /// A validação das contas por tipo (§5.4.5):
+        /// A validação das contas por tipo:
         /// gastos = 6; ativo = 43 ou 44 (438/439/448/449 não);
         /// existências = 31.
         /// </summary>
@@ -166,7 +166,7 @@ namespace ContabilidadeDAL.Acessibilidade
 
         /// <summary>
         /// Quanto tem cada linha depois de "mude o valor da linha um para mil
-        /// euros" (§5.4.5). Um valor por linha é sem IVA e soma-lhe o IVA da
+        /// euros". Um valor por linha é sem IVA e soma-lhe o IVA da
         /// linha; o total da fatura é com IVA e só vale com uma linha.
         /// </summary>
         public static List<string> AplicarOutroValor(List<LinhaRDFVoz> linhas, PedidoRDF pedido)
@@ -337,7 +337,7 @@ namespace ContabilidadeDAL.Acessibilidade
         }
 
         /// <summary>
-        /// O aviso quando o total do RDF difere do cabimento (§7.7): não bloqueia,
+        /// O aviso quando o total do RDF difere do cabimento: não bloqueia,
         /// só diz a diferença.
         /// </summary>
         public static string AvisoCabimento(double totalComIva, double cabimento)
@@ -372,7 +372,7 @@ namespace ContabilidadeDAL.Acessibilidade
         }
 
         /// <summary>
-        /// NumerosPassaram para os registos do simplificado (§5.4.7): os registos
+        /// NumerosPassaram para os registos do simplificado: os registos
         /// sem número previsto não se conferem.
         /// </summary>
         public static string NumerosDosRegistosPassaram(IList<int?> daPrevia, int primeiroLivre)
@@ -387,7 +387,7 @@ namespace ContabilidadeDAL.Acessibilidade
         }
 
         /// <summary>
-        /// Data de defeito do RDF no simplificado (§5.4.7): hoje se for do ano
+        /// Data de defeito do RDF no simplificado: hoje se for do ano
         /// civil, caso contrário 31/12 desse ano.
         /// </summary>
         public static DateTime DataPorDefeitoSimplificado(DateTime hoje, int anoCivil)
@@ -395,7 +395,7 @@ namespace ContabilidadeDAL.Acessibilidade
             return hoje.Year == anoCivil ? hoje.Date : new DateTime(anoCivil, 12, 31);
         }
 
-        /// <summary>No simplificado o RDF faz-se em todos ou em nenhum (§5.4.7).</summary>
+        /// <summary>No simplificado o RDF faz-se em todos ou em nenhum.</summary>
         public static string TodosOsRegistos(int total)
         {
             var t = total.ToString(CultureInfo.InvariantCulture);
@@ -405,7 +405,7 @@ namespace ContabilidadeDAL.Acessibilidade
         }
 
         /// <summary>
-        /// Tipo de conta no simplificado (§5.4.7): só gastos ou ativo.
+        /// Tipo de conta no simplificado: só gastos ou ativo.
         /// </summary>
         public static string ValidarTipoContaSimplificado(string tipo)
         {
@@ -416,7 +416,7 @@ namespace ContabilidadeDAL.Acessibilidade
         }
 
         /// <summary>
-        /// O mesmo teste com o prefixo do número do registo (§5.4.7).
+        /// O mesmo teste com o prefixo do número do registo.
         /// </summary>
         public static string ValidarTipoContaRegisto(int registo, string tipo)
         {
@@ -432,7 +432,7 @@ namespace ContabilidadeDAL.Acessibilidade
         }
 
         /// <summary>
-        /// A conta do registo (§5.4.7): só gastos (6) ou ativo (43/44).
+        /// A conta do registo: só gastos (6) ou ativo (43/44).
         /// </summary>
         public static bool ContaAceiteSimplificado(string tipo, string conta)
         {
@@ -447,7 +447,7 @@ namespace ContabilidadeDAL.Acessibilidade
         }
 
         /// <summary>
-        /// A convenção dos erros por registo (§5.4.7): "Registo N: recusa".
+        /// A convenção dos erros por registo: "Registo N: recusa".
         /// </summary>
         public static string PrefixoRegisto(int registo, string erro)
         {
@@ -455,7 +455,7 @@ namespace ContabilidadeDAL.Acessibilidade
         }
 
         /// <summary>
-        /// As recusas sobre os registos de um compromisso simplificado (§5.4.7):
+        /// As recusas sobre os registos de um compromisso simplificado:
         /// a primeira que houver, com o número do registo quando há mais do que um.
         /// </summary>
         public static string RecusaRegistos(IList<EstadoCompromissoRDF> registos)
@@ -479,7 +479,7 @@ namespace ContabilidadeDAL.Acessibilidade
             return null;
         }
 
-        /// <summary>O pedido de gravação do simplificado (§5.4.7): o compromisso,
+        /// <summary>O pedido de gravação do simplificado: o compromisso,
         /// o número, a data e todos os registos com tipo de conta e conta (e
         /// IdLancamentoTipo nos da conta 6).</summary>
         public static string PedidoGravacaoIncompletoSimplificado(PedidoRDF p, int totalRegistos)
@@ -507,7 +507,7 @@ namespace ContabilidadeDAL.Acessibilidade
             return null;
         }
 
-        /// <summary>A falha a meio da gravação do simplificado (§5.4.7): diz o que
+        /// <summary>A falha a meio da gravação do simplificado: diz o que
         /// ficou gravado, o registo que falhou e o que conferir no ecrã.</summary>
         public static string FalhaParcialSimplificado(IEnumerable<RegistoRDFGravado> gravados, int registoFalhado, string erro)
         {
@@ -526,7 +526,7 @@ namespace ContabilidadeDAL.Acessibilidade
                 + ". Os que ficaram com RDF mantêm-se; trate o resto no ecrã. Se o registo ficou alterado, confira-o no ecrã.";
         }
 
-        /// <summary>O índice do registo para as contas (§5.4.7): 0 para registo
+        /// <summary>O índice do registo para as contas: 0 para registo
         /// 0 ou negativo, o índice do registo dentro do intervalo; fora dele,
         /// a recusa "O compromisso só tem N registos."</summary>
         public static int? IndiceRegistoParaContas(int registo, int totalRegistos, out string erro)
@@ -542,7 +542,7 @@ namespace ContabilidadeDAL.Acessibilidade
         }
 
         /// <summary>
-        /// Descrição do movimento do registo no simplificado (§5.4.7).
+        /// Descrição do movimento do registo no simplificado.
         /// </summary>
         public static string DescricaoMovimento(int numeroRDF, string fornecedor)
         {
