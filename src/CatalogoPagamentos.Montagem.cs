@@ -118,8 +118,8 @@ namespace ContabilidadeDAL.Acessibilidade {
 		/// </summary>
 		private class PorPagarNaBase {
 			public int IdFornecedor { get; set; }
-			public System.DateTime? DataRDF { get; set; }
-			public System.DateTime? DataAutorizacao { get; set; }
+			public DateTime? DataRDF { get; set; }
+			public DateTime? DataAutorizacao { get; set; }
 		}
 
 		/// <summary>

@@ -479,7 +479,7 @@ public class PagamentoAcessService
             // The limit of 10 is applied here because ValidarPedido could not count the batch when
             // only a supplier was given.
             if (pendentes.Count > RegrasPagamento.MaximoPorLote) return ResultadoOperacao<PreviaPagamento>.Falha(new [] { string.Format(RegrasPagamento.MuitosCompromissos, pendentes.Count) });
-            var encargos = new ContabilidadeDAL.DAL.EncargosService();
+            var encargos = new EncargosService();
             foreach (var e in pendentes)
             {
                 var dto = encargos.GetEncargo(e.IdCompromisso);
@@ -588,9 +588,9 @@ public class PagamentoAcessService
         // none.
         if (idFornecedor > 0)
         {
-            var fornecedors = new ContabilidadeDAL.DAL.FornecedorService();
+            var fornecedores = new FornecedorService();
             avisos.AddRange(AvisosCertidoes(lote[0].Fornecedor,
-                fornecedors.CheckCertidaoFinancasValida(idFornecedor), fornecedors.CheckCertidaoSSValida(idFornecedor)));
+                fornecedores.CheckCertidaoFinancasValida(idFornecedor), fornecedores.CheckCertidaoSSValida(idFornecedor)));
         }
         // Later cash-sheet documents are only a warning, since they get renumbered rather than
         // blocking the payment.
@@ -646,7 +646,7 @@ public class PagamentoAcessService
                 erros.Add("O compromisso mudou desde a validação; valide de novo.");
                 return null;
             }
-            var dto = new ContabilidadeDAL.DAL.EncargosService().GetEncargo(id);
+            var dto = new EncargosService().GetEncargo(id);
             // An annulled commitment, or one whose RDF number no longer matches the number given,
             // is treated as changed.
             if (dto == null || CatalogoRDF.AnuladoNaBase(dto) || Positivo(c.NumeroRDF) && dto.Numero_RDF != c.NumeroRDF.Value)

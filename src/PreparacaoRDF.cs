@@ -581,18 +581,18 @@ namespace ContabilidadeDAL.Acessibilidade
         /// <summary>
         /// Set by Preparar from the commitment data it was given, together with Produtos.
         /// </summary>
-        public ContabilidadeDAL.DALDTOs.DTOEncargo Encargo;
+        public DTOEncargo Encargo;
 
         // Os lançamentos existentes da requisição são anulados.
         public bool Anular;
 
-        public List<ContabilidadeDAL.DALDTOs.DTOEncargoProduto> Produtos = new List<ContabilidadeDAL.DALDTOs.DTOEncargoProduto>();
+        public List<DTOEncargoProduto> Produtos = new List<DTOEncargoProduto>();
         /// <summary>
         /// Lancamentos holds the ledger entries built by CriarLancamentos; Lancamentos9 holds the
         /// analytic entries and stays empty when the account does not start with 6.
         /// </summary>
-        public List<ContabilidadeDAL.DALDTOs.DTOLancamentoContaPOC> Lancamentos = new List<ContabilidadeDAL.DALDTOs.DTOLancamentoContaPOC>();
-        public List<ContabilidadeDAL.DALDTOs.DTOLancamentoContaPOC> Lancamentos9 = new List<ContabilidadeDAL.DALDTOs.DTOLancamentoContaPOC>();
+        public List<DTOLancamentoContaPOC> Lancamentos = new List<DTOLancamentoContaPOC>();
+        public List<DTOLancamentoContaPOC> Lancamentos9 = new List<DTOLancamentoContaPOC>();
         /// <summary>
         /// Lines of the chosen template or of the default analytic, filled by Analitica.
         /// </summary>

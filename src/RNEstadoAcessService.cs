@@ -102,7 +102,7 @@ namespace ContabilidadeDAL.Acessibilidade
             var avisos = new List<string>();
             DateTime? dataCab = null, dataAut = null;
             var anoCivil = ContabilidadeDAL.DAL.UtilService.GetAnoCivilCorreto(ctx.Ano);
-            var excecoes = new ContabilidadeDAL.DAL.UtilService().GetListaMesesBloqueado(ctx.IdEscola, ctx.Ano) ?? new List<int>();
+            var excecoes = new UtilService().GetListaMesesBloqueado(ctx.IdEscola, ctx.Ano) ?? new List<int>();
             if (novo == EstadoRN.Autorizada)
             {
                 // When authorising, the relation's own date (Data_Relacao) is what LerData

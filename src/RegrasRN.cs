@@ -472,7 +472,7 @@ namespace ContabilidadeDAL.Acessibilidade
         {
             // A null list from the service becomes empty. Only active requesters with no internal
             // code are kept.
-            return (new ContabilidadeDAL.DAL.TabelasService().GetListaRequisitantes(idEscola, false)
+            return (new TabelasService().GetListaRequisitantes(idEscola, false)
                     ?? new List<ContabilidadeDAL.DALDTOs.DTORequisitante>())
                 .Where(r => String.IsNullOrEmpty(r._CodigoInterno)
                          && r.Requisitante_Ativo)
