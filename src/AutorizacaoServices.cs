@@ -419,10 +419,10 @@ namespace ContabilidadeDAL.Acessibilidade
                 {
                     List<int> rdfs = g.Select(s => s.NumeroRDF).Distinct().ToList();
                     // The expense and the balance are formatted by ValidadorOrcamento.Euros.
-                    string base0 = string.Format(AvisoSemFundos, ListaRDF(rdfs),
+                    string aviso = string.Format(AvisoSemFundos, ListaRDF(rdfs),
                         ValidadorOrcamento.Euros(g.Key.ValorDespesa), ValidadorOrcamento.Euros(g.Key.Saldo));
                     // Vários RDF: o texto passa ao plural
-                    return rdfs.Count > 1 ? base0.Replace("para o RDF ", "para os RDF ") : base0;
+                    return rdfs.Count > 1 ? aviso.Replace("para o RDF ", "para os RDF ") : aviso;
                 }).ToList();
         }
 

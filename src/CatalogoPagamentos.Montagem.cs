@@ -94,11 +94,11 @@ namespace ContabilidadeDAL.Acessibilidade {
 					continue;
 				}
 				EstadoPagamentoVoz estado = EstadoDe(e, false);
-				PorPagarNaBase base2 = daEscola[e.PK_Encargo];
+				PorPagarNaBase naBase = daEscola[e.PK_Encargo];
 				// Dates from the typed database columns replace those the light state parsed from
 				// DTO text.
-				estado.DataRDF = base2.DataRDF;
-				estado.DataAutorizacao = base2.DataAutorizacao;
+				estado.DataRDF = naBase.DataRDF;
+				estado.DataAutorizacao = naBase.DataAutorizacao;
 				// A refusal from RegrasPagamento excludes the compromisso; it is reported unless
 				// the state shows it annulled, which here also covers the service check.
 				if (RegrasPagamento.Recusa(estado) != null) {

@@ -315,8 +315,8 @@ namespace ContabilidadeDAL.Acessibilidade
             // equivalent keeps the original id.
             if (_ctx.Ano >= 2023)
             {
-                var d_Classif = new D_ClassificacaoEconomica(idClassificacao);
-                if (d_Classif.ClassifAA && !d_Classif.IsNew)
+                var classificacao = new D_ClassificacaoEconomica(idClassificacao);
+                if (classificacao.ClassifAA && !classificacao.IsNew)
                 {
                     int idEquivalente = new ClassificacaoEconomicaService().GetPkClassifDoAno_PeloPkAnoAnterior(_ctx.Ano, idClassificacao);
                     if (idEquivalente > 0)
@@ -445,10 +445,10 @@ namespace ContabilidadeDAL.Acessibilidade
                 .Select(x => new ContaRDFVoz { Conta = x._ContaPOCE.Trim(), Descricao = (x._DescricaoContaPOCE ?? "").Trim() })
                 .ToList();
 
-            var texto2 = (texto ?? "").Trim();
+            var pesquisa = (texto ?? "").Trim();
             // With no search text and at least one proposal, only the proposals are offered (up to
             // ten) and the plan is not loaded.
-            if (texto2 == "" && propostas.Count > 0)
+            if (pesquisa == "" && propostas.Count > 0)
                 return propostas.Take(10).ToList();
 
             // Loads the school's plan restricted to that first digit.
@@ -464,14 +464,14 @@ namespace ContabilidadeDAL.Acessibilidade
                 .GroupBy(x => SemPontos(x.Conta))
                 .Select(g => g.First());
 
-            if (texto2 != "")
+            if (pesquisa != "")
             {
                 // The text is tried both as a code prefix, after dropping dots and spaces, and as
                 // a description fragment without accents. Example: '62.1' matches 621 and 6211,
                 // and 621 is put first as the exact code while the others keep their order; 'agua'
                 // matches descriptions containing 'ÁGUA'.
-                var numero = SemPontos(texto2);
-                var procura = Normalizar(texto2);
+                var numero = SemPontos(pesquisa);
+                var procura = Normalizar(pesquisa);
                 numeradas = numeradas
                     .Where(x => numero != "" && SemPontos(x.Conta).StartsWith(numero, StringComparison.Ordinal) || Normalizar(x.Descricao).Contains(procura))
                     .OrderBy(x => numero != "" && SemPontos(x.Conta) == numero ? 0 : 1);

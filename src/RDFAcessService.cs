@@ -377,12 +377,12 @@ namespace ContabilidadeDAL.Acessibilidade
             if (ps == null) return ResultadoOperacao<PreviaRDF>.Falha(msgRegistos);
             // The supplier's tax number and name come from the first record and are shared by all
             // of them.
-            var e0 = registos[0];
+            var primeiro = registos[0];
             var nif = new ContabilidadeDAL.DAL.FornecedorService().GetNifFornecedorDoCompromisso(
-                e0.FK_Fornecedor, e0.FK_AlunoFornecedor, e0.FK_PessoalFornecedor) ?? "";
+                primeiro.FK_Fornecedor, primeiro.FK_AlunoFornecedor, primeiro.FK_PessoalFornecedor) ?? "";
             if (!RegrasCompromisso.NifValido(nif))
                 return ResultadoOperacao<PreviaRDF>.Falha("Fornecedor com NIF inválido.");
-            var fornecedor = (e0.Nome_Fornecedor ?? "").Trim();
+            var fornecedor = (primeiro.Nome_Fornecedor ?? "").Trim();
 
             var cat = new CatalogoCompromissos(ctx);
             var prep = new PreparacaoRDF(ctx, catalogo, cat);
@@ -466,7 +466,7 @@ namespace ContabilidadeDAL.Acessibilidade
             // the record values; for example, 40.10 and 59.90 give 100.00.
             var prev = new PreviaRDF
             {
-                IdCompromisso = e0.PK_Encargo, NumeroCompromisso = e0.Numero_Compromisso, Fornecedor = fornecedor,
+                IdCompromisso = primeiro.PK_Encargo, NumeroCompromisso = primeiro.Numero_Compromisso, Fornecedor = fornecedor,
                 NumeroRDF = iniciais[0], DataRDF = RegrasRN.DataVoz(dataRDFData),
                 NumeroFatura = "", DataFatura = "", TipoConta = "", Conta = "", DescricaoConta = "",
                 ContaFornecedor = previas[0].ContaFornecedor, Folio = previas[0].Folio, Rubrica = previas[0].Rubrica,

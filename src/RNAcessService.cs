@@ -80,9 +80,9 @@ namespace ContabilidadeDAL.Acessibilidade
             var catalogo = new CatalogoRNPorEstado(ctx);
             // All RNs are loaded and filtered in memory before paging, and suppliers are filled in
             // only for the items on the requested page.
-            var pagina2 = RegrasRNPorEstado.Pagina(RegrasRNPorEstado.Filtrar(catalogo.Todas(), tipo.Value), pagina);
-            catalogo.PreencherFornecedores(pagina2.Itens);
-            return ResultadoOperacao<PaginaRNEstado>.Ok(pagina2);
+            var paginaEstado = RegrasRNPorEstado.Pagina(RegrasRNPorEstado.Filtrar(catalogo.Todas(), tipo.Value), pagina);
+            catalogo.PreencherFornecedores(paginaEstado.Itens);
+            return ResultadoOperacao<PaginaRNEstado>.Ok(paginaEstado);
         }
 
         public static string NaoExiste(int numero)
