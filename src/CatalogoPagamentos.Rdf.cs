@@ -48,12 +48,12 @@ namespace ContabilidadeDAL.Acessibilidade {
 				erros.Add("Diga o número do RDF.");
 				return null;
 			}
-			DataSet ds = DB.Select(M_Encargo.Columns.PK_Encargo.ToString())
+			DataSet ds = DB.Select(M_Encargo.Columns.PK_Encargo)
 				.From(M_Encargo.Schema)
 				.Where(M_Encargo.Columns.FK_Escola).IsEqualTo(_ctx.IdEscola)
 				.And(M_Encargo.Columns.AnoEconomico).IsEqualTo(_ctx.Ano)
 				.And(M_Encargo.Columns.NumeroRDF).IsEqualTo(numeroRDF)
-				.OrderAsc(M_Encargo.Columns.PK_Encargo.ToString())
+				.OrderAsc(M_Encargo.Columns.PK_Encargo)
 				.ExecuteDataSet();
 			EncargosService svc = new EncargosService();
 			List<DTOEncargo> todos = new List<DTOEncargo>();
@@ -163,13 +163,13 @@ namespace ContabilidadeDAL.Acessibilidade {
 			}
 			// Same lookup as PorRDF, but by compromisso number and limited to rows whose RDF
 			// number is not 0.
-			DataSet ds = DB.Select(M_Encargo.Columns.PK_Encargo.ToString())
+			DataSet ds = DB.Select(M_Encargo.Columns.PK_Encargo)
 				.From(M_Encargo.Schema)
 				.Where(M_Encargo.Columns.FK_Escola).IsEqualTo(_ctx.IdEscola)
 				.And(M_Encargo.Columns.AnoEconomico).IsEqualTo(_ctx.Ano)
 				.And(M_Encargo.Columns.NumeroCompromisso).IsEqualTo(numero)
 				.And(M_Encargo.Columns.NumeroRDF).IsNotEqualTo(0)
-				.OrderAsc(M_Encargo.Columns.PK_Encargo.ToString())
+				.OrderAsc(M_Encargo.Columns.PK_Encargo)
 				.ExecuteDataSet();
 			EncargosService svc = new EncargosService();
 			List<DTOEncargo> todos = new List<DTOEncargo>();
