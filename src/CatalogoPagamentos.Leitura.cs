@@ -88,7 +88,7 @@ namespace ContabilidadeDAL.Acessibilidade {
 		/// part is dropped.
 		/// </summary>
 		public static DateTime? DataTipada(DateTime d) {
-			return d.Year > 1900 ? d.Date : (DateTime?)null;
+			return d.Year > 1900 ? d.Date : null;
 		}
 
 		/// <returns>A data sem horas, ou nulo quando o texto não é uma data ou é de 1900 ou antes.</returns>
@@ -107,7 +107,7 @@ namespace ContabilidadeDAL.Acessibilidade {
 				&& !DateTime.TryParse(t, CultureInfo.CurrentCulture, DateTimeStyles.None, out d)) {
 				return null;
 			}
-			return d.Year > 1900 ? d.Date : (DateTime?)null;
+			return d.Year > 1900 ? d.Date : null;
 		}
 
 		/// <summary>

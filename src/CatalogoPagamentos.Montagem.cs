@@ -147,8 +147,8 @@ namespace ContabilidadeDAL.Acessibilidade {
 				// DataTipada.
 				daEscola[id] = new PorPagarNaBase {
 					IdFornecedor = linha[1] == DBNull.Value ? 0 : Convert.ToInt32(linha[1], CultureInfo.InvariantCulture),
-					DataRDF = linha[2] == DBNull.Value ? (DateTime?)null : DataTipada(Convert.ToDateTime(linha[2], CultureInfo.InvariantCulture)),
-					DataAutorizacao = linha[3] == DBNull.Value ? (DateTime?)null : DataTipada(Convert.ToDateTime(linha[3], CultureInfo.InvariantCulture))
+					DataRDF = linha[2] == DBNull.Value ? null : DataTipada(Convert.ToDateTime(linha[2], CultureInfo.InvariantCulture)),
+					DataAutorizacao = linha[3] == DBNull.Value ? null : DataTipada(Convert.ToDateTime(linha[3], CultureInfo.InvariantCulture))
 				};
 			}
 			return daEscola;

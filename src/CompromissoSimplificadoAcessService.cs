@@ -94,7 +94,7 @@ namespace ContabilidadeDAL.Acessibilidade
             string lote = Guid.NewGuid().ToString();
             // The last commitment number is passed on only when RegrasCompromisso.ForaDaSequencia
             // holds for the suggested number; otherwise GravarRegisto receives null.
-            int? ult = RegrasCompromisso.ForaDaSequencia(p.NumeroCompromisso, ultimo) ? (int?)ultimo : null;
+            int? ult = RegrasCompromisso.ForaDaSequencia(p.NumeroCompromisso, ultimo) ? ultimo : null;
 
             GravacaoSimplificado gravar = new GravacaoSimplificado(ctx);
             CompromissoSimplificadoGravado g = new CompromissoSimplificadoGravado
@@ -144,7 +144,7 @@ namespace ContabilidadeDAL.Acessibilidade
             // This mirrors Gravar: one batch identifier for all lines and the same out-of-sequence
             // rule for ult.
             string lote = Guid.NewGuid().ToString();
-            int? ult = RegrasCompromisso.ForaDaSequencia(p.NumeroCompromisso, ultimo) ? (int?)ultimo : null;
+            int? ult = RegrasCompromisso.ForaDaSequencia(p.NumeroCompromisso, ultimo) ? ultimo : null;
 
             GravacaoSimplificado gravar = new GravacaoSimplificado(ctx);
             CompromissoSimplificadoGravado g = new CompromissoSimplificadoGravado

@@ -106,7 +106,7 @@ namespace ContabilidadeDAL.Acessibilidade
             PreviaCompromissoRN previa = previaRN.Dados;
             // When ForaDaSequencia reports the number as out of sequence against the last
             // commitment, that last number is passed to the save as fixo; otherwise fixo is null.
-            int? fixo = RegrasCompromisso.ForaDaSequencia(previa.NumeroCompromisso, ultimoCompromisso) ? ultimoCompromisso : (int?)null;
+            int? fixo = RegrasCompromisso.ForaDaSequencia(previa.NumeroCompromisso, ultimoCompromisso) ? ultimoCompromisso : null;
 
             // Preparar sets rdf only when the request carried an RDF and its preparation
             // succeeded, and any failure has already returned above, so null here means no RDF was

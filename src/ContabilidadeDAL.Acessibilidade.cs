@@ -284,7 +284,7 @@ namespace ContabilidadeDAL.Acessibilidade
             // DateTime.MinValue from the service means no earlier document and becomes null;
             // otherwise the time of day is dropped.
             var data = new EncargosService().GetUltimaDataValidaParaDataRDF(_ctx.Ano, _ctx.IdEscola, _ctx.TemAse);
-            return data > DateTime.MinValue ? data.Date : (DateTime?)null;
+            return data > DateTime.MinValue ? data.Date : null;
         }
 
         /// <summary>O aviso quando a data do RDF é anterior à do último documento, ou null se é válida.</summary>

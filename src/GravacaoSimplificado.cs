@@ -308,7 +308,7 @@ namespace ContabilidadeDAL.Acessibilidade
         {
             // A positive NumeroCabimentoFixo is passed on as the alternative classification, and 0
             // or a negative value becomes null. For example, 0 becomes null and 57 becomes 57.
-            int? idClassifAlternativa = p.NumeroCabimentoFixo > 0 ? (int?)p.NumeroCabimentoFixo : null;
+            int? idClassifAlternativa = p.NumeroCabimentoFixo > 0 ? p.NumeroCabimentoFixo : null;
 
             var rn = new RelacaoNecessidadesService();
             // Unlike Ecra, an empty request date is not accepted here: anything other than

@@ -74,7 +74,7 @@ namespace ContabilidadeDAL.Acessibilidade
             // than the default.
             return DateTime.TryParseExact(texto.Trim(), "yyyy-MM-dd", CultureInfo.InvariantCulture,
                    DateTimeStyles.None, out d)
-                ? (DateTime?)d
+                ? d
                 : null;
         }
 

@@ -4,7 +4,7 @@ using ContabilidadeDAL.Acessibilidade;
 using ContabilidadeDAL.DALDTOs;
 using Xunit;
 
-/// <summary>The rules the commitment, RDF, authorisation and payment jobs rest on, without the database.</summary>
+/// <summary>The rules the commitment, RDF, authorisation and payment flows rest on, without the database.</summary>
 public class RegrasTests
 {
     [Fact]
