@@ -279,7 +279,7 @@ public class CatalogoRN {
     // The effective medida takes the first line's funding source name when there are lines, and
     // only medida 17 passes.
     var medida = RegrasRN.MedidaEfetiva(dto.Medida, linhas.Count > 0 ? linhas[0].RNValor.Nome_FonteFinanciamento : "");
-    if (medida != 17) return aviso + " é da medida " + medida + ": use o ecrã.";
+    if (medida != RegrasRN.Medida) return aviso + " é da medida " + medida + ": use o ecrã.";
     // An empty report is rejected only after the ASE, closing and medida checks.
     if (linhas.Count == 0) return aviso + " não tem produtos: use o ecrã.";
     if (linhas.Any(i => i.RNValor.FK_RDF != 0 || i.RNValor.FK_Requisicao != 0)) return aviso + " já tem requisição ou RDF: use o ecrã.";

@@ -147,7 +147,7 @@ namespace ContabilidadeDAL.Acessibilidade
                 rn.NumeroCabimento,
                 (InovarServices.DALDTOsSASE.DTORelacaoNecessidades)null,
                 false,
-                17);
+                RegrasRN.Medida);
 
             // Each preview line becomes a DTO through the same ParaDto mapping that Preparar used
             // to build the accounting entries.
@@ -189,7 +189,7 @@ namespace ContabilidadeDAL.Acessibilidade
             // authorised RNs.
             lancamentos = new List<DTOLancamentoContaPOC>();
             if (pedido == null) return ResultadoOperacao<PreviaRN>.Falha("Pedido vazio.");
-            if (ctx.Ano < 2022) return ResultadoOperacao<PreviaRN>.Falha("Nesta versão a voz só trata relações de necessidades a partir de 2022.");
+            if (ctx.Ano < RegrasRN.AnoMinimo) return ResultadoOperacao<PreviaRN>.Falha(RegrasRN.AntesDe2022);
 
             // Create permission is checked first, and an ASE profile is refused afterwards even
             // when that permission is granted.
@@ -365,7 +365,7 @@ namespace ContabilidadeDAL.Acessibilidade
         /// </summary>
         private static string Ver(ContextoOperacao ctx)
         {
-            if (ctx.Ano < 2022) return "Nesta versão a voz só trata relações de necessidades a partir de 2022.";
+            if (ctx.Ano < RegrasRN.AnoMinimo) return RegrasRN.AntesDe2022;
             return PermissoesMenuVoz.Verificar(ctx, GrupoMenu, NomeMenu, AcaoMenu.Ver, SemPermissaoVer, false);
         }
     }

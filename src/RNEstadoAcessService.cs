@@ -63,7 +63,7 @@ namespace ContabilidadeDAL.Acessibilidade
             dto = null; linhas = new List<LinhasContratoValoresRN>(); lancamentos = new List<DTOLancamentoContaPOC>();
 
             if (pedido == null) return ResultadoOperacao<PreviaEstadoRN>.Falha("Pedido vazio.");
-            if (ctx.Ano < 2022) return ResultadoOperacao<PreviaEstadoRN>.Falha("Nesta versão a voz só trata relações de necessidades a partir de 2022.");
+            if (ctx.Ano < RegrasRN.AnoMinimo) return ResultadoOperacao<PreviaEstadoRN>.Falha(RegrasRN.AntesDe2022);
 
             var semPermissao = PermissoesMenuVoz.Verificar(ctx, "Movimentos", "RN/Cabimento", AcaoMenu.Gravar, SemPermissaoAlterar, true);
             if (semPermissao != null) return ResultadoOperacao<PreviaEstadoRN>.Falha(semPermissao);
