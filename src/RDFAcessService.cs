@@ -171,8 +171,8 @@ namespace ContabilidadeDAL.Acessibilidade
             // An access failure message takes precedence over the incompleteness message.
             if (inv != null) return ResultadoOperacao<RDFGravado>.Falha(CompromissosAcessService.Acesso(ctx) ?? inv);
 
-            PreparadoRDF p; List<PreparadoRDF> preparados; List<PreviaRDF> previas;
-            var v = Preparar(ctx, pedido, true, out p, out preparados, out previas);
+            PreparadoRDF preparado; List<PreparadoRDF> preparados; List<PreviaRDF> previas;
+            var v = Preparar(ctx, pedido, true, out preparado, out preparados, out previas);
             if (!v.Sucesso) return ResultadoOperacao<RDFGravado>.Falha(v.Erros.ToArray());
             var prev = v.Dados;
             // Only the simplified path fills Registos on the preview, with one entry per prepared
@@ -185,9 +185,9 @@ namespace ContabilidadeDAL.Acessibilidade
                 IdCompromisso = prev.IdCompromisso, NumeroCompromisso = prev.NumeroCompromisso,
                 NumeroRDF = prev.NumeroRDF, DataRDF = prev.DataRDF, TotalComIva = prev.TotalComIva,
             };
-            // p is the single prepared set from the regular path. The save returns a failure
-            // message, or null when it succeeded.
-            resultado.Falhou = new GravacaoRDF(ctx).Gravar(p.Encargo, p.Produtos, prev, p.Lancamentos, p.Lancamentos9, p.Analitica, p.Anular);
+            // preparado is the single prepared set from the regular path. The save returns a
+            // failure message, or null when it succeeded.
+            resultado.Falhou = new GravacaoRDF(ctx).Gravar(preparado.Encargo, preparado.Produtos, prev, preparado.Lancamentos, preparado.Lancamentos9, preparado.Analitica, preparado.Anular);
             // On failure the result still carries Dados, so callers can read Falhou and
             // GuardarNaIdempotencia can decide whether to store it.
             return resultado.Falhou == null

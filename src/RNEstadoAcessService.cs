@@ -101,13 +101,13 @@ namespace ContabilidadeDAL.Acessibilidade
 
             var avisos = new List<string>();
             DateTime? dataCab = null, dataAut = null;
-            var anoCivil = ContabilidadeDAL.DAL.UtilService.GetAnoCivilCorreto(ctx.Ano);
+            var anoCivil = UtilService.GetAnoCivilCorreto(ctx.Ano);
             var excecoes = new UtilService().GetListaMesesBloqueado(ctx.IdEscola, ctx.Ano) ?? new List<int>();
             if (novo == EstadoRN.Autorizada)
             {
                 // When authorising, the relation's own date (Data_Relacao) is what LerData
                 // receives as its second argument.
-                var cabimento = ContabilidadeDAL.DAL.UtilService.CDateMinha(dto.Data_Relacao).Date;
+                var cabimento = UtilService.CDateMinha(dto.Data_Relacao).Date;
                 dataAut = ValidadorOrcamento.LerData(pedido.Data, cabimento);
                 if (dataAut == null) return ResultadoOperacao<PreviaEstadoRN>.Falha("Data de Autorização inválida");
                 var erroData = RegrasRN.ValidarData("Data de Autorização", dataAut.Value, anoCivil, excecoes);
@@ -122,7 +122,7 @@ namespace ContabilidadeDAL.Acessibilidade
                 // An existing commitment date is never overwritten; a spoken date is ignored with
                 // a warning.
                 if (!string.IsNullOrWhiteSpace(pedido.Data))
-                    avisos.Add("A RN já tinha a data de cabimento " + RegrasRN.DataEcra(ContabilidadeDAL.DAL.UtilService.CDateMinha(dto.Data_Cabimento)) + "; mantém-se.");
+                    avisos.Add("A RN já tinha a data de cabimento " + RegrasRN.DataEcra(UtilService.CDateMinha(dto.Data_Cabimento)) + "; mantém-se.");
             }
             else
             {
@@ -157,7 +157,7 @@ namespace ContabilidadeDAL.Acessibilidade
                 NumeroCabimento = dto.NumeroCabimento,
                 DataCabimento = CatalogoRN.DataVoz(dto.Data_Cabimento),
                 DataAutorizacao = CatalogoRN.DataVoz(dto.Data_Autorizacao),
-                TotalAMudar = ContabilidadeDAL.DAL.UtilService.Arredonda(aAssumir.Sum(l => l.Total), 2),
+                TotalAMudar = UtilService.Arredonda(aAssumir.Sum(l => l.Total), 2),
                 Linhas = depois,
                 Faltas = RegrasRN.Faltas(aAssumir, (cab, i) => catalogo.Disponivel(cab, i))
             };
